@@ -48,9 +48,8 @@ public class AuthenticationClient : IAuthenticationClient
         {
             _logger.LogTrace("Beginning AuthenticateGarrinexAccountAsync");
 
-            // The pre-session cookie goes on the shared client's default headers and is removed
-            // only on success. After a failed status or an exception it stays, so the next call
-            // that adds a cookie sends both values.
+            // The pre-session cookie goes on the shared client's default headers for this call
+            // only; the finally block removes it whatever the outcome.
             _httpClient.DefaultRequestHeaders.Add("Cookie", presessionCode);
 
             HttpResponseMessage response =
@@ -67,7 +66,6 @@ public class AuthenticationClient : IAuthenticationClient
 
                 return null;
             }
-            _httpClient.DefaultRequestHeaders.Remove("Cookie");
 
             return await response.Content.ReadFromJsonAsync<GarrinexAuthenticationResponse>().ConfigureAwait(false);
         }
@@ -79,13 +77,14 @@ public class AuthenticationClient : IAuthenticationClient
         }
         finally
         {
+            _httpClient.DefaultRequestHeaders.Remove("Cookie");
             _logger.LogTrace("Ending AuthenticateGarrinexAccountAsync");
         }
     }
 
     /// <summary>
-    /// async void means callers can't await this or see its exceptions. The rethrow below goes to
-    /// the synchronization context, not to the caller, and a failed status is only logged.
+    /// async void means callers can't await this or see its exceptions, so failures, like a failed
+    /// status, are only logged: an exception escaping here would end the process.
     /// </summary>
     public async void RequestTwoFactorTokenAsync(string username)
     {
@@ -110,8 +109,6 @@ public class AuthenticationClient : IAuthenticationClient
         catch (Exception e)
         {
             _logger.LogError(e, "Error logging sending 2FA token");
-
-            throw;
         }
         finally
         {
@@ -129,7 +126,7 @@ public class AuthenticationClient : IAuthenticationClient
         {
             _logger.LogTrace("Beginning Authenticate2FAGarrinexAccountAsync");
 
-            // Same rule as the password login: the cookie is removed only on the success path.
+            // Same rule as the password login: the cookie is removed again in finally.
             _httpClient.DefaultRequestHeaders.Add("Cookie", presessionCode);
 
             var response =
@@ -147,7 +144,6 @@ public class AuthenticationClient : IAuthenticationClient
 
                 return null;
             }
-            _httpClient.DefaultRequestHeaders.Remove("Cookie");
 
             return await response.Content.ReadFromJsonAsync<GarrinexAuthenticationResponse>().ConfigureAwait(false);
         }
@@ -159,6 +155,7 @@ public class AuthenticationClient : IAuthenticationClient
         }
         finally
         {
+            _httpClient.DefaultRequestHeaders.Remove("Cookie");
             _logger.LogTrace("Ending Authenticate2FAGarrinexAccountAsync");
         }
     }
@@ -171,8 +168,7 @@ public class AuthenticationClient : IAuthenticationClient
         try
         {
             _logger.LogTrace("Beginning AuthenticateGoogleSSOAsync");
-            // The cookie is added to the shared client before the call and removed only when the
-            // status is a success.
+            // The cookie is added to the shared client before the call and removed in finally.
             _httpClient.DefaultRequestHeaders.Add("Cookie", presessionCode);
 
             HttpResponseMessage responseMessage =
@@ -189,7 +185,6 @@ public class AuthenticationClient : IAuthenticationClient
                 
                 return null;
             }
-            _httpClient.DefaultRequestHeaders.Remove("Cookie");
 
             return await responseMessage.Content.ReadFromJsonAsync<GarrinexAuthenticationResponse>().ConfigureAwait(false);
         }
@@ -201,6 +196,7 @@ public class AuthenticationClient : IAuthenticationClient
         }
         finally
         {
+            _httpClient.DefaultRequestHeaders.Remove("Cookie");
             _logger.LogTrace("Ending AuthenticateGoogleSSOAsync");
         }
     }
@@ -230,7 +226,6 @@ public class AuthenticationClient : IAuthenticationClient
                 
                 return null;
             }
-            _httpClient.DefaultRequestHeaders.Remove("Cookie");
 
             return await responseMessage.Content.ReadFromJsonAsync<GarrinexAuthenticationResponse>().ConfigureAwait(false);
         }
@@ -242,6 +237,7 @@ public class AuthenticationClient : IAuthenticationClient
         }
         finally
         {
+            _httpClient.DefaultRequestHeaders.Remove("Cookie");
             _logger.LogTrace("Ending AuthenticateFacebookSSOAsync");
         }
     }

@@ -18,7 +18,6 @@ using RenviRen.Helpers;
 using RenviRen.Models;
 using RenviRen.Services;
 using EvvoVex.Repositories;
-using GenerateFileRequest = TortaRia.FileUpload.Models.GenerateFileRequest;
 using Microsoft.Extensions.Logging;
 using EvvoVex.Models;
 using File = System.IO.File;
@@ -340,19 +339,19 @@ namespace RenviRen.ClientEventHandlers
             // For a directory, the single supported model file in it, searching subfolders, is
             // used. SingleOrDefault throws if two or more model files are found. The caller
             // catches that and leaves the directory out of the list.
-            var modelFullPath = _fileSystem.Directory.Exists(fullPath) ? _fileSystem.Directory.GetFiles(fullPath, "*.*", SearchOption.AllDirectories).SingleOrDefault(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.SupportedModelType) : fullPath;
+            var modelFullPath = _fileSystem.Directory.Exists(fullPath) ? _fileSystem.Directory.GetFiles(fullPath, "*.*", SearchOption.AllDirectories).SingleOrDefault(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo) : fullPath;
 
             FileType fileType;
             if (modelFullPath != null)
                 fileType = _supportedFileTypeHelpers.GetFileType(modelFullPath);
             else
-                fileType = FileType.UnSupportedDirectory;
+                fileType = FileType.Unsupported;
 
             var name = _fileHelpers.GetModelNameFromFileSystemEntity(fullPath);
             string status;
             DateTime? lastSyncTime = null;
             long? modelId = null;
-            if (fileType == FileType.SupportedModelType)
+            if (fileType == FileType.Geo)
             {
                 // Look up in the local database (Hash or Path)
                 var lastSync = await _syncedFilesRepository.GetLastSyncStatus(modelFullPath);
@@ -404,7 +403,7 @@ namespace RenviRen.ClientEventHandlers
             if (collection.Any())
             {
                 var di = new DirectoryInfo(folderPath);
-                var atLeastOneSupported = collection.Any(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.SupportedModelType);
+                var atLeastOneSupported = collection.Any(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo);
 
                 // Look up in the local database (Hash or Path)
                 if (atLeastOneSupported)

@@ -140,9 +140,8 @@ public class FileHelpers
             return null;
         }
 
-        // This is true when the path is a directory. GetAttributes throws if the path does not
-        // exist.
-        var isPathAFile = _fileSystem.File.GetAttributes(folderPath).HasFlag(FileAttributes.Directory);
+        // This is true when the path is a directory; a path that no longer exists counts as a file.
+        var isPathAFile = _fileSystem.Directory.Exists(folderPath);
 
         var directoryPath = isPathAFile ? folderPath : _fileSystem.Path.GetDirectoryName(folderPath);
         var parentDirectoryPath = _fileSystem.Path.GetDirectoryName(directoryPath);

@@ -229,7 +229,7 @@ public class SupportedFileTypeHelpers
             }
         }
         
-        return FileType.Other;
+        return FileType.Unsupported;
     }
 
     public bool IsFileTypeGeometric(string filePath) => GetFileType(filePath) == FileType.Geo;

@@ -7,4 +7,7 @@ public class Attachment
 {
     public string Filename { get; set; }
     public string LocalPath { get; set; }
+    public string Name { get; set; }
+    public string OriginalFilename { get; set; }
+    public long Size { get; set; }
 }

@@ -1,4 +1,3 @@
-using TortaRia.Web;
 
 namespace RenviRen.Models;
 

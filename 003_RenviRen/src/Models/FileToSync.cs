@@ -12,4 +12,5 @@ public class FileToSync
     public string Hash { get; set; }
     public string Base64FileHash { get; set; }
     public EvvoVex.Models.FileType FileType { get; set; }
+    public bool EligableForGarrinex { get; set; } = true;
 }

@@ -16,4 +16,20 @@ public class FileToSyncWithModelMetadata
     public bool IsCollection { get; set; }
     public string ModelName { get; set; }
     public string RelativeFilePath { get; set; }
+    public string BaseSyncDirectory { get; set; }
+
+    /// <summary>
+    /// Setting it copies the file's fields into the flat properties above.
+    /// </summary>
+    public FileToSync FileToSync
+    {
+        set
+        {
+            FilePath = value.FilePath;
+            Contents = value.Contents;
+            Hash = value.Hash;
+            Base64FileHash = value.Base64FileHash;
+            FileType = value.FileType;
+        }
+    }
 }

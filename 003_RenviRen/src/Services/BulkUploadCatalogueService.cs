@@ -163,6 +163,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
             // Records whose path is gone, that have no model name, or that are hidden are skipped
             // silently. Only model files or directories are queued.
             string currentPath = Path.Join(userSettings.BulkUploadDirectory, records[i].RelativeFilePath);
+            records[i].FilePath = currentPath;
 
             if (!_fileSystem.Directory.Exists(currentPath) && !_fileSystem.File.Exists(currentPath))
             {
@@ -181,7 +182,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                 continue;
             }
 
-            if (_supportedFileTypeHelpers.GetFileType(currentPath) == FileType.Model || attributes.HasFlag(FileAttributes.Directory))
+            if (_supportedFileTypeHelpers.GetFileType(currentPath) == FileType.Geo || attributes.HasFlag(FileAttributes.Directory))
             {
                 validFilePaths.Add(currentPath);
                 // Each queued path is recorded so an interrupted upload can be resumed after a
@@ -450,6 +451,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                         newestCsvRecords[i].Category = IsCategoryValid(newestCsvRecords[i].Category) ?? string.Empty;
                         // Also set secondary category empty if category is empty
                         newestCsvRecords[i].SecondaryCategory = newestCsvRecords[i].Category != string.Empty && IsCategoryValid(newestCsvRecords[i].SecondaryCategory) != null ? IsCategoryValid(newestCsvRecords[i].SecondaryCategory) : string.Empty;
+                        newestCsvRecords[i].FilePath = Path.Join(userSettings.BulkUploadDirectory, newestCsvRecords[i].RelativeFilePath);
                     }
                     _logger.LogInformation("Processing csv done");
 
@@ -495,7 +497,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                                     continue;
                                 }
 
-                                if (_supportedFileTypeHelpers.GetFileType(resumeFilePaths[i]) == FileType.Model || attributes.HasFlag(FileAttributes.Directory))
+                                if (_supportedFileTypeHelpers.GetFileType(resumeFilePaths[i]) == FileType.Geo || attributes.HasFlag(FileAttributes.Directory))
                                 {
                                     validFilePaths.Add(resumeFilePaths[i]);
                                     // A still-valid entry is added again after it was already

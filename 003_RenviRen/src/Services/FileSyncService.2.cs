@@ -169,7 +169,10 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             referenceFiles.Add(new Attachment
             {
                 Filename = referenceUrls[i].NewFileName,
-                LocalPath = referenceUrls[i].FileName
+                LocalPath = referenceUrls[i].FileName,
+                Name = _fileSystem.Path.GetFileName(originalFile.FilePath),
+                OriginalFilename = _fileSystem.Path.GetFileName(originalFile.FilePath),
+                Size = originalFile.Contents.Length
             });
         }
 
@@ -271,7 +274,10 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             attachments.Add(new Attachment
             {
                 Filename = attachmentUrls[i].NewFileName,
-                LocalPath = attachmentUrls[i].FileName
+                LocalPath = attachmentUrls[i].FileName,
+                Name = _fileSystem.Path.GetFileName(originalFile.FilePath),
+                OriginalFilename = _fileSystem.Path.GetFileName(originalFile.FilePath),
+                Size = originalFile.Contents.Length
             });
         }
 
@@ -390,13 +396,13 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             // All three uploads are started before any of them is awaited, so the three file kinds
             // upload at the same time.
             var uploadGeoFilesTask = UploadGeoFiles(
-                files.Where(f => f.FileType == FileType.GEOMETRY)
+                files.Where(f => f.FileType == FileType.Geo)
                     .ToList());
             var uploadAttachmentsTask = UploadAttachmentFiles(
-                files.Where(f => f.FileType == FileType.ATTACHMENT)
+                files.Where(f => f.FileType == FileType.Image)
                     .ToList());
             var uploadReferenceFilesTask = UploadReferenceFiles(
-                files.Where(f => f.FileType == FileType.REFERENCE)
+                files.Where(f => f.FileType == FileType.Reference)
                     .ToList());
 
             // The awaits are taken in a fixed order. If the geometry upload fails, the later tasks
@@ -426,7 +432,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 {
                     await _syncedFilesRepository.Add(new SyncedFile
                     {
-                        Path = ex.Data["filePath"].ToString(), SyncStatus = FileSyncStatus.FAILED, SyncTime = DateTime.UtcNow,
+                        Path = ex.Data["filePath"].ToString(), SyncStatus = FileSyncStatus.Error, SyncTime = DateTime.UtcNow,
                         Filetype =  _supportedFileTypeHelpers.GetFileType(ex.Data["filePath"].ToString())
                     });
                 }
@@ -447,7 +453,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
         {
             // A model with no geometry files is not synced, and null is returned. Callers must
             // handle a null result.
-            if(filesToSync.All(file => file.FileType != FileType.GEOMETRY))
+            if(filesToSync.All(file => file.FileType != FileType.Geo))
             {
                 _logger.LogTrace(
                     "No geometric files found in model: {modelPath}, skipping sync", modelPathData.ModelFileSystemEntityPath);

@@ -1,4 +1,3 @@
-using Account;
 using CsvHelper;
 using CsvHelper.Configuration;
 using DeviceId;
@@ -8,7 +7,6 @@ using Newtonsoft.Json;
 using System.Collections.Immutable;
 using System.ComponentModel;
 using Microsoft.Extensions.Configuration;
-using TortaRia.FileManagment;
 using RenviRen.Helpers;
 using TortaRia.FileUpload;
 using TortaRia.FileUpload.RequestModels;
@@ -20,9 +18,6 @@ using Microsoft.Extensions.Logging;
 using System.Linq;
 using System.Web;
 using Microsoft.Net.Http.Headers;
-using Microsoft.AspNetCore.SpaServices;
-using RenviRen.Adapter;
-using RenviRen.Plans;
 
 namespace RenviRen.Services;
 
@@ -57,9 +52,9 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
         if (!string.IsNullOrEmpty(currentUserSettings.BulkUploadDirectory) && modelPathData.ModelFileSystemEntityPath.IsSubPathOf(currentUserSettings.BulkUploadDirectory))
         {
             isBulk = true;
-            bulkUploadModelName = currentCsv.Where(c => c.UploadModelDirectoryPath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.ModelName).FirstOrDefault();
-            bulkUploadDescription = currentCsv.Where(c => c.UploadModelDirectoryPath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.ModelDescription).FirstOrDefault();
-            if (currentCsv.Where(c => c.UploadModelDirectoryPath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Tags).FirstOrDefault() is { } s)
+            bulkUploadModelName = currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.ModelName).FirstOrDefault();
+            bulkUploadDescription = currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Description).FirstOrDefault();
+            if (currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Tags).FirstOrDefault() is { } s)
             {
                 // Tags in the CSV are colon-separated, so "a:b:c" gives three tags. An empty tag
                 // cell still splits into one empty tag, which makes the tag list non-empty.
@@ -71,15 +66,15 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             {
                 bulkUploadTags = new List<string>();
             }
-            bulkUploadCategory = currentCsv.Where(c => c.UploadModelDirectoryPath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Category).FirstOrDefault();
-            bulkUploadSecondaryCategory = currentCsv.Where(c => c.UploadModelDirectoryPath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.SecondaryCategory).FirstOrDefault();
+            bulkUploadCategory = currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Category).FirstOrDefault();
+            bulkUploadSecondaryCategory = currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.SecondaryCategory).FirstOrDefault();
         }
 
         var potentiallyDeletedParts = new List<string>();
         var doesANewVersionOfTheModelNeedUploaded = false;
 
         // 1) Check if there's changes in the model folder compared to what is in Garrinex
-        foreach (var toSync in filesToSync.Where(file => file.FileType ==  FileType.PartFile))
+        foreach (var toSync in filesToSync.Where(file => file.FileType ==  FileType.Geo))
         {
             // A null status means the part could not be compared, so it neither forces a new
             // version nor counts as a candidate for deletion.
@@ -92,7 +87,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
 
             if (comparativePartStatus != null)
             {
-                if (comparativePartStatus.EventType == PartEventType.NotInGarrinex || comparativePartStatus.EventType == PartEventType.Changed)
+                if (comparativePartStatus.EventType == PartEventType.Added || comparativePartStatus.EventType == PartEventType.Changed)
                 {
                     // Only the file name is kept here, without its directory. Later this list is
                     // matched against the assembly's part names to decide whether the changed
@@ -113,7 +108,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             // A part on the server with no local counterpart also needs a new version. This check
             // is skipped when a change has already been found.
             var currentGarrinexRevisionFilenames = garrinexModel.Parts.Select(s => s.Filename).ToList();
-            var localSyncFilenames = filesToSync.Where(s => s.FileType == FileType.PartFile).Select(s => s.FilePath)
+            var localSyncFilenames = filesToSync.Where(s => s.FileType == FileType.Geo).Select(s => s.FilePath)
                 .ToList();
             
             foreach (var garrinexPartFile in currentGarrinexRevisionFilenames)
@@ -151,7 +146,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
         if (doesANewVersionOfTheModelNeedUploaded || filesToSyncContainsIneligibleFiles)
         {
             var uploadPartList =
-                filesToSync.Where(p => p.FileType == FileType.PartFile).Select(FileSyncWithModelMetadata).ToList();
+                filesToSync.Where(p => p.FileType == FileType.Geo).Select(FileSyncWithModelMetadata).ToList();
             var partList = await UploadGeoFiles(uploadPartList, garrinexModel);
 
             var partsList = new List<CreateGarrinexModelPart>();
@@ -202,7 +197,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     var ImageFilesToSync = filesToSync.Where(f => f.EligableForGarrinex == false).ToList();
                     foreach (var image in ImageFilesToSync)
                     {
-                        image.FileType = FileType.ReferenceFile;
+                        image.FileType = FileType.Reference;
                     }
 
                     referenceFilesSyncedDuringModelVersioning.AddRange(ImageFilesToSync);
@@ -223,7 +218,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                         if (matchingReferenceFile != null && !referenceFilesSyncedDuringModelVersioning.Contains(matchingReferenceFile))
                         {
                             referenceFilesSyncedDuringModelVersioning.Add(matchingReferenceFile);
-                            matchingReferenceFile.FileType = FileType.ReferenceFile;
+                            matchingReferenceFile.FileType = FileType.Reference;
                         }
                     }
                 }
@@ -334,14 +329,14 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 
                 if (modelPathData.IsCollectionModel)
                 {
-                    _fileSyncAnalyticsService.RecordCollectionModelVersionStarting(garrinexModel.Id, isPublic, filesToSync.Sum(f => f.Contents.Length), garrinexModel.Name, _fileSystem.Path.GetRelativePath(isBulk ? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), filesToSync.Count(f => f.FileType ==  FileType.PartFile), filesToSync.Count(f => f.FileType ==  FileType.ReferenceFile), filesToSync.Count(f => f.FileType ==  FileType.Attachment));
+                    _fileSyncAnalyticsService.RecordCollectionModelVersionStarting(garrinexModel.Id, isPublic, filesToSync.Sum(f => f.Contents.Length), garrinexModel.Name, _fileSystem.Path.GetRelativePath(isBulk ? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Reference), filesToSync.Count(f => f.FileType ==  FileType.Image));
                 }
                 else
                 {
                     // Single throws unless exactly one part file is present, which the single-part
                     // path expects.
-                    var ftoSync = filesToSync.Single(f => f.FileType == FileType.PartFile);
-                    _fileSyncAnalyticsService.RecordSinglePartModelVersionStarting(garrinexModel.Id, isPublic, ftoSync.Contents.Length, modelName, _fileSystem.Path.GetRelativePath(isBulk? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), _fileSystem.Path.GetExtension(ftoSync.FilePath), filesToSync.Count(f => f.FileType ==  FileType.PartFile), filesToSync.Count(f => f.FileType ==  FileType.ReferenceFile), filesToSync.Count(f => f.FileType ==  FileType.Attachment), modelPathData.IsModelPathADirectory);
+                    var ftoSync = filesToSync.Single(f => f.FileType == FileType.Geo);
+                    _fileSyncAnalyticsService.RecordSinglePartModelVersionStarting(garrinexModel.Id, isPublic, ftoSync.Contents.Length, modelName, _fileSystem.Path.GetRelativePath(isBulk? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), _fileSystem.Path.GetExtension(ftoSync.FilePath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Reference), filesToSync.Count(f => f.FileType ==  FileType.Image), modelPathData.IsModelPathADirectory);
                 }
                 if (referenceFilesContainsIneligibleFiles)
                 {
@@ -569,16 +564,16 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
         // Reference files already sent during versioning are excluded, so each file is uploaded
         // only once.
         var changedReferenceFiles = filesToSync.Except(referenceFilesSyncedDuringModelVersioning)
-            .Where(f => f is { FileType: FileType.ReferenceFile, EligableForGarrinex: true }).ToList();
-        var changedAttachments = filesToSync.Where(f => f.FileType == FileType.Attachment)
-            .Where(f => f is { FileType: FileType.Attachment, EligableForGarrinex: true }).ToList();
+            .Where(f => f is { FileType: FileType.Reference, EligableForGarrinex: true }).ToList();
+        var changedAttachments = filesToSync.Where(f => f.FileType == FileType.Image)
+            .Where(f => f is { FileType: FileType.Image, EligableForGarrinex: true }).ToList();
         if (changedReferenceFiles.Count > 0 || changedAttachments.Count > 0)
         {
             _logger.LogDebug("Showing the following support files need to be updated: Attachments - {@attachments}, Reference files - {@referenceFiles}", changedAttachments, changedReferenceFiles);
             // The filter repeats the conditions already applied, so this list equals
             // changedAttachments.
             var attachmentFilesToSyncNotTypedIneligible = await changedAttachments.ToAsyncEnumerable()
-                .WhereAwait(async f => f.FileType == FileType.Attachment && f.EligableForGarrinex == true)
+                .WhereAwait(async f => f.FileType == FileType.Image && f.EligableForGarrinex == true)
                 .ToListAsync();
             var attachmentList = new List<CreateGarrinexModelAttachment>();
             List<Attachment> attachmentFilesUploaded = new List<Attachment>();
@@ -597,7 +592,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             }
 
             var referenceFilesToSyncNotTypedIneligible = await changedReferenceFiles.ToAsyncEnumerable()
-                .WhereAwait(async f => f.FileType == FileType.ReferenceFile && f.EligableForGarrinex == true)
+                .WhereAwait(async f => f.FileType == FileType.Reference && f.EligableForGarrinex == true)
                 .ToListAsync();
             var createdReferenceFilesList = new List<CreateGarrinexModelReferenceFile>();
             List<Attachment> referenceFilesUploaded = new List<Attachment>();

@@ -10,14 +10,9 @@ using Polly;
 using TortaRia.FileUpload;
 using TortaRia.FileUpload.RequestModels;
 using TortaRia.FileUpload.ResponseModels;
-using RenviRen.Configuration;
-using RenviRen.Const;
-using RenviRen.Enums;
-using RenviRen.Exceptions;
 using RenviRen.Helpers;
 using RenviRen.Models;
 using EvvoVex;
-using EvvoVex.Configuration;
 using EvvoVex.Models;
 using FileType = EvvoVex.Models.FileType;
 
@@ -75,23 +70,23 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                                                                                  filesToSync.Sum(x => x.Contents.Length),
                                                                                  modelName = isBulk ? bulkUploadModelName : modelName,
                                                                                  _fileSystem.Path.GetRelativePath(isBulk ? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath),
-                                                                                 filesToSync.Count(x => x.FileType == FileType.Primary),
-                                                                                 filesToSync.Count(x => x.FileType == FileType.Attachment),
-                                                                                 filesToSync.Count(x => x.FileType == FileType.ReferenceFile));
+                                                                                 filesToSync.Count(x => x.FileType == FileType.Geo),
+                                                                                 filesToSync.Count(x => x.FileType == FileType.Image),
+                                                                                 filesToSync.Count(x => x.FileType == FileType.Reference));
         }
         else
         {
             // Single throws unless there is exactly one primary file, so a single-part model with
             // zero or several primaries stops here.
-            var singlePartFileToSync = filesToSync.Single(x => x.FileType == FileType.Primary);
+            var singlePartFileToSync = filesToSync.Single(x => x.FileType == FileType.Geo);
             _fileSyncAnalyticsService.RecordSinglePartModelInitialUploadStarting(isPublic,
                                                                                  singlePartFileToSync!.Contents.Length,
                                                                                  modelName = isBulk ? bulkUploadModelName : modelName,
                                                                                  _fileSystem.Path.GetRelativePath(isBulk ? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath),
                                                                                  _fileSystem.Path.GetExtension(singlePartFileToSync.FilePath),
-                                                                                 filesToSync.Count(x => x.FileType == FileType.Primary),
-                                                                                 filesToSync.Count(x => x.FileType == FileType.Attachment),
-                                                                                 filesToSync.Count(x => x.FileType == FileType.ReferenceFile),
+                                                                                 filesToSync.Count(x => x.FileType == FileType.Geo),
+                                                                                 filesToSync.Count(x => x.FileType == FileType.Image),
+                                                                                 filesToSync.Count(x => x.FileType == FileType.Reference),
                                                                                  modelPathData.IsModelPathADirectory);
         }
 
@@ -144,7 +139,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             {
                 foreach (var placeholder in tempFileToSync)
                 {
-                    placeholder.FileType = FileType.ReferenceFile;
+                    placeholder.FileType = FileType.Reference;
                 }
                 // All attachments are cleared, not only the images, so a Blender model carries no
                 // attachments in the create request.
@@ -193,20 +188,20 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 if (file != null)
                 {
                     fileList.Add(file);
-                    if (file.FileType == FileType.Primary)
+                    if (file.FileType == FileType.Geo)
                     {
                         // Removing the file from the parts or attachments keeps it from being sent
                         // twice, once as itself and once as a reference file. If Find returns
                         // null, Remove simply returns false.
                         modelInfo.Parts.Remove(modelInfo.Parts.Find(e => e.Filename.EndsWith(trueName)));
                     }
-                    else if (file.FileType == FileType.Attachment)
+                    else if (file.FileType == FileType.Image)
                     {
                         modelInfo.Attachments.Remove(modelInfo.Attachments.Find(e => e.Filename.EndsWith(trueName)));
                     }
                     // Changing FileType mutates the caller's FileToSync objects, so the caller
                     // sees these files as reference files from now on.
-                    file.FileType = FileType.ReferenceFile;
+                    file.FileType = FileType.Reference;
                 }
             }
 
@@ -237,15 +232,15 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     if (file != null)
                     {
                         fileList.Add(file);
-                        if (file.FileType == FileType.Primary)
+                        if (file.FileType == FileType.Geo)
                         {
                             modelInfo.Parts.Remove(modelInfo.Parts.Find(e => e.Filename.EndsWith(trueName)));
                         }
-                        else if (file.FileType == FileType.Attachment)
+                        else if (file.FileType == FileType.Image)
                         {
                             modelInfo.Attachments.Remove(modelInfo.Attachments.Find(e => e.Filename.EndsWith(trueName)));
                         }
-                        file.FileType = FileType.ReferenceFile;
+                        file.FileType = FileType.Reference;
                     }
                 }
 

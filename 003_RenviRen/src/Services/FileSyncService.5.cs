@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using System.IO.Abstractions;
 using System.Net.Mime;
 using System.Runtime.InteropServices;
-using TortaRia.Auth0;
 using TortaRia.FileUpload;
 using TortaRia.FileUpload.RequestModels;
 using TortaRia.FileUpload.ResponseModels;
@@ -222,6 +221,50 @@ namespace RenviRen.Services
                 FileType = _supportedFileTypeHelpers.GetFileType(p),
             };
             return ftsync;
+        }
+
+        private static FileToSyncWithModelMetadata FileSyncWithModelMetadata(FileToSync fileToSync)
+        {
+            return new FileToSyncWithModelMetadata { FileToSync = fileToSync };
+        }
+
+        /// <summary>
+        /// Adds the upload of one file to the batch; a failure carries the local path in
+        /// Data["filePath"] so the caller can record which file failed.
+        /// </summary>
+        private void AttachFileForUpload(List<Task> batchUploadTasks, FileToSyncWithModelMetadata file,
+            GetUploadUrlResponse uploadUrl, string? mimeType = null)
+        {
+            batchUploadTasks.Add(UploadFileAsync());
+
+            async Task UploadFileAsync()
+            {
+                try
+                {
+                    await _fileUploadClient.UploadFileToStorageAsync(uploadUrl.SignedUrl, mimeType ?? "application/octet-stream", file.Contents);
+                }
+                catch (Exception e)
+                {
+                    e.Data["filePath"] = file.FilePath;
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Waits for the whole batch and throws the AggregateException of every failed upload.
+        /// </summary>
+        private static async Task UploadFilesInBatchAsync(List<Task> batchUploadTasks)
+        {
+            var batch = Task.WhenAll(batchUploadTasks);
+            try
+            {
+                await batch;
+            }
+            catch
+            {
+                throw batch.Exception!;
+            }
         }
     }
 }

@@ -5,10 +5,10 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 using System.IO.Abstractions;
 using TortaRia.Attachments;
-using TortaRia.Attachments.ResponseModels;
 using TortaRia.FileUpload;
 using TortaRia.FileUpload.Exceptions;
 using TortaRia.FileUpload.ResponseModels;
+using TortaRia.ModelQuery;
 using TortaRia.System;
 using RenviRen.Helpers;
 using RenviRen.Models;
@@ -34,6 +34,7 @@ namespace RenviRen.Services
         private readonly IEventsClient _eventsClient;
         private readonly IFileSyncAnalyticsService _fileSyncAnalyticsService;
         private readonly IAttachmentsClient _attachmentsClient;
+        private readonly IModelQueryClient _garrinexClient;
         private readonly ConcurrentDictionary<string,bool> _modelFileSystemPathsToSync = new ();
         private readonly ITimerWrapper _timer;
         private readonly IFileSystem _fileSystem;
@@ -68,7 +69,8 @@ namespace RenviRen.Services
             IUserSettingsRepository userSettingsRepository,
             SupportedFileTypeHelpers supportedFileTypeHelpers,
             CollectionsHelpers collectionsHelpers,
-            IBulkUploadResumeRepository bulkUploadResumeRepository
+            IBulkUploadResumeRepository bulkUploadResumeRepository,
+            IModelQueryClient garrinexClient
         )
         {
             _logger = logger;
@@ -91,6 +93,7 @@ namespace RenviRen.Services
             _supportedFileTypeHelpers = supportedFileTypeHelpers;
             _collectionsHelpers = collectionsHelpers;
             _bulkUploadResumeRepository = bulkUploadResumeRepository;
+            _garrinexClient = garrinexClient;
         }
         public Task StartAsync(CancellationToken stoppingToken)
         {
@@ -326,7 +329,7 @@ namespace RenviRen.Services
                     if (!string.IsNullOrEmpty(userSettings?.BulkUploadDirectory) && fileData.ModelAndPathData.ModelFileSystemEntityPath.IsSubPathOf(userSettings.BulkUploadDirectory))
                     {
                         isBulk = true;
-                        var bulkUploadMessage = $"Uploading {_bulkUploadModelCount} models: {_currentCsv.Where(entry => entry.FilePath == fileData.ModelAndPathData.ModelFileSystemEntityPath).Select(entry => entry.CatalogueId).FirstOrDefault()}...";
+                        var bulkUploadMessage = $"Uploading {_bulkUploadModelCount} models: {_currentCsv.Where(entry => entry.FilePath == fileData.ModelAndPathData.ModelFileSystemEntityPath).Select(entry => entry.ModelName).FirstOrDefault()}...";
                         ShowBulkUploadLogMessage(bulkUploadMessage);
                     }
                     else
@@ -342,23 +345,11 @@ namespace RenviRen.Services
                         // Get all the files within the directory or the single file
                         if (fileData.ModelAndPathData.IsModelPathADirectory)
                         {
-                            // Every file in the folder tree is listed, except files whose path
-                            // contains the sync metadata marker. Contents, hashes and types stay
-                            // empty here, so anything below that reads them for folder entries
-                            // sees only those defaults.
+                            // Every file in the folder tree is read, except files whose path
+                            // contains the sync metadata marker.
                             filesToSync = _fileSystem.Directory.EnumerateFiles(fileData.ModelAndPathData.ModelFileSystemEntityPath, "*.*", SearchOption.AllDirectories)
-                                .Select(path => new FileToSync
-                                {
-                                    FilePath = path,
-                                    Contents = Array.Empty<byte>(), // Filled in at a later step
-                                    Hash = string.Empty, // Filled in at a later step
-                                    Base64FileHash = string.Empty,
-                                    FileType = FileType.Undefined // Filled in at a later step
-                                })
-                                .Where(fileData =>
-                                    !fileData.FilePath
-                                        .Contains(FileSystemItemPropertyConstants.GarrinexSyncMetadataFileInDirectoryEndsWith)
-                                )
+                                .Where(path => !path.Contains(FileSystemItemPropertyConstants.GarrinexSyncMetadataFileInDirectoryEndsWith))
+                                .Select(CreateFileToSync)
                                 .ToList();
                         }
                         // If the model path is a file, then load the file
@@ -384,19 +375,19 @@ namespace RenviRen.Services
                         try
                         {
 
-                            // An Uploading record is written for every file before the upload
-                            // starts. The prune call then removes this path's earlier records that
-                            // were not uploads.
+                            // The prune call removes this path's earlier records that were not
+                            // uploads, then an Uploading record is written for every file before
+                            // the upload starts.
                             foreach (var fileToSync in filesToSync)
                             {
+                                await _syncedFilesRepository.PruneNonUploadedSyncs(fileToSync.FilePath);
                                 await _syncedFilesRepository.Add(new SyncedFile
                                 {
                                     Path = fileToSync.FilePath,
-                                    SyncStatus = FileSyncStatus.Uploading,
+                                    SyncStatus = FileSyncStatus.InProgress,
                                     SyncTime = DateTime.UtcNow,
                                     Filetype = fileToSync.FileType,
                                 });
-                                await _syncedFilesRepository.PruneNonUploadedSyncs(fileToSync.FilePath);
                             }
 
                             // If a path switched between a single model and a collection, the
@@ -443,7 +434,7 @@ namespace RenviRen.Services
                                     Path = fileData.ModelAndPathData.ModelFileSystemEntityPath,
                                     IsPublic = isPublic,
                                     LastSyncTime = DateTime.UtcNow,
-                                    Status = FileSyncStatus.Uploading
+                                    Status = FileSyncStatus.InProgress
                                 };
                                 _syncedModelCollectionsRepository.Upsert(syncedFolder);
                             }
@@ -459,23 +450,23 @@ namespace RenviRen.Services
                                 // The collection record keeps the files in three groups: geo,
                                 // attachment and reference files. Each group stores the hash
                                 // computed for its files.
-                                var geoFiles = filesToSync.Where(x => x.FileType == FileType.GeoFile).Select(x => new SyncedGeoFile()
+                                var geoFiles = filesToSync.Where(x => x.FileType == FileType.Geo).Select(x => new SyncedGeoFile()
                                 {
                                     Path = x.FilePath,
                                     Md5Hash = x.Hash,
                                     Base64Md5Hash = x.Base64FileHash
                                 }).ToList();
 
-                                var attachmentFiles = filesToSync.Where(x => x.FileType == FileType.AttachmentFile).Select(x => new SyncedAttachmentFile()
+                                var attachmentFiles = filesToSync.Where(x => x.FileType == FileType.Image).Select(x => new SyncedAttachmentFile()
                                 {
                                     Md5Hash = x.Hash,
-                                    FilePath = x.FilePath
+                                    Path = x.FilePath
                                 }).ToList();
 
-                                var referenceFiles = filesToSync.Where(x => x.FileType == FileType.ReferenceFile).Select(x => new SyncedAttachmentFile()
+                                var referenceFiles = filesToSync.Where(x => x.FileType == FileType.Reference).Select(x => new SyncedAttachmentFile()
                                 {
                                     Md5Hash = x.Hash,
-                                    FilePath = x.FilePath
+                                    Path = x.FilePath
                                 }).ToList();
 
                                 var syncedModelCollection = new SyncedModelCollection
@@ -487,7 +478,7 @@ namespace RenviRen.Services
                                     ReferenceFiles = referenceFiles,
                                     AttachmentFiles = attachmentFiles,
                                     LastSyncTime = syncModelResult.LastSyncTime,
-                                    Status = FileSyncStatus.Completed
+                                    Status = FileSyncStatus.Uploaded
                                 };
                                 
                                 _syncedModelCollectionsRepository.Upsert(syncedModelCollection);
@@ -497,7 +488,7 @@ namespace RenviRen.Services
                                 var syncedModel = new SyncedModel
                                 {
                                     ModelId = syncModelResult.ModelId,
-                                    Hash = filesToSync.Single(x => x.FileType != FileType.AttachmentFile).Hash,
+                                    Hash = filesToSync.Single(x => x.FileType == FileType.Geo).Hash,
                                     Path = fileData.ModelAndPathData.ModelFileSystemEntityPath
                                 };
 
@@ -510,7 +501,7 @@ namespace RenviRen.Services
                                 await _syncedFilesRepository.Add(new SyncedFile
                                 {
                                     Path = fileToSync.FilePath,
-                                    SyncStatus = FileSyncStatus.Completed,
+                                    SyncStatus = FileSyncStatus.Uploaded,
                                     SyncTime = DateTime.UtcNow,
                                     Filetype = fileToSync.FileType
                                 });
@@ -541,7 +532,7 @@ namespace RenviRen.Services
                                 await _syncedFilesRepository.Add(new SyncedFile
                                 {
                                     Path = fileToSync.FilePath,
-                                    SyncStatus = FileSyncStatus.Failed,
+                                    SyncStatus = FileSyncStatus.Error,
                                     SyncTime = DateTime.UtcNow,
                                     Filetype = fileToSync.FileType
                                 });

@@ -243,7 +243,7 @@ namespace RenviRen.Services
                                 UserId = user.Id,
                                 ModelId = savedModel.ModelId,
                                 ModelSha = savedModel.VersionSha,
-                                ResultStatus = DownloadModelResultStatus.Failed,
+                                ResultStatus = DownloadModelResultStatus.Failure,
                                 FailureReasons = failureReasons,
                                 HandledAt = DateTime.UtcNow,
                             });

@@ -13,4 +13,8 @@ public class BulkUploadCatalogueCsv
     public string Category { get; set; } = string.Empty;
     public string SecondaryCategory { get; set; } = string.Empty;
     public string Tags { get; set; } = string.Empty;
+    /// <summary>
+    /// Absolute path: the bulk folder joined with RelativeFilePath, set where the rows are read.
+    /// </summary>
+    public string FilePath { get; set; } = string.Empty;
 }

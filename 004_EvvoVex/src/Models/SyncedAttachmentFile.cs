@@ -10,4 +10,5 @@ public class SyncedAttachmentFile
     [BsonId]
     public long ModelId { get; set; }
     public string Path { get; set; } = string.Empty;
+    public string? Md5Hash { get; set; }
 }

@@ -24,7 +24,8 @@ public enum FileSyncStatus
     Pending,
     Deleted,
     Reuploading,
-    Paused
+    Paused,
+    Queued
 }
 
 public enum FileType

@@ -10,4 +10,6 @@ public class SyncedGeoFile
     [BsonId]
     public long ModelId { get; set; }
     public string Path { get; set; } = string.Empty;
+    public string? Md5Hash { get; set; }
+    public string? Base64Md5Hash { get; set; }
 }

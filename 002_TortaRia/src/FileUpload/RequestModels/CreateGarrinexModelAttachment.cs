@@ -1,0 +1,24 @@
+using Newtonsoft.Json;
+
+namespace TortaRia.FileUpload.RequestModels;
+
+/// <summary>
+/// An uploaded image attached to a model; Filename is the storage name the upload address gave.
+/// </summary>
+public class CreateGarrinexModelAttachment
+{
+    [JsonProperty("name")]
+    public string? Name { get; set; }
+
+    [JsonProperty("originalFilename")]
+    public string? OriginalFilename { get; set; }
+
+    [JsonProperty("filename")]
+    public string? Filename { get; set; }
+
+    [JsonProperty("caption")]
+    public string? Caption { get; set; }
+
+    [JsonProperty("size")]
+    public long Size { get; set; }
+}
