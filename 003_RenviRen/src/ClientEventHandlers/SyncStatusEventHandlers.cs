@@ -201,13 +201,16 @@ namespace RenviRen.ClientEventHandlers
                     foreach (var deletedModel in deletedModels)
                     {
                         // Collections are checked first because a deleted id may belong to a
-                        // collection rather than to a single model record. Errors from the loop
-                        // are caught below and end the whole pass.
+                        // collection rather than to a single model record. An id with no local
+                        // record or sync row is skipped. Errors from the loop are caught below and
+                        // end the whole pass.
                         var collection = _syncedModelCollectionsRepository.LookupCollectionByModelId(deletedModel);
                         if (collection == null)
                         {
                             var model = _syncedModelsRepository.LookupModelByModelId(deletedModel);
+                            if (model == null) continue;
                             var lastSync = await _syncedFilesRepository.GetLastSyncStatus(model.Path);
+                            if (lastSync == null) continue;
                             lastSync.SyncStatus = FileSyncStatus.Deleted;
                             await _syncedFilesRepository.Upsert(lastSync);
                         }
@@ -255,8 +258,11 @@ namespace RenviRen.ClientEventHandlers
                 if (model != null)
                 {
                     var lastSync = await _syncedFilesRepository.GetLastSyncStatus(model.Path);
-                    lastSync.SyncStatus = FileSyncStatus.Queued;
-                    await _syncedFilesRepository.Upsert(lastSync);
+                    if (lastSync != null)
+                    {
+                        lastSync.SyncStatus = FileSyncStatus.Queued;
+                        await _syncedFilesRepository.Upsert(lastSync);
+                    }
                 }
             }
             

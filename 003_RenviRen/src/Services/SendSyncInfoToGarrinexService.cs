@@ -83,12 +83,13 @@ public class SendSyncInfoToGarrinexService : IHostedService, IDisposable {
                 return;
             }
 
-            // A report is sent only when both a signed-in user and a stored sync client id exist.
-            // Otherwise this tick is skipped silently, and the next one tries again.
+            // A report is sent only when a user is signed in. The sync client id is created once,
+            // the first time it is needed, and kept from then on.
             var syncClientId = _syncClientInformationRepository.GetSyncClientId();
             if (!syncClientId.HasValue) {
-                _logger.LogTrace("Sync client id not set, refusing to send sync information to Garrinex");
-                return;
+                _logger.LogTrace("Sync client id not set, creating one");
+                syncClientId = Guid.NewGuid();
+                _syncClientInformationRepository.SaveSyncClientId(syncClientId.Value);
             }
 
             var userSettings = _userSettingsRepository.GetUserSettings(user);

@@ -2,6 +2,8 @@ namespace EvvoVex.Models;
 
 public class SyncClientInformation
 {
+    public LiteDB.ObjectId Id { get; set; }
+
     /// <summary>
     /// This id identifies this sync client installation.
     /// </summary>
