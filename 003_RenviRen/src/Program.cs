@@ -63,6 +63,7 @@ if (string.IsNullOrEmpty(deviceId.DeviceId))
 Log.Logger = new LoggerConfiguration()
     .MinimumLevel.Is(Enum.Parse<LogEventLevel>(serilog.MinimumLevel, true))
     .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
+    .MinimumLevel.Override("System.Net.Http", LogEventLevel.Warning)
     .WriteTo.Console()
     .WriteTo.File(Path.Combine(logDirectory.LogDirectory, serilog.LogFileName), rollingInterval: RollingInterval.Day,
         retainedFileCountLimit: serilog.NumberOfDaysToKeepLogs)
