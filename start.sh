@@ -3,7 +3,7 @@
 # Type at the host's console: `channel {json}` sends renderer IPC; `help` lists the commands.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build SyncClient.slnx -v q -nologo
+dotnet build SyncClient.slnx -v q -nologo -clp:ErrorsOnly
 npm ci --prefix stubs/electron-host --silent --no-audit --no-fund
 node stubs/api-server/server.js </dev/null & API_PID=$!
 trap 'kill $API_PID 2>/dev/null' EXIT
