@@ -130,6 +130,12 @@ public class AutoConfigurationService : IAutoConfigurationService
                     return;
                 }
                 var autoConfigPrivateDirectory = await GetAutoConfigurationPrivateDirectoryAsync();
+                // Picking the auto-configured folder itself is not moving away from it.
+                if (Path.TrimEndingDirectorySeparator(Path.GetFullPath(newDirectory)).Equals(autoConfigPrivateDirectory, StringComparison.InvariantCultureIgnoreCase))
+                {
+                    _logger.LogTrace("Not removing auto-configured directories because the user picked the auto-configured private directory");
+                    return;
+                }
                 
                 _logger.LogTrace("Testing if auto-configured private sync directory exists");
                 if (Directory.Exists(autoConfigPrivateDirectory))
