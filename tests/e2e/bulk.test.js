@@ -111,6 +111,7 @@ test('resume: rows queued but not uploaded when the app stopped are uploaded aft
   await run.host.stop();
   run = await startAll({ home: run.home, server: run.server });
   await until(() => model('resume-a.stl') && model('resume-b.stl'), 90000);
+  assert.deepStrictEqual(model('resume-a.stl').tags, []); // an empty Tags cell gives no tags
 });
 
 test('a CSV held by another program, or one that cannot be parsed, answers the code\'s error text', async () => {

@@ -57,8 +57,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             if (currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Tags).FirstOrDefault() is { } s)
             {
                 // Tags in the CSV are colon-separated, so "a:b:c" gives three tags. An empty tag
-                // cell still splits into one empty tag, which makes the tag list non-empty.
-                var tags = s.Split(":");
+                // cell gives no tags.
+                var tags = s.Split(":", StringSplitOptions.RemoveEmptyEntries);
                 bulkUploadTags = new List<string>(tags.Length);
                 bulkUploadTags.AddRange(tags);
             }

@@ -57,7 +57,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             bulkUploadDescription = currentCsvFile.Where(c => c.FilePath == modelPathData.ModelFileSystemEntityPath).Select(c => c.Description).FirstOrDefault();
             // Tags are colon-separated, so "car:red" gives ["car", "red"]. If there is no row or
             // no tags, this falls back to an empty list.
-            bulkUploadTags = currentCsvFile.Where(c => c.FilePath == modelPathData.ModelFileSystemEntityPath).Select(c => c.Tags).FirstOrDefault()?.Split(':').ToList() ?? new List<string>();
+            bulkUploadTags = currentCsvFile.Where(c => c.FilePath == modelPathData.ModelFileSystemEntityPath).Select(c => c.Tags).FirstOrDefault()?.Split(':', StringSplitOptions.RemoveEmptyEntries).ToList() ?? new List<string>();
             bulkUploadCategory = currentCsvFile.Where(c => c.FilePath == modelPathData.ModelFileSystemEntityPath).Select(c => c.Category).FirstOrDefault();
             bulkUploadSecondaryCategory = currentCsvFile.Where(c => c.FilePath == modelPathData.ModelFileSystemEntityPath).Select(c => c.SecondaryCategory).FirstOrDefault();
         }

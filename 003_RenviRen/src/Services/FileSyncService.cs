@@ -323,7 +323,7 @@ namespace RenviRen.Services
                         _logger.LogTrace("User does not have a bulk upload directory configured");
                     }
                     // A path counts as bulk only when a bulk upload directory is set and the model
-                    // path lies under it. The message shows the catalogue id of the first CSV
+                    // path lies under it. The message shows the model name of the first CSV
                     // entry whose FilePath matches the path exactly, and it is empty when nothing
                     // matches.
                     if (!string.IsNullOrEmpty(userSettings?.BulkUploadDirectory) && fileData.ModelAndPathData.ModelFileSystemEntityPath.IsSubPathOf(userSettings.BulkUploadDirectory))
