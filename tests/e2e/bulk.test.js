@@ -13,6 +13,9 @@ const dirs = {};
 before(async () => {
   first = run = await startAll();
   for (const d of ['private', 'public', 'downloads']) fs.mkdirSync(dirs[d] = path.join(run.home, d));
+  // The resume check runs once, 10 s after the start, and first disables the upload button: let it
+  // pass (with nobody signed in) so it cannot re-queue the rows the tests below upload.
+  await run.host.waitFor('bulk-upload-send-disable-upload-button', undefined, 60000);
   run.host.send('authentication-login-garrinex', { email: 'ada@example.test', password: 'ada-password' });
   await run.host.waitFor('authentication-login-successful', undefined, 30000);
 });
