@@ -98,6 +98,10 @@ class Host extends EventEmitter {
     this.appVersion = o.appVersion || env.HOST_APP_VERSION || '1.0.0';
     this.updateVersion = o.updateVersion || env.HOST_UPDATE_VERSION || null;
     this.ssoEmail = o.ssoEmail || env.HOST_SSO_EMAIL || 'sso.user@example.com';
+    this.providerState = o.providerState ?? null; // state the Google/Facebook stand-in answers with (null: the one given)
+    // A page on this machine opened in the browser is answered after this pause, as a user takes a
+    // moment there (the access grant: the app's first check comes before it, as the app expects).
+    this.browserDelayMs = o.browserDelayMs ?? Number(env.HOST_BROWSER_DELAY_MS || 4000);
     this.dialogAnswers = [...(o.dialogAnswers || [])];
     this.interactive = !!o.interactive;
     this.startTimeoutMs = o.startTimeoutMs || 120000;
@@ -308,7 +312,7 @@ class Host extends EventEmitter {
       if (u.hostname === 'accounts.google.com' && redirect) {
         const to = new URL(redirect);
         to.searchParams.set('code', randomCode());
-        to.searchParams.set('state', q.get('state') || '');
+        to.searchParams.set('state', this.providerState ?? (q.get('state') || ''));
         await this._fetch(to.toString(), { redirect: 'manual' }, 'google sign-in redirect');
       } else if (u.hostname === 'appleid.apple.com' && redirect) {
         // response_mode=form_post: the provider's page POSTs the result to redirect_uri.
@@ -323,6 +327,7 @@ class Host extends EventEmitter {
           headers: { 'content-type': 'application/x-www-form-urlencoded' },
         }, 'apple sign-in form_post');
       } else if (isLoopback(url)) {
+        await new Promise((r) => setTimeout(r, this.browserDelayMs));
         await this._fetch(url, {}, 'browser');
       } else {
         this.log(`[host] (browser) would open ${url}; not contacted`);
@@ -382,7 +387,7 @@ Host.prototype.handlers = {
     if (/(^|\.)facebook\.com$/.test(u.hostname) && redirect) {
       const to = new URL(redirect);
       to.searchParams.set('code', randomCode());
-      to.searchParams.set('state', u.searchParams.get('state') || '');
+      to.searchParams.set('state', this.providerState ?? (u.searchParams.get('state') || ''));
       w.url = to.toString(); w.loads.push(w.url);
       this.log(`[host] (facebook) window ${id} redirected to ${w.url}`);
     }

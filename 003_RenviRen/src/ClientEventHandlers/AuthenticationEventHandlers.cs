@@ -428,6 +428,7 @@ public class AuthenticationEventHandlers(
                             Id = authenticationResponse.Token.User.Id,
                             Username = authenticationResponse.Token.User.Username,
                             AvatarUrl = user.Profile.AvatarUrl,
+                            FullName = user.FullName,
                             IsStripeAccountFullySetup = user.IsStripeAccountFullySetup
                         });
                         Electron.IpcMain.Send(mainWindow, "authentication-login-sso-successful",
@@ -524,6 +525,7 @@ public class AuthenticationEventHandlers(
                                         Id = authenticationResponse.Token.User.Id,
                                         Username = authenticationResponse.Token.User.Username,
                                         AvatarUrl = user.Profile.AvatarUrl,
+                                        FullName = user.FullName,
                                         IsStripeAccountFullySetup = user.IsStripeAccountFullySetup
                                     });
                                     Electron.IpcMain.Send(mainWindow, "authentication-login-sso-successful",
@@ -844,7 +846,7 @@ public class AuthenticationEventHandlers(
         await SetLoggedInUserAndAutoConfigureFoldersIfApplicableAsync(new()
         {
             ApiToken = token, Email = identity["email"].ToString(), Id = (long)identity["id"],
-            Username = identity["username"].ToString(), AvatarUrl = user.Profile.AvatarUrl, IsStripeAccountFullySetup = user.IsStripeAccountFullySetup
+            Username = identity["username"].ToString(), AvatarUrl = user.Profile.AvatarUrl, FullName = user.FullName, IsStripeAccountFullySetup = user.IsStripeAccountFullySetup
         });
         var mainWindow = Electron.WindowManager.BrowserWindows.First();
         Electron.IpcMain.Send(mainWindow, "authentication-from-garrinex-successful",
