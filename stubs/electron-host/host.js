@@ -98,7 +98,7 @@ class Host extends EventEmitter {
     this.appVersion = o.appVersion || env.HOST_APP_VERSION || '1.0.0';
     this.updateVersion = o.updateVersion || env.HOST_UPDATE_VERSION || null;
     this.ssoEmail = o.ssoEmail || env.HOST_SSO_EMAIL || 'sso.user@example.com';
-    this.providerState = o.providerState ?? null; // state the Google/Facebook stand-in answers with (null: the one given)
+    this.providerState = o.providerState ?? null; // state the Google stand-in answers with (null: the one given)
     // A page on this machine opened in the browser is answered after this pause, as a user takes a
     // moment there (the access grant: the app's first check comes before it, as the app expects).
     this.browserDelayMs = o.browserDelayMs ?? Number(env.HOST_BROWSER_DELAY_MS || 4000);
@@ -387,7 +387,7 @@ Host.prototype.handlers = {
     if (/(^|\.)facebook\.com$/.test(u.hostname) && redirect) {
       const to = new URL(redirect);
       to.searchParams.set('code', randomCode());
-      to.searchParams.set('state', this.providerState ?? (u.searchParams.get('state') || ''));
+      to.searchParams.set('state', u.searchParams.get('state') || '');
       w.url = to.toString(); w.loads.push(w.url);
       this.log(`[host] (facebook) window ${id} redirected to ${w.url}`);
     }
