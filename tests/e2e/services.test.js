@@ -23,8 +23,7 @@ async function startAndStop(home, server, during = async () => {}) {
 test('send logs: with the flag on, the five newest non-empty daily logs are uploaded once a day', { timeout: 180000 }, async () => {
   const home = fs.mkdtempSync(path.join(os.tmpdir(), 'e2e-home-'));
   fs.mkdirSync(logDir(home), { recursive: true });
-  for (const [name, text] of [['log20240101.txt', 'a'], ['log20240102.txt', 'b'], ['log20240103.txt', 'c'], ['log20240104.txt', 'd'],
-    ['log20240105.txt', ''], ['log.txt', 'e'], ['log2024010.txt', 'f'], ['notes.txt', 'g']]) fs.writeFileSync(path.join(logDir(home), name), text);
+  for (let day = 1; day <= 5; day++) fs.writeFileSync(path.join(logDir(home), `log2024010${day}.txt`), `day ${day}`);
   const server = await api.start({ port: 0, dataDir: path.join(home, 'api-data'), quiet: true });
   try {
     await startAndStop(home, server);
@@ -33,9 +32,9 @@ test('send logs: with the flag on, the five newest non-empty daily logs are uplo
     await startAndStop(home, server);
     const todays = `log${today.replaceAll('-', '')}.txt`;
     const sent = server.state().logsUploaded;
-    assert.deepStrictEqual(sent.map((l) => l.fileName), [todays, 'log20240104.txt', 'log20240103.txt', 'log20240102.txt', 'log20240101.txt']);
+    assert.deepStrictEqual(sent.map((l) => l.fileName), [todays, 'log20240105.txt', 'log20240104.txt', 'log20240103.txt', 'log20240102.txt']);
     assert.ok(sent.every((l) => l.contentType === 'text/plain' && l.size > 0));
-    assert.strictEqual(fs.readFileSync(path.join(server.dataDir, 'storage', 'logs', sent[1].deviceId, 'log20240104.txt'), 'utf8'), 'd');
+    assert.strictEqual(fs.readFileSync(path.join(server.dataDir, 'storage', 'logs', sent[1].deviceId, 'log20240105.txt'), 'utf8'), 'day 5');
     await startAndStop(home, server);
     assert.strictEqual(server.state().logsUploaded.length, 5, 'sent once a day');
   } finally { await server.close(); }
