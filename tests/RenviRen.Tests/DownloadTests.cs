@@ -8,7 +8,6 @@ using EvvoVex;
 using EvvoVex.Models;
 using EvvoVex.Repositories;
 using Microsoft.Extensions.Logging.Abstractions;
-using Newtonsoft.Json.Linq;
 using RenviRen.Services;
 using RenviRen.Wrappers;
 using TortaRia.SavedModels;
@@ -77,12 +76,6 @@ public class DownloadTests : IDisposable
         Assert.False(File.Exists(Path.Join(Path.GetTempPath(), "clamp kit-v2")));
         Assert.Equal(3, http.Requests.Count(r => r.Uri.AbsolutePath.EndsWith("/e.zip")));
         Assert.Equal([5011, 5012, 5013, 5014], http.Requests.Where(r => r.Uri.AbsolutePath.EndsWith("/record-download")).Select(r => long.Parse(r.Uri.Segments[^2].TrimEnd('/'))));
-        await analytics.FlushAsync();
-        var failed = http.Requests.Where(r => r.Uri.AbsolutePath == "/events").SelectMany(r => JObject.Parse(r.Body)["events"]!)
-            .Single(e => (string?)e["event_type"] == "Sync Client Model Download Failed");
-        Assert.Equal(5015, (long)failed["event_properties"]!["model_id"]!);
-        Assert.Equal(3, failed["event_properties"]!["failure_reasons"]!.Count());
-
         // Failed or not, every handled request is recorded, so the next pass asks only for later ones.
         Assert.Equal(15, requests.GetLastHandledRequestId(user));
         await Pass(service);

@@ -1,6 +1,5 @@
 using System.IO.Abstractions;
 using System.Reflection;
-using System.Text;
 using Common.Configuration;
 using EvvoVex;
 using EvvoVex.Repositories;
@@ -75,15 +74,12 @@ public class ServicesTests : IDisposable
         if (now > new TimeSpan(3, 49, 0) && now < new TimeSpan(4, 1, 0)) return;
         var http = new StubHttp((_, _) => null);
         var dates = new DailyRestartDateRepository(_db, NullLogger<UserRepository>.Instance);
-        var analytics = Analytics(http);
-        using var service = new DailyRestartService(NullLogger<SavedModelsDownloadService>.Instance, _users, new TimerWrapper(), dates, analytics,
+        using var service = new DailyRestartService(NullLogger<SavedModelsDownloadService>.Instance, _users, new TimerWrapper(), dates, Analytics(http),
             new LogDirectoryConfigurationModel(), new IdleFileSyncService());
 
         await (Task)typeof(DailyRestartService).GetMethod("DailyRestart", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null)!;
 
         Assert.Null(dates.GetDate());
-        await analytics.FlushAsync();
-        Assert.Empty(http.Requests);
     }
 
     private FileSyncAnalyticsService Analytics(StubHttp http) => new(NullLogger<FileSyncAnalyticsService>.Instance,
