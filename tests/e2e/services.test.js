@@ -37,7 +37,7 @@ test('send logs: with the flag on, the five newest non-empty daily logs are uplo
     assert.strictEqual(fs.readFileSync(path.join(server.dataDir, 'storage', 'logs', sent[1].deviceId, 'log20240105.txt'), 'utf8'), 'day 5');
     await startAndStop(home, server);
     assert.strictEqual(server.state().logsUploaded.length, 5, 'sent once a day');
-  } finally { await server.close(); }
+  } finally { await server.close(); fs.rmSync(home, { recursive: true, force: true }); }
 });
 
 test('send sync information: a signed-in program sends its one sync client id and whether a downloads folder is set', { timeout: 180000 }, async () => {
@@ -60,7 +60,7 @@ test('send sync information: a signed-in program sends its one sync client id an
     const after = Object.values(server.state().syncInfo);
     assert.strictEqual(after.length, 1, 'the same id every time');
     assert.notStrictEqual(after[0].at, first.at);
-  } finally { await server.close(); }
+  } finally { await server.close(); fs.rmSync(home, { recursive: true, force: true }); }
 });
 
 test('daily restart: in the 03:50-04:00 window the program stores the date and is relaunched, once a day', { timeout: 180000 }, async () => {
