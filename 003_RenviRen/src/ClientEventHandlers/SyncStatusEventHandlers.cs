@@ -180,12 +180,17 @@ namespace RenviRen.ClientEventHandlers
                 // online. Paused and pending models are never checked.
                 var (status, _) = await GetSyncStatusAndModelCounts(true);
                 var modelIds = new List<long?>();
+                // The stored model paths are lowercased, so the paths on disk are kept from here.
+                var modelPaths = new Dictionary<long, string>();
                 foreach (var syncFolderStatus in status.SyncStatuses)
                 {
                     foreach (var syncedModelStatus in syncFolderStatus.Models)
                         if (syncedModelStatus.Status == "Uploaded")
                             if(syncedModelStatus.ModelId != null) 
+                            {
                                 modelIds.Add(syncedModelStatus.ModelId);
+                                modelPaths[syncedModelStatus.ModelId.Value] = syncedModelStatus.Path;
+                            }
                 }
 
                 List<long>? deletedModels = null;
@@ -209,7 +214,7 @@ namespace RenviRen.ClientEventHandlers
                         {
                             var model = _syncedModelsRepository.LookupModelByModelId(deletedModel);
                             if (model == null) continue;
-                            var lastSync = await _syncedFilesRepository.GetLastSyncStatus(model.Path);
+                            var lastSync = await _syncedFilesRepository.GetLastSyncStatus(GetModelFilePath(modelPaths.GetValueOrDefault(deletedModel, model.Path)));
                             if (lastSync == null) continue;
                             lastSync.SyncStatus = FileSyncStatus.Deleted;
                             await _syncedFilesRepository.Upsert(lastSync);
@@ -257,7 +262,7 @@ namespace RenviRen.ClientEventHandlers
                 var model = _syncedModelsRepository.LookupModelByModelId(modelId);
                 if (model != null)
                 {
-                    var lastSync = await _syncedFilesRepository.GetLastSyncStatus(model.Path);
+                    var lastSync = await _syncedFilesRepository.GetLastSyncStatus(GetModelFilePath(path));
                     if (lastSync != null)
                     {
                         lastSync.SyncStatus = FileSyncStatus.Queued;
@@ -338,6 +343,16 @@ namespace RenviRen.ClientEventHandlers
                 Path = fullPath,
                 Models = models.OrderByDescending(m => m.LastSyncTime).ToList()
             };
+        }
+
+        /// <summary>
+        /// A single-part model kept in a folder has its sync rows under the model file in it.
+        /// </summary>
+        private string GetModelFilePath(string path)
+        {
+            return _fileSystem.Directory.Exists(path)
+                ? _fileSystem.Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).FirstOrDefault(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo) ?? path
+                : path;
         }
 
         private async Task<SyncedModelStatus> GetStatusForSinglePartModel(string fullPath)

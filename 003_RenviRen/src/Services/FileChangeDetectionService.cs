@@ -123,7 +123,7 @@ public class FileChangeDetectionService : IHostedService, IFileChangeDetectionSe
             var watcher = _fileSystem.FileSystemWatcher.New(directory);
             watcher.IncludeSubdirectories = true;
             watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size;
-            watcher.Created += (_, e) => AddFileSystemEntityToRecentlyChangedCollection(e.FullPath, isPublic);
+            watcher.Created += (_, e) => AddCreatedFileSystemEntity(e.FullPath, isPublic);
             watcher.Changed += (_, e) => AddFileSystemEntityToRecentlyChangedCollection(e.FullPath, isPublic);
             watcher.Renamed += (_, e) => AddFileSystemEntityToRecentlyChangedCollection(e.FullPath, isPublic);
             watcher.EnableRaisingEvents = true;
@@ -141,6 +141,27 @@ public class FileChangeDetectionService : IHostedService, IFileChangeDetectionSe
         {
             _logger.LogError(e, "Error processing sync directory {directory}", directory);
             _fileSyncAnalyticsService.RecordFileDetectionProcessDirectoryFailedEvent(e);
+        }
+    }
+
+    /// <summary>
+    /// A folder's watch starts only when the folder is created, so files put into it before that
+    /// raise no event of their own: they are taken from the folder.
+    /// </summary>
+    private void AddCreatedFileSystemEntity(string path, bool isPublic)
+    {
+        AddFileSystemEntityToRecentlyChangedCollection(path, isPublic);
+        try
+        {
+            if (!_fileSystem.Directory.Exists(path)) return;
+            foreach (var file in _fileSystem.Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+            {
+                AddFileSystemEntityToRecentlyChangedCollection(file, isPublic);
+            }
+        }
+        catch (Exception e)
+        {
+            _logger.LogError(e, "Error reading created folder {path}", path);
         }
     }
 

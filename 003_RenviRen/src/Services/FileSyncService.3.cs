@@ -108,14 +108,12 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             // A part on the server with no local counterpart also needs a new version. This check
             // is skipped when a change has already been found.
             var currentGarrinexRevisionFilenames = garrinexModel.Parts.Select(s => s.Filename).ToList();
-            var localSyncFilenames = filesToSync.Where(s => s.FileType == FileType.Geo).Select(s => s.FilePath)
+            var localSyncFilenames = filesToSync.Where(s => s.FileType == FileType.Geo).Select(s => _fileSystem.Path.GetFileName(s.FilePath))
                 .ToList();
             
             foreach (var garrinexPartFile in currentGarrinexRevisionFilenames)
             {
                 var fileName = _fileSystem.Path.GetFileName(garrinexPartFile);
-                // The local list holds FilePath values, but the comparison is against a bare file
-                // name. The two only match when FilePath is itself a bare name.
                 if (!localSyncFilenames.Contains(fileName))
                 {
                     doesANewVersionOfTheModelNeedUploaded = true;
@@ -384,9 +382,9 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     // entry and the part's event.
                     var phyndexerId = Guid.NewGuid();
                     phyndexerFileList.Add((part.Filename, phyndexerId));
-                    // Single requires exactly one local file whose FilePath ends the uploaded
+                    // Single requires exactly one local part file whose name ends the uploaded
                     // filename. No match, or several, throws.
-                    var toSync = filesToSync.Single(f => part.Filename.EndsWith(f.FilePath));
+                    var toSync = filesToSync.Single(f => f.FileType == FileType.Geo && part.Filename.EndsWith("/" + _fileSystem.Path.GetFileName(f.FilePath)));
                     var comparisonResult = GetComparativePartStatus(garrinexModel, toSync);
                     // Unchanged and changed parts keep their PartIdentifier as replacements.
                     // Anything else becomes an added part with a new identity.
@@ -443,7 +441,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 }
                 var partNamesInCurrentModel = phyndexerFileList.Select(a => a.Filename).ToList();
                     
-                var newModelFilenames = filesToSync.Select(a => a.FilePath).ToList();
+                var newModelFilenames = filesToSync.Select(a => _fileSystem.Path.GetFileName(a.FilePath)).ToList();
                     
                 foreach (var valueTuple in previousVersionFileList)
                 {
@@ -451,7 +449,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     var phyndexerId = valueTuple.PhyndexerId;
                     var justFilename = _fileSystem.Path.GetFileName(fileName);
 
-                    // A previous file with no local path equal to its bare name becomes a delete
+                    // A previous file with no local file of the same name becomes a delete
                     // event. Previous files still present but not in the new parts list keep their
                     // old id.
                     if (!newModelFilenames.Contains(justFilename))
@@ -562,10 +560,10 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
         }
 
         // Reference files already sent during versioning are excluded, so each file is uploaded
-        // only once.
+        // only once. Only files whose contents changed since the last sync are sent.
         var changedReferenceFiles = filesToSync.Except(referenceFilesSyncedDuringModelVersioning)
-            .Where(f => f is { FileType: FileType.Reference, EligableForGarrinex: true }).ToList();
-        var changedAttachments = filesToSync.Where(f => f.FileType == FileType.Image)
+            .Where(f => f is { FileType: FileType.Reference, EligableForGarrinex: true } && changedFilePaths.Contains(f.FilePath)).ToList();
+        var changedAttachments = filesToSync.Where(f => f.FileType == FileType.Image && changedFilePaths.Contains(f.FilePath))
             .Where(f => f is { FileType: FileType.Image, EligableForGarrinex: true }).ToList();
         if (changedReferenceFiles.Count > 0 || changedAttachments.Count > 0)
         {
