@@ -74,7 +74,7 @@ function validate(fileNames, read) {
   return [...fileNames].sort((a, b) => rank(a) - rank(b)).map(f => {
     const i = info.get(f);
     return { filename: f, isAssembly: i.asm, modelId: sha1(f).slice(0, 12),
-      parts: [...new Set(i.subs.flatMap(s => find(s) ? [base(s), find(s)] : [base(s)]))],
+      parts: [...new Set((i.asm ? [f, ...i.subs] : []).flatMap(s => find(s) ? [base(s), find(s)] : [base(s)]))], // an assembly's parts include its own file
       dependencies: i.deps, missingDependencies: i.deps.filter(d => !find(d)), modelDescription: desc(f, new Set()) };
   });
 }

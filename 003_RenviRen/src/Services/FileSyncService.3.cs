@@ -327,14 +327,14 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 
                 if (modelPathData.IsCollectionModel)
                 {
-                    _fileSyncAnalyticsService.RecordCollectionModelVersionStarting(garrinexModel.Id, isPublic, filesToSync.Sum(f => f.Contents.Length), garrinexModel.Name, _fileSystem.Path.GetRelativePath(isBulk ? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Reference), filesToSync.Count(f => f.FileType ==  FileType.Image));
+                    _fileSyncAnalyticsService.RecordCollectionModelVersionStarting(garrinexModel.Id, isPublic, filesToSync.Sum(f => f.Contents.Length), garrinexModel.Name, _fileSystem.Path.GetRelativePath(isBulk ? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Image), filesToSync.Count(f => f.FileType ==  FileType.Reference));
                 }
                 else
                 {
                     // Single throws unless exactly one part file is present, which the single-part
                     // path expects.
                     var ftoSync = filesToSync.Single(f => f.FileType == FileType.Geo);
-                    _fileSyncAnalyticsService.RecordSinglePartModelVersionStarting(garrinexModel.Id, isPublic, ftoSync.Contents.Length, modelName, _fileSystem.Path.GetRelativePath(isBulk? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), _fileSystem.Path.GetExtension(ftoSync.FilePath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Reference), filesToSync.Count(f => f.FileType ==  FileType.Image), modelPathData.IsModelPathADirectory);
+                    _fileSyncAnalyticsService.RecordSinglePartModelVersionStarting(garrinexModel.Id, isPublic, ftoSync.Contents.Length, modelName, _fileSystem.Path.GetRelativePath(isBulk? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), _fileSystem.Path.GetExtension(ftoSync.FilePath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Image), filesToSync.Count(f => f.FileType ==  FileType.Reference), modelPathData.IsModelPathADirectory);
                 }
                 if (referenceFilesContainsIneligibleFiles)
                 {
@@ -503,9 +503,11 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     }
 
                     var partsToCreate = new List<GarrinexAssemblyPart>();
-                    var newPartNames = parts.Select(a => a.Filename).ToList();
+                    // Every local part is uploaded again under a new name, so earlier parts are
+                    // matched to the new ones by file name.
+                    var newPartNames = parts.Select(a => _fileSystem.Path.GetFileName(a.Filename)).ToList();
                     var deletedPartNames = events.Where(e => e.Action == "deletedPart").Select(e => e.Filename).ToList();
-                    partsCreatedWithinModelVersioning = asmAssemblies.Where(a => !newPartNames.Contains(a.Filename) && !deletedPartNames.Contains(a.Filename)).ToList();
+                    partsCreatedWithinModelVersioning = asmAssemblies.Where(a => !newPartNames.Contains(_fileSystem.Path.GetFileName(a.Filename)) && !deletedPartNames.Contains(a.Filename)).ToList();
                     partsToCreate.AddRange(partsCreatedWithinModelVersioning);
                     partsToCreate.AddRange(parts);
                     updateGarrinexModelRequest.Sha = sha;

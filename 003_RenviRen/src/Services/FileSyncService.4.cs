@@ -185,7 +185,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 var fileName = missingDependency.Split("/");
                 var trueName = fileName[fileName.Length - 1];
                 var file     = filesToSync.FirstOrDefault(n => n.FilePath.EndsWith(trueName));
-                if (file != null)
+                // A reference file was already uploaded with the model's files.
+                if (file != null && file.FileType != FileType.Reference)
                 {
                     fileList.Add(file);
                     if (file.FileType == FileType.Geo)
@@ -194,6 +195,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                         // twice, once as itself and once as a reference file. If Find returns
                         // null, Remove simply returns false.
                         modelInfo.Parts.Remove(modelInfo.Parts.Find(e => e.Filename.EndsWith(trueName)));
+                        partsList.RemoveAll(e => e.Filename.EndsWith("/" + trueName));
+                        geoFilenames.RemoveAll(e => e.EndsWith("/" + trueName));
                     }
                     else if (file.FileType == FileType.Image)
                     {
@@ -229,12 +232,14 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     var fileName = missingDependency.Split("/");
                     var trueName = fileName[fileName.Length - 1];
                     var file     = filesToSync.FirstOrDefault(n => n.FilePath.EndsWith(trueName));
-                    if (file != null)
+                    if (file != null && file.FileType != FileType.Reference)
                     {
                         fileList.Add(file);
                         if (file.FileType == FileType.Geo)
                         {
                             modelInfo.Parts.Remove(modelInfo.Parts.Find(e => e.Filename.EndsWith(trueName)));
+                            partsList.RemoveAll(e => e.Filename.EndsWith("/" + trueName));
+                            geoFilenames.RemoveAll(e => e.EndsWith("/" + trueName));
                         }
                         else if (file.FileType == FileType.Image)
                         {
