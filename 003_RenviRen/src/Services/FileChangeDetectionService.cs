@@ -146,14 +146,17 @@ public class FileChangeDetectionService : IHostedService, IFileChangeDetectionSe
 
     /// <summary>
     /// A folder's watch starts only when the folder is created, so files put into it before that
-    /// raise no event of their own: they are taken from the folder.
+    /// raise no event of their own: a created folder stands for the files in it.
     /// </summary>
     private void AddCreatedFileSystemEntity(string path, bool isPublic)
     {
-        AddFileSystemEntityToRecentlyChangedCollection(path, isPublic);
         try
         {
-            if (!_fileSystem.Directory.Exists(path)) return;
+            if (!_fileSystem.Directory.Exists(path))
+            {
+                AddFileSystemEntityToRecentlyChangedCollection(path, isPublic);
+                return;
+            }
             foreach (var file in _fileSystem.Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
             {
                 AddFileSystemEntityToRecentlyChangedCollection(file, isPublic);
