@@ -103,34 +103,36 @@ describe('folder sync', () => {
   test('nothing uploads while paused; unpausing lets the queue go on', async () => {
     run.host.send('pause-button-pressed');
     await run.host.waitFor('pause-successful', () => true, 15000);
-    write(path.join(run.priv, 'later.stl'), 'solid later\n');
-    await shown(run, 'later.stl', (s) => s.status === 'Paused');
+    write(path.join(run.priv, 'later', 'later.stl'), 'solid later\n');
+    write(path.join(run.priv, 'later', 'later.png'), 'PNG');
+    await shown(run, 'later', (s) => s.status === 'Paused');
     const beats = () => events(run, 'event_name', 'renviren - heartbeat').length;
     const n = beats();
     await until(() => beats() >= n + 3, 60000); // three sync ticks
-    assert.ok(!models(run).some((m) => m.name === 'later.stl'));
+    assert.ok(!models(run).some((m) => m.name === 'later'));
     run.host.send('unpause-button-pressed');
     await run.host.waitFor('unpause-successful', () => true, 15000);
-    const m = await model(run, 'later.stl');
-    await shown(run, 'later.stl', (s) => s.status === 'Uploaded' && s.modelId === m.id);
+    const m = await model(run, 'later');
+    await shown(run, 'later', (s) => s.status === 'Uploaded' && s.modelId === m.id);
   });
 
-  test('a window focus after a model was deleted on the server marks it Deleted', async () => {
-    const m = await model(run, 'cube.stl');
-    await admin(run.url, `delete-model/${m.id}`, {});
+  test('a window focus after models were deleted on the server marks them Deleted', async () => {
+    for (const name of ['later', 'robot']) await admin(run.url, `delete-model/${(await model(run, name)).id}`, {});
     const since = run.host.messages.length;
     run.host.emitEvent('focus');
-    await shown(run, 'cube.stl', (s) => s.status === 'Deleted', since);
+    await shown(run, 'later', (s) => s.status === 'Deleted', since);
+    await shown(run, 'robot', (s) => s.status === 'Deleted', since);
   });
 
   test('reupload-button-pressed uploads the model again, shown Queued then Uploaded', async () => {
-    const old = models(run).find((m) => m.name === 'cube.stl');
+    const old = models(run).find((m) => m.name === 'robot');
     const since = run.host.messages.length;
-    run.host.send('reupload-button-pressed', { modelId: old.id, name: 'cube.stl', path: path.join(run.priv, 'cube.stl'), folder: run.priv });
-    await shown(run, 'cube.stl', (s) => s.status === 'Queued', since);
-    const m = await model(run, 'cube.stl');
+    run.host.send('reupload-button-pressed', { modelId: old.id, name: 'robot', path: path.join(run.priv, 'robot'), folder: path.join(run.priv, 'robot') });
+    await shown(run, 'robot', (s) => s.status === 'Queued', since);
+    const m = await model(run, 'robot');
     assert.notStrictEqual(m.id, old.id);
-    await shown(run, 'cube.stl', (s) => s.status === 'Uploaded' && s.modelId === m.id);
+    assert.deepStrictEqual(names(m.parts), ['arm.stl', 'body.stl']);
+    await shown(run, 'robot', (s) => s.status === 'Uploaded' && s.modelId === m.id);
   });
 
   test('heartbeat, tether and analytics events reach the events address', async () => {

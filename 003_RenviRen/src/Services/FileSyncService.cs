@@ -422,6 +422,7 @@ namespace RenviRen.Services
                                 {
                                     _logger.LogInformation("Model {modelId} used to exist but has been deleted on Garrinex, recreating as a new model", fileData.ModelAndPathData.ExistingModelId.Value);
                                     _syncedModelsRepository.DeleteById(fileData.ModelAndPathData.ExistingModelId.Value);
+                                    _syncedModelCollectionsRepository.DeleteById(fileData.ModelAndPathData.ExistingModelId.Value);
                                 }
                             }
 
