@@ -22,7 +22,6 @@ const write = (file, text) => { fs.mkdirSync(path.dirname(file), { recursive: tr
 const models = (run) => Object.values(run.server.state().models);
 const model = (run, name) => until(() => models(run).find((m) => m.name === name && !m.deleted), 60000);
 const names = (list) => list.map((f) => f.filename.split('/').pop()).sort();
-const last = (run, channel) => JSON.parse(run.host.messages.filter((m) => m.channel === channel).pop()?.args[0] ?? 'null');
 // Asks for the status until the model with that name is shown as check() wants.
 const shown = (run, name, check, since = 0) => until(() => {
   run.host.send('sync-status-retrieve-status');
@@ -68,19 +67,27 @@ describe('folder sync', () => {
   });
 
   test('a changed file gives a new version of its model; an unchanged one gives nothing', async () => {
+    // The time of the last finished sync pass, as the status shows it.
+    const lastPass = async () => {
+      const since = run.host.messages.length;
+      run.host.send('sync-status-retrieve-status');
+      const reply = await until(() => run.host.messages.slice(since).find((m) => m.channel === 'sync-status-update'));
+      return Date.parse(JSON.parse(reply.args[0]).lastSyncTime);
+    };
+    const passAfter = (time) => until(async () => (await lastPass()) > time, 60000, 1000);
     const before = await model(run, 'robot');
+    const start = await lastPass();
     write(path.join(run.priv, 'robot', 'arm.stl'), 'uses: notes.txt\nchanged\n');
     await until(() => models(run).find((m) => m.id === before.id).history.length === 2, 60000);
+    await passAfter(start);
     const after = models(run).find((m) => m.id === before.id);
     assert.deepStrictEqual(names(after.parts), ['arm.stl', 'body.stl']);
     assert.notStrictEqual(after.parts.find((p) => p.name === 'arm.stl').filename, before.parts.find((p) => p.name === 'arm.stl').filename);
     assert.strictEqual(models(run).filter((m) => m.name === 'robot').length, 1);
 
-    await shown(run, 'robot', (s) => s.status === 'Uploaded');
-    const lastPass = () => Date.parse(last(run, 'sync-status-update').lastSyncTime);
-    const pass = lastPass();
+    const pass = await lastPass();
     fs.utimesSync(path.join(run.priv, 'robot', 'photo.png'), new Date(), new Date());
-    await until(() => { run.host.send('sync-status-retrieve-status'); return lastPass() > pass; }, 60000, 1000);
+    await passAfter(pass);
     assert.deepStrictEqual(models(run).find((m) => m.id === before.id), after);
   });
 
