@@ -3,7 +3,6 @@ using System.IO.Abstractions;
 using Common.Config;
 using Common.Configuration;
 using Common.EventChannels;
-using EvvoVex.Models;
 using EvvoVex.Repositories;
 using RenviRen.Helpers;
 using RenviRen.Wrappers;
@@ -182,10 +181,9 @@ public class FileChangeDetectionService : IHostedService, IFileChangeDetectionSe
                 if (_ignoredFiles.IsIgnoredFile(path) || !_fileSystem.Path.Exists(path)) continue;
 
                 var modelPath = _collectionsHelpers.GetModelTypeAndPathInformationFromFileOrDirectoryPath(path).ModelFileSystemEntityPath;
-                var isDirectory = _fileSystem.Directory.Exists(modelPath);
-                var hasGeometry = isDirectory
+                var hasGeometry = _fileSystem.Directory.Exists(modelPath)
                     ? _fileSystem.Directory.EnumerateFiles(modelPath, "*", SearchOption.AllDirectories).Any(_supportedFileTypeHelpers.IsFileTypeGeometric)
-                    : _supportedFileTypeHelpers.GetFileType(modelPath) == FileType.Geo;
+                    : _supportedFileTypeHelpers.IsFileTypeGeometric(modelPath);
                 if (!hasGeometry)
                 {
                     _fileSyncAnalyticsService.RecordFileNotSupported(_fileSystem.Path.GetFileName(modelPath), nameof(FileChangeDetectionService));
