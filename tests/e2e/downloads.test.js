@@ -7,7 +7,7 @@ const assert = require('node:assert');
 const fs = require('fs');
 const os = require('os');
 const path = require('path');
-const { startAll, admin, until } = require('./harness');
+const { startAll, admin, until, faketime } = require('./harness');
 
 let run, dl, saved;
 before(async () => {
@@ -23,7 +23,7 @@ before(async () => {
   // Model ids are 5000 + request id, in name order: bolt 5001 ... washer 5005.
 
   run = await startAll({ api: { savedDir: saved }, env: {
-    LD_PRELOAD: '/usr/lib/x86_64-linux-gnu/faketime/libfaketime.so.1', FAKETIME: '@2024-04-20 12:00:00', TZ: 'UTC',
+    ...faketime, FAKETIME: '@2024-04-20 12:00:00',
     DownloadSavedModels__TimeBetweenRetriesInMilliseconds: '200' } });
   dl = path.join(run.home, 'Downloads');
   fs.mkdirSync(dl);

@@ -7,6 +7,13 @@ const path = require('path');
 const api = require('../../stubs/api-server/server.js');
 const { start } = require('../../stubs/electron-host/host.js');
 
+// The app's clock for the tests that set FAKETIME: libfaketime, from whichever multiarch library
+// folder `apt-get install faketime` put it in on this machine.
+const faketime = {
+  LD_PRELOAD: fs.readdirSync('/usr/lib').map((dir) => path.join('/usr/lib', dir, 'faketime', 'libfaketime.so.1')).find((file) => fs.existsSync(file)),
+  TZ: 'UTC',
+};
+
 async function startAll(opts = {}) {
   const home = opts.home || fs.mkdtempSync(path.join(os.tmpdir(), 'e2e-home-'));
   const server = opts.server || await api.start({ port: 0, dataDir: path.join(home, 'api-data'), quiet: true, ...opts.api });
@@ -42,4 +49,4 @@ async function until(check, timeoutMs = 30000, stepMs = 250) {
   }
 }
 
-module.exports = { startAll, admin, until };
+module.exports = { startAll, admin, until, faketime };

@@ -7,9 +7,8 @@ const fs = require('fs');
 const os = require('os');
 const path = require('path');
 const api = require('../../stubs/api-server/server.js');
-const { startAll, admin, until } = require('./harness');
+const { startAll, admin, until, faketime } = require('./harness');
 
-const FAKETIME = { LD_PRELOAD: '/usr/lib/x86_64-linux-gnu/faketime/libfaketime.so.1', TZ: 'UTC' };
 const today = new Date().toISOString().slice(0, 10);
 const logDir = (home) => path.join(home, '.renviren', 'logs');
 const logText = (home) => fs.readdirSync(logDir(home)).map((f) => fs.readFileSync(path.join(logDir(home), f), 'utf8')).join('');
@@ -65,7 +64,7 @@ test('send sync information: a signed-in program sends its one sync client id an
 
 test('daily restart: in the 03:50-04:00 window the program stores the date and is relaunched, once a day', { timeout: 180000 }, async () => {
   // The app's clock starts at 03:30 and runs 60 times faster: the 8-minute checks come every 8 s.
-  const run = await startAll({ env: { ...FAKETIME, FAKETIME: `@${today} 03:30:00 x60`, Serilog__MinimumLevel: 'Verbose' } });
+  const run = await startAll({ env: { ...faketime, FAKETIME: `@${today} 03:30:00 x60`, Serilog__MinimumLevel: 'Verbose' } });
   try {
     await run.host.waitFor('app-really-is-closing', undefined, 90000);
     assert.ok(run.host.relaunchPending);
@@ -85,7 +84,7 @@ test('daily restart: in the 03:50-04:00 window the program stores the date and i
 
 test('automatic update: no newer version does nothing; a newer one is downloaded, announced and installed', { timeout: 180000 }, async () => {
   // Checks every minute of an app clock that runs 10 times faster (every 6 s).
-  const run = await startAll({ env: { ...FAKETIME, FAKETIME: '+0 x10', AutoUpdate__Enabled: 'true', AutoUpdate__CheckIntervalInMinutes: '1' } });
+  const run = await startAll({ env: { ...faketime, FAKETIME: '+0 x10', AutoUpdate__Enabled: 'true', AutoUpdate__CheckIntervalInMinutes: '1' } });
   try {
     const checks = () => run.host.calls.filter((c) => c.event === 'autoUpdaterCheckForUpdates').length;
     await until(checks, 60000);
