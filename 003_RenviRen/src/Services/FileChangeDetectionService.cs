@@ -181,16 +181,14 @@ public class FileChangeDetectionService : IHostedService, IFileChangeDetectionSe
                 if (_ignoredFiles.IsIgnoredFile(path) || !_fileSystem.Path.Exists(path)) continue;
 
                 var modelPath = _collectionsHelpers.GetModelTypeAndPathInformationFromFileOrDirectoryPath(path).ModelFileSystemEntityPath;
-                var hasGeometry = _fileSystem.Directory.Exists(modelPath)
-                    ? _fileSystem.Directory.EnumerateFiles(modelPath, "*", SearchOption.AllDirectories).Any(_supportedFileTypeHelpers.IsFileTypeGeometric)
-                    : _supportedFileTypeHelpers.IsFileTypeGeometric(modelPath);
-                if (!hasGeometry)
+                var modelFiles = GetModelFiles(modelPath);
+                if (!modelFiles.Any(_supportedFileTypeHelpers.IsFileTypeGeometric))
                 {
                     _fileSyncAnalyticsService.RecordFileNotSupported(_fileSystem.Path.GetFileName(modelPath), nameof(FileChangeDetectionService));
                     continue;
                 }
 
-                _waitingForReady[modelPath] = (isPublic, GetSnapshot(modelPath));
+                _waitingForReady[modelPath] = (isPublic, GetSnapshot(modelFiles));
             }
             catch (Exception e)
             {
@@ -209,7 +207,7 @@ public class FileChangeDetectionService : IHostedService, IFileChangeDetectionSe
         {
             try
             {
-                var snapshot = GetSnapshot(modelPath);
+                var snapshot = GetSnapshot(GetModelFiles(modelPath));
                 if (snapshot != waiting.Snapshot)
                 {
                     _waitingForReady[modelPath] = (waiting.IsPublic, snapshot);
@@ -229,11 +227,16 @@ public class FileChangeDetectionService : IHostedService, IFileChangeDetectionSe
         }
     }
 
-    private string GetSnapshot(string modelPath)
-    {
-        var files = _fileSystem.Directory.Exists(modelPath)
+    /// <summary>
+    /// A model folder stands for every file in it; a single-file model for itself.
+    /// </summary>
+    private List<string> GetModelFiles(string modelPath) =>
+        _fileSystem.Directory.Exists(modelPath)
             ? _fileSystem.Directory.EnumerateFiles(modelPath, "*", SearchOption.AllDirectories).ToList()
             : new List<string> { modelPath };
+
+    private string GetSnapshot(List<string> files)
+    {
         return string.Join("|", files.Select(f => _fileSystem.FileInfo.New(f)).Select(f => $"{f.FullName}:{f.Length}:{f.LastWriteTimeUtc.Ticks}"));
     }
 
