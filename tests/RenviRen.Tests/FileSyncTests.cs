@@ -7,9 +7,11 @@ using EvvoVex;
 using EvvoVex.Models;
 using EvvoVex.Repositories;
 using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
 using RenviRen.Helpers;
 using RenviRen.Models;
 using RenviRen.Services;
+using TortaRia.FileUpload;
 using TortaRia.FileUpload.ResponseModels;
 using Xunit;
 using User = EvvoVex.Models.User;
@@ -24,6 +26,7 @@ public class FileSyncTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("filesync-").FullName;
     private readonly FileSystem _fileSystem = new();
+    private readonly ConnectionFactory _db;
     private readonly SyncedModelsRepository _models;
     private readonly SyncedModelCollectionsRepository _collections;
     private readonly CollectionsHelpers _helpers;
@@ -32,7 +35,7 @@ public class FileSyncTests : IDisposable
 
     public FileSyncTests()
     {
-        var db = new ConnectionFactory(NullLogger<ConnectionFactory>.Instance, new DatabaseConfiguration { DatabaseFileFullPath = Path.Combine(_root, "test.db") });
+        var db = _db = new ConnectionFactory(NullLogger<ConnectionFactory>.Instance, new DatabaseConfiguration { DatabaseFileFullPath = Path.Combine(_root, "test.db") });
         _models = new SyncedModelsRepository(db, NullLogger<SyncedModelsRepository>.Instance);
         _collections = new SyncedModelCollectionsRepository(db, new SyncedFileDirectoryEventChannel(NullLogger<SyncedFileDirectoryEventChannel>.Instance), NullLogger<SyncedModelsRepository>.Instance);
         var user = new User { Id = 1, ApiToken = "token" };
@@ -128,6 +131,29 @@ public class FileSyncTests : IDisposable
         Assert.Equal(("arm-id", PartEventType.NoChange), (Compare("/sync/robot/arm.stl", 3).PartIdentifier, Compare("/sync/robot/arm.stl", 3).EventType));
         Assert.Equal(("arm-id", PartEventType.Changed), (Compare("/sync/robot/arm.stl", 4).PartIdentifier, Compare("/sync/robot/arm.stl", 4).EventType));
         Assert.Equal((string.Empty, PartEventType.Added), (Compare("/sync/robot/leg.stl", 3).PartIdentifier, Compare("/sync/robot/leg.stl", 3).EventType));
+    }
+
+    [Fact]
+    public async Task ABulkRowSetsTheDetailsAServerModelLacksAndAnEmptyTagsCellKeepsTheServerTags()
+    {
+        var cube = Write("bulk", "cube.stl");
+        var user = new User { Id = 1, ApiToken = "token" };
+        var http = new StubHttp((request, _) => request.RequestUri!.AbsolutePath.EndsWith("/history") ? new[] { new GetModelHistoryEntry() } : null);
+        // Only what updating a model with unchanged parts uses is given; the rest stays null.
+        var service = new FileSyncService(NullLogger<FileSyncService>.Instance,
+            new FileUploadClient(http, NullLogger<FileUploadClient>.Instance, new ApiConfigurationModel { UrlBase = "http://127.0.0.1:9/api/" }),
+            new Users(user), null!, _models, _collections, new FileSyncConfigurationModel(), new FeatureFlagConfigurationModel(), null!,
+            new ChangedFilesRepository(_db, NullLogger<ChangedFilesRepository>.Instance), null!, null!, null!, null!, _fileSystem, new FileHelpers(_fileSystem),
+            new Settings(new UserSettings { UserId = 1, BulkUploadDirectory = Path.Combine(_root, "bulk") }), Types(user), _helpers, null!, null!);
+        service.SetCurrentCsv([new BulkUploadCatalogueCsv { FilePath = cube, ModelName = "Cube", Description = "A cube", Category = "Art/Other", Tags = "" }]);
+        var model = new GetModelResponseModel { Id = 5, Name = "cube.stl", Tags = ["kept"], Parts = [new GetModelParts { Filename = "uploads/models/s/cube.stl", OriginalFileName = "cube.stl", Size = 1 }] };
+        var update = typeof(FileSyncService).GetMethod("UpdateModelInGarrinexAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        await (Task)update.Invoke(service, [new FileSystemEntityModelInformation { ModelFileSystemEntityPath = cube },
+            new List<FileToSync> { new() { FilePath = cube, Contents = [1], Hash = "h", FileType = FileType.Geo } }, false, "cube.stl", model])!;
+
+        var details = JObject.Parse(http.Requests.Single(r => r.Uri.AbsolutePath == "/api/v4/models/5").Body);
+        Assert.Equal(("Cube", "A cube", "Art/Other", "kept"), ((string)details["name"]!, (string)details["description"]!, (string)details["category"]!, string.Join(":", details["tags"]!)));
     }
 
     private class Users(User user) : IUserRepository

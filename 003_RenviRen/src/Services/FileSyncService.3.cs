@@ -644,10 +644,9 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
 
         if (!string.IsNullOrEmpty(bulkUploadModelName))
         {
-            // The server-side values are dereferenced without a null check, so a null name,
-            // description, category or secondary category on the server throws when the CSV
-            // supplies a value.
-            if (!garrinexModel.Name.Equals(bulkUploadModelName, StringComparison.InvariantCultureIgnoreCase))
+            // A server model with no name, description, category or secondary category counts
+            // as differing from the CSV value.
+            if (!string.Equals(garrinexModel.Name, bulkUploadModelName, StringComparison.InvariantCultureIgnoreCase))
             {
                 detailsWereUpdated = true;
                 detailsRequest.Name = bulkUploadModelName;
@@ -656,7 +655,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
 
         if(!string.IsNullOrEmpty(bulkUploadDescription))
         {
-            if (!garrinexModel.Description.Equals(bulkUploadDescription, StringComparison.InvariantCultureIgnoreCase))
+            if (!string.Equals(garrinexModel.Description, bulkUploadDescription, StringComparison.InvariantCultureIgnoreCase))
             {
                 detailsWereUpdated = true;
                 detailsRequest.Description = bulkUploadDescription;
@@ -665,7 +664,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
         
         if(!string.IsNullOrEmpty(bulkUploadCategory))
         {
-            if (!garrinexModel.Category.Equals(bulkUploadCategory, StringComparison.InvariantCultureIgnoreCase))
+            if (!string.Equals(garrinexModel.Category, bulkUploadCategory, StringComparison.InvariantCultureIgnoreCase))
             {
                 detailsWereUpdated = true;
                 detailsRequest.Category = bulkUploadCategory;
@@ -674,7 +673,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
 
         if (!string.IsNullOrEmpty(bulkUploadSecondaryCategory))
         {
-            if (!garrinexModel.SecondaryCategory.Equals(bulkUploadSecondaryCategory, StringComparison.InvariantCultureIgnoreCase))
+            if (!string.Equals(garrinexModel.SecondaryCategory, bulkUploadSecondaryCategory, StringComparison.InvariantCultureIgnoreCase))
             {
                 detailsWereUpdated = true;
                 detailsRequest.SecondaryCategory = bulkUploadSecondaryCategory;
