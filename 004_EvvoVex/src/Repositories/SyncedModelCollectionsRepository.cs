@@ -83,7 +83,7 @@ namespace EvvoVex.Repositories
         }
 
         /// <summary>
-        /// Deletes by the record's own Id, not by ModelId.
+        /// Deletes by ModelId, which is the record's id.
         /// </summary>
         public void DeleteById(long syncedModelCollectionModelId)
         {
@@ -156,8 +156,8 @@ namespace EvvoVex.Repositories
         }
 
         /// <summary>
-        /// Builds a fresh object without copying the Id, so Upsert always sees a new record and
-        /// inserts one instead of updating an existing entry.
+        /// Builds a fresh object with a lowercased Path. ModelId, the record's id, is copied, so
+        /// Upsert replaces the stored record of the same model.
         /// </summary>
         private static SyncedModelCollection CreateDbModel(SyncedModelCollection inputModel)
         {
