@@ -459,7 +459,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                             Action = "deletedPart", 
                             Filename = fileName,
                             Name = justFilename,
-                            PartIdentifier = previousVersionPartIdentifiers.TryGetValue(justFilename, out var partIdentifier) ? partIdentifier : null
+                            PartIdentifier = previousVersionPartIdentifiers.TryGetValue(fileName, out var partIdentifier) ? partIdentifier : null
                         });
                     }
                     else if (!partNamesInCurrentModel.Contains(justFilename))

@@ -356,10 +356,9 @@ namespace RenviRen.Services
                         else
                         {
                             var fileBytes = _fileHelpers.ReadAllBytesNoLock(fileData.ModelAndPathData.ModelFileSystemEntityPath);
-                            // An empty or unreadable single file ends the whole pass, not just
-                            // this file. The return skips the paths that remain in the snapshot
-                            // and skips the summary; they stay queued for a later tick.
-                            if (fileBytes.Length == 0) return;
+                            // An empty single file is skipped, and the pass goes on with the
+                            // next path.
+                            if (fileBytes.Length == 0) continue;
                             filesToSync = [
                                 new FileToSync
                                 {
@@ -440,8 +439,8 @@ namespace RenviRen.Services
                                 _syncedModelCollectionsRepository.Upsert(syncedFolder);
                             }
 
-                            // A null result ends the whole pass early, as an empty file does. The
-                            // files keep their Uploading status and no summary is written.
+                            // A null result ends the whole pass early. The files keep their
+                            // Uploading status and no summary is written.
                             var syncModelResult = await SyncModelAsync(fileData.ModelAndPathData, filesToSync, isPublic, garrinexModel) ?? null;
                             if (syncModelResult == null) return;
 
