@@ -1,5 +1,6 @@
 using System.IO.Abstractions;
 using System.IO.Compression;
+using System.Net;
 using System.Reflection;
 using System.Web;
 using Common.Configuration;
@@ -48,6 +49,7 @@ public class DownloadTests : IDisposable
                 }),
             },
             var p when p.StartsWith("/storage/saved/") => p.EndsWith(".zip") ? zip : "solid"u8.ToArray(),
+            "/api/saved-models/5012/record-download" => HttpStatusCode.InternalServerError,
             _ => null,
         });
         var db = new ConnectionFactory(NullLogger<ConnectionFactory>.Instance, new DatabaseConfiguration { DatabaseFileFullPath = Path.Join(_root, "test.db") });
@@ -68,6 +70,7 @@ public class DownloadTests : IDisposable
         // Dots and separators of a plain file's name become "-" and the extension comes from the
         // address without its query; a zip is extracted into a folder named with its dots kept;
         // taken names get the first free " (n)"; ".." would leave the downloads folder, so it fails.
+        // A saved model whose success the service fails to take is still saved once.
         string[] expected = ["bracket (1).stl", "bracket (2).stl", "bracket.stl", "clamp kit.v2", "kit", "kit (1)", "my-part-v2.stl"];
         Assert.Equal(expected, Directory.GetFileSystemEntries(downloads).Select(Path.GetFileName).Order(StringComparer.Ordinal));
         Assert.Equal("solid", File.ReadAllText(Path.Join(downloads, "bracket (2).stl")));

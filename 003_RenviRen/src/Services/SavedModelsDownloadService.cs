@@ -205,8 +205,8 @@ namespace RenviRen.Services
 
                             _logger.LogTrace("Saved downloaded model from request {requestId} at {path}", savedModel.Id, modelPath);
                             // The local record is written before the service is told of success;
-                            // if that remote call throws, the attempt is retried and the model is
-                            // downloaded again under a new deduplicated name.
+                            // the model is saved by then, so a failing remote call is only logged
+                            // and does not make the attempt count as failed.
                             _downloadModelRequestsRepository.RecordRequestResult(new DownloadModelRequestResult{
                                 Id = savedModel.Id,
                                 UserId = user.Id,
@@ -217,7 +217,14 @@ namespace RenviRen.Services
                                 HandledAt = DateTime.UtcNow,
                             });
                             
-                            await _savedModelsClient.RecordDownloadSuccessfulAsync(user.ApiToken, savedModel.ModelId);
+                            try
+                            {
+                                await _savedModelsClient.RecordDownloadSuccessfulAsync(user.ApiToken, savedModel.ModelId);
+                            }
+                            catch (Exception e)
+                            {
+                                _logger.LogError(e, "Telling the service of saved download request {requestId} failed", savedModel.Id);
+                            }
                             _fileSyncAnalyticsService.RecordDownloadSuccessful(savedModel.ModelId, savedModel.VersionSha);
                             break;
                         }
