@@ -75,9 +75,14 @@ public class UpdateService : IHostedService, IDisposable
                 // This is so we can find out what is upgrading per client.
                 LogUpgradingEvent(info);
 
-                // First() throws when no window is open, which ends this handler before the
-                // install.
-                var mainWindow = Electron.WindowManager.BrowserWindows.First();
+                // With no window open there is nothing to clear and close, so the install is
+                // skipped.
+                var mainWindow = Electron.WindowManager.BrowserWindows.FirstOrDefault();
+                if (mainWindow == null)
+                {
+                    _logger.LogWarning("Update is downloaded but no window is open, not installing: {version}", info.Version);
+                    return;
+                }
 
                 _logger.LogInformation("Update is downloaded: {version}", info.Version);
 
@@ -240,11 +245,16 @@ public class UpdateService : IHostedService, IDisposable
     }
     public Task StopAsync(CancellationToken stoppingToken)
     {
+        if (_timer != null)
+        {
+            _timer.Enabled = false;
+        }
         return Task.CompletedTask;
     }
 
     public void Dispose()
     {
+        _timer?.Dispose();
     }
 
 }

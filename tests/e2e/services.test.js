@@ -100,3 +100,15 @@ test('automatic update: no newer version does nothing; a newer one is downloaded
     assert.ok(run.server.state().events.some((e) => e.event_type === 'renviren - upgrading' && e.event_properties.version === '1.0.1'));
   } finally { await run.stop(); }
 });
+
+test('automatic update: an update downloaded while no window is open is not installed, and the program keeps running', { timeout: 120000 }, async () => {
+  const run = await startAll({ env: { ...faketime, FAKETIME: '+0 x10', AutoUpdate__Enabled: 'true', AutoUpdate__CheckIntervalInMinutes: '1' } });
+  try {
+    run.host.handlers.browserWindowDestroy.call(run.host, 1); // the window is closed, as Electron reports it
+    run.host.updateVersion = '1.0.1';
+    await until(() => run.server.state().events.some((e) => e.event_type === 'renviren - upgrading'), 60000);
+    await new Promise((r) => setTimeout(r, 3000));
+    assert.ok(run.host.proc, 'the program is still running');
+    assert.strictEqual(run.host.installed, null);
+  } finally { await run.stop(); }
+});
