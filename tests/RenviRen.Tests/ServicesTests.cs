@@ -74,7 +74,7 @@ public class ServicesTests : IDisposable
         if (now > new TimeSpan(3, 49, 0) && now < new TimeSpan(4, 1, 0)) return;
         var http = new StubHttp((_, _) => null);
         var dates = new DailyRestartDateRepository(_db, NullLogger<UserRepository>.Instance);
-        using var service = new DailyRestartService(NullLogger<SavedModelsDownloadService>.Instance, _users, new TimerWrapper(), dates, Analytics(http),
+        using var service = new DailyRestartService(NullLogger<DailyRestartService>.Instance, _users, new TimerWrapper(), dates, Analytics(http),
             new LogDirectoryConfigurationModel(), new IdleFileSyncService());
 
         await (Task)typeof(DailyRestartService).GetMethod("DailyRestart", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null)!;

@@ -13,7 +13,7 @@ using EvvoVex.Repositories;
 namespace RenviRen.Services;
 
 public class DailyRestartService : IHostedService, IDisposable {
-    private readonly ILogger<SavedModelsDownloadService>   _logger;
+    private readonly ILogger<DailyRestartService>          _logger;
     private readonly IUserRepository               _userRepository;
     private readonly ITimerWrapper                 _timer;
     private readonly IDailyRestartDateRepository   _dailyRestartDateRepository;
@@ -23,7 +23,7 @@ public class DailyRestartService : IHostedService, IDisposable {
 
     private bool _restartInProgress;
 
-    public DailyRestartService(ILogger<SavedModelsDownloadService> logger, IUserRepository userRepository, ITimerWrapper timer, IDailyRestartDateRepository dailyRestartDateRepository, IFileSyncAnalyticsService fileSyncAnalyticsService, LogDirectoryConfigurationModel logDirectoryConfigurationModel, IFileSyncService fileSyncService) {
+    public DailyRestartService(ILogger<DailyRestartService> logger, IUserRepository userRepository, ITimerWrapper timer, IDailyRestartDateRepository dailyRestartDateRepository, IFileSyncAnalyticsService fileSyncAnalyticsService, LogDirectoryConfigurationModel logDirectoryConfigurationModel, IFileSyncService fileSyncService) {
         _logger                         = logger;
         _userRepository                 = userRepository;
         _timer                          = timer;
