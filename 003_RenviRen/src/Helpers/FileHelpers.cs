@@ -92,9 +92,9 @@ public class FileHelpers
             var fileLength = Convert.ToInt32(stream.Length);
             var bytes = new byte[fileLength];
             
-            // A single Read call can return fewer bytes than asked for. Its return value is not
-            // checked here.
-            stream.Read(bytes, 0, fileLength);
+            // A single Read call can return fewer bytes than asked for, so reading goes on until
+            // the buffer is full or the file ends.
+            stream.ReadAtLeast(bytes, fileLength, throwOnEndOfStream: false);
             
             return bytes;
         }
