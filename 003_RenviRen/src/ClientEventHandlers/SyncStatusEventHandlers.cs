@@ -48,6 +48,7 @@ namespace RenviRen.ClientEventHandlers
 
         private bool _sending = false;
         private bool _skipped = false;
+        private readonly object _sendingLock = new object();
 
 
 
@@ -506,8 +507,8 @@ namespace RenviRen.ClientEventHandlers
         private async Task<(SyncClientStatus, SyncedModelCounts)> GetSyncStatusAndModelCounts(bool deep)
         {
             var syncStatus = await GetSyncStatusUpdate(deep);
-            // Placeholder folders for unset directories have null Models, so they count as empty
-            // here.
+            // Placeholder folders for unset directories keep the empty Models list they start
+            // with, so they count as empty here.
             var models = syncStatus.SyncStatuses.SelectMany(s => s.Models ?? Enumerable.Empty<SyncedModelStatus>()).ToList();
             var counts = new SyncedModelCounts
             {
@@ -529,15 +530,18 @@ namespace RenviRen.ClientEventHandlers
         {
             var resend = false;
             _logger.LogInformation("Starting send sync file status update");
-            if (_sending)
+            lock (_sendingLock)
             {
-                _logger.LogInformation("Skipping send sync file status update");
-                _skipped = true;
-                return;
+                if (_sending)
+                {
+                    _logger.LogInformation("Skipping send sync file status update");
+                    _skipped = true;
+                    return;
+                }
+                _sending = true;
             }
             try
             {
-                _sending = true;
                 // First() throws when no window is open. The catch below logs that and the finally
                 // still resets the flags.
                 var mainWindow = Electron.WindowManager.BrowserWindows.First();
@@ -556,9 +560,12 @@ namespace RenviRen.ClientEventHandlers
                 // _skipped is read and cleared here, before the recursive call below, so the
                 // follow-up send starts with both flags false. A request that arrives during that
                 // follow-up is handled the same way by it.
-                _sending = false;
-                resend = _skipped;
-                _skipped = false;
+                lock (_sendingLock)
+                {
+                    _sending = false;
+                    resend = _skipped;
+                    _skipped = false;
+                }
             }
             // The resend is outside the try/finally so that _sending is already false when the
             // recursive call checks it. Otherwise the call would treat itself as busy and skip.
