@@ -129,8 +129,8 @@ namespace RenviRen.Services
                 }
                 else
                 {
-                    // The service is only queried for deleted IDs when there are local records to
-                    // act on.
+                    // The service is only queried for the saved IDs when there are local records
+                    // to act on.
                     var downloadRequestResults = _downloadModelRequestsRepository.GetModelsToDelete();
 
                     if (downloadRequestResults.Any())
@@ -142,9 +142,9 @@ namespace RenviRen.Services
 
                         foreach(var model in downloadRequestResults)
                         {
-                            // Files are removed only for records whose ModelId is absent from the
-                            // service's deleted list; records whose ID is in that list are left
-                            // unprocessed and are not updated.
+                            // The list holds the ids the user still has saved (saved-models/ids),
+                            // so files are removed only for records whose ModelId is absent from
+                            // it; records of models still saved are left unprocessed.
                             if (!savedIdsDeletedHash.Contains(model.ModelId))
                             {
                                 try
