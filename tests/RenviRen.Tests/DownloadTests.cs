@@ -1,5 +1,6 @@
 using System.IO.Abstractions;
 using System.IO.Compression;
+using System.Net;
 using System.Reflection;
 using System.Web;
 using Common.Configuration;
@@ -47,6 +48,8 @@ public class DownloadTests : IDisposable
                     id = m.Id, modelId = 5000 + m.Id, versionSha = "sha", identifier = m.Identifier, downloadUrl = $"http://127.0.0.1:9/storage/saved/{m.File}",
                 }),
             },
+            // Storage refuses a request that brings the API's bearer besides the signed address.
+            var p when p.StartsWith("/storage/") && request.Headers.Authorization != null => HttpStatusCode.BadRequest,
             var p when p.StartsWith("/storage/saved/") => p.EndsWith(".zip") ? zip : "solid"u8.ToArray(),
             _ => null,
         });

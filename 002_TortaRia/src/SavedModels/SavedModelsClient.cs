@@ -112,8 +112,8 @@ public class SavedModelsClient : ISavedModelsClient
                     HttpMethod.Get,
                     signedUrl
                 );
-            // The bearer token is sent to the signed URL as well as to the API.
-            request.Headers.Add("Authorization", "Bearer " + token);
+            // The signed URL carries its own authorization, so the API's bearer token is not sent to
+            // storage.
 
             var response = await _httpClient.SendAsync(request);
 
