@@ -68,11 +68,15 @@ public class AuthenticationTests
     [Fact]
     public async Task TwoFactorAccountIsAskedForACodeThatTheNextSignInSends()
     {
-        var server = new Server(r => Json(HttpStatusCode.OK, """{"token":null,"needsOtpToken":true,"message":null}"""));
+        var server = new Server(r => r.RequestUri!.AbsolutePath.EndsWith("/request-2fa-token")
+            ? throw new HttpRequestException("connection refused")
+            : Json(HttpStatusCode.OK, """{"token":null,"needsOtpToken":true,"message":null}"""));
         var client = Client(server);
 
         var answer = await client.AuthenticateGarrinexAccountAsync("ben@example.test", "ben-password", "presession=1");
         await client.Authenticate2FAGarrinexAccountAsync("ben@example.test", "ben-password", "123456", "presession=2");
+        // A code request that cannot reach the server fails to the caller that awaits it.
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.RequestTwoFactorTokenAsync("ben@example.test"));
 
         Assert.True(answer!.NeedsOtpToken);
         Assert.Null(answer.Token);

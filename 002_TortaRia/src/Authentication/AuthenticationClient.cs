@@ -83,10 +83,10 @@ public class AuthenticationClient : IAuthenticationClient
     }
 
     /// <summary>
-    /// async void means callers can't await this or see its exceptions, so failures, like a failed
-    /// status, are only logged: an exception escaping here would end the process.
+    /// An exception is logged and rethrown to the caller that awaits this; a failed status is only
+    /// logged.
     /// </summary>
-    public async void RequestTwoFactorTokenAsync(string username)
+    public async Task RequestTwoFactorTokenAsync(string username)
     {
         try
         {
@@ -109,6 +109,8 @@ public class AuthenticationClient : IAuthenticationClient
         catch (Exception e)
         {
             _logger.LogError(e, "Error logging sending 2FA token");
+
+            throw;
         }
         finally
         {

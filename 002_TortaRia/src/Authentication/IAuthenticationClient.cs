@@ -14,10 +14,7 @@ public interface IAuthenticationClient
     Task<GarrinexAuthenticationResponse?> AuthenticateGarrinexAccountAsync(string username, string password,
         string presessionCode);
 
-    /// <summary>
-    /// Fire-and-forget: the implementation is async void, so callers cannot await it.
-    /// </summary>
-    void RequestTwoFactorTokenAsync(string username);
+    Task RequestTwoFactorTokenAsync(string username);
 
     Task<GarrinexAuthenticationResponse?> Authenticate2FAGarrinexAccountAsync(string username, string password,
         string otpToken, string presessionCode);

@@ -261,14 +261,14 @@ public class AuthenticationEventHandlers(
             });
 
             Electron.IpcMain.On("resend-2fa-code",
-                args =>
+                async args =>
                 {
                     try
                     {
                         var jsonArgs = args as JObject;
                         var authenticationRequest =
                             jsonArgs!.ToObject<GarrinexAuthenticationRequest>();
-                        authenticationClient.RequestTwoFactorTokenAsync(authenticationRequest.Email);
+                        await authenticationClient.RequestTwoFactorTokenAsync(authenticationRequest.Email);
                     }
                     catch (Exception e)
                     {
