@@ -148,17 +148,23 @@ public class AuthenticationTests
     public async Task SignUpPassesOnTheServerMessageAndSucceedsWithoutOne()
     {
         var taken = true;
+        var invalid = false;
         var server = new Server(r => taken
             ? Json(HttpStatusCode.OK, """{"message":"That e-mail or username is already taken."}""")
-            : Json(HttpStatusCode.OK, """{"id":103,"email":"cy@example.test","username":"cy"}"""));
+            : invalid
+                ? Json(HttpStatusCode.BadRequest, """{"title":"One or more validation errors occurred.","status":400}""")
+                : Json(HttpStatusCode.OK, """{"id":103,"email":"cy@example.test","username":"cy"}"""));
         var client = Client(server);
 
         var refused = await client.CreateNewUserAsync("cy@example.test", "cy-password", "ada", false, true);
         taken = false;
         var created = await client.CreateNewUserAsync("cy@example.test", "cy-password", "cy", false, true);
+        invalid = true;
 
         Assert.Equal("That e-mail or username is already taken.", refused!.Message);
         Assert.Null(created!.Message);
+        // A failed status with no message is no success.
+        Assert.Null(await client.CreateNewUserAsync("not-an-email", "cy-password", "cy", false, true));
         Assert.Equal(UrlBase + "users", server.Requests[1].Request.RequestUri!.ToString());
         Assert.Contains("\"username\":\"cy\"", server.Requests[1].Body);
     }

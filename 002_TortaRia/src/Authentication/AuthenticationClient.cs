@@ -342,8 +342,8 @@ public class AuthenticationClient : IAuthenticationClient
     }
 
     /// <summary>
-    /// The response body is parsed with no status check, so a rejected registration yields whatever
-    /// the error body deserializes to, or a JSON exception.
+    /// A refusal the server answers with a success status carries its reason in Message; a failed
+    /// status returns null.
     /// </summary>
     public async Task<GarrinexAuthenticationResponse?> CreateNewUserAsync(
         string email,
@@ -393,6 +393,13 @@ public class AuthenticationClient : IAuthenticationClient
                         },
                     }).ConfigureAwait(false);
             
+            if (!response.IsSuccessStatusCode)
+            {
+                _logger.LogInformation("Creating user {username} failed with error code {errorCode} ", username, response.StatusCode);
+
+                return null;
+            }
+
             return await response.Content.ReadFromJsonAsync<GarrinexAuthenticationResponse>().ConfigureAwait(false);
 
         }

@@ -319,13 +319,13 @@ public class AuthenticationEventHandlers(
                         createUserRequest.Password, createUserRequest.Username, createUserRequest.TwoFactorEnabled,
                         createUserRequest.EmailOptIn);
                     var mainWindow = Electron.WindowManager.BrowserWindows.First();
-                    // A non-null Message means the server refused the signup; the message is
-                    // passed on so it can be shown.
-                    if (authenticationResponse.Message != null)
+                    // A null response (a failed status) or a non-null Message means the server
+                    // refused the signup; a message is passed on so it can be shown.
+                    if (authenticationResponse == null || authenticationResponse.Message != null)
                     {
                         logger.LogInformation("Doing Garrinex CreateNewUserAsync for user {username} failed with error {message} ",
-                            createUserRequest.Username, authenticationResponse.Message);
-                        Electron.IpcMain.Send(mainWindow, "create-new-user-failed", authenticationResponse.Message);
+                            createUserRequest.Username, authenticationResponse?.Message);
+                        Electron.IpcMain.Send(mainWindow, "create-new-user-failed", authenticationResponse?.Message ?? string.Empty);
                         return;
                     }
 
