@@ -221,9 +221,8 @@ public class AuthenticationClient : IAuthenticationClient
 
             if (!responseMessage.IsSuccessStatusCode)
             {
-                // GetValues throws if the response lacks this header, so a failure without it
-                // surfaces as an exception, not null.
-                var trace = responseMessage.Headers.GetValues("x-cloud-trace-context").FirstOrDefault();
+                // A response without this header logs no trace and still returns null.
+                var trace = responseMessage.Headers.TryGetValues("x-cloud-trace-context", out var traces) ? traces.FirstOrDefault() : null;
                 _logger.LogInformation("Logging in user with Facebook SSO code returned {badStatusCode}, trace {trace}", responseMessage.StatusCode, trace);
                 
                 return null;
@@ -253,7 +252,7 @@ public class AuthenticationClient : IAuthenticationClient
             // A private client is built so that disabling redirects and adding the cookie never
             // touch the shared factory client. Being outside the factory, it doesn't get the
             // "DefaultHttpClient" setup.
-            var httpClient = new HttpClient(handler){DefaultRequestHeaders = { {"Cookie", presessionCode}}};
+            using var httpClient = new HttpClient(handler){DefaultRequestHeaders = { {"Cookie", presessionCode}}};
             
             HttpResponseMessage responseMessage =
                 await httpClient.PostAsJsonAsync(_apiConfiguration.UrlBase + "auth/apple",
@@ -265,11 +264,10 @@ public class AuthenticationClient : IAuthenticationClient
                     });
 
             // The handler turns off auto-redirect so the 302 itself reaches this check; any other
-            // status, including 200, counts as failure. A missing trace header makes GetValues
-            // throw, and the catch below rethrows.
+            // status, including 200, counts as failure, with or without a trace header.
             if (responseMessage.StatusCode != HttpStatusCode.Found)
             {
-                var trace = responseMessage.Headers.GetValues("x-cloud-trace-context").FirstOrDefault();
+                var trace = responseMessage.Headers.TryGetValues("x-cloud-trace-context", out var traces) ? traces.FirstOrDefault() : null;
                 _logger.LogInformation("Logging in user with Apple SSO code returned {badStatusCode}, trace {trace}", responseMessage.StatusCode, trace);
                 return null;
             }
@@ -313,8 +311,8 @@ public class AuthenticationClient : IAuthenticationClient
             var response = await _httpClient.GetAsync($"{_apiConfiguration.UrlBase}auth/signin-handshake-apple/{state}?cachebust=${codeCacheBust}");
             
             // 404 means the handshake isn't finished, and the caller keeps polling with the same
-            // state. Any other status, including server errors, is read as complete and its body
-            // parsed as the result.
+            // state. Any other success is read as complete and its body parsed as the result; a
+            // failed status throws.
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
                 return new AppleSigninHandshakeResponse()
@@ -325,6 +323,7 @@ public class AuthenticationClient : IAuthenticationClient
             }
             else
             {
+                response.EnsureSuccessStatusCode();
                 var result = await response.Content.ReadFromJsonAsync<AppleSigninHandshakeResult>().ConfigureAwait(false);
                 return new AppleSigninHandshakeResponse()
                 {
@@ -421,7 +420,7 @@ public class AuthenticationClient : IAuthenticationClient
     /// </summary>
     private static string GenerateRandomDataInBase64UrlFormat(int length)
     {
-        var generator = new RNGCryptoServiceProvider();
+        using var generator = new RNGCryptoServiceProvider();
         byte[] randomBytes = new byte[length];
         generator.GetBytes(randomBytes);
 
