@@ -441,6 +441,10 @@ public class AuthenticationEventHandlers(
                                 ApiToken = authenticationResponse.Token.Token
                             }));
                     }
+                    else
+                    {
+                        Electron.IpcMain.Send(mainWindow, "authentication-login-sso-failed");
+                    }
                     
                 }
                 catch (Exception e)
@@ -806,9 +810,8 @@ public class AuthenticationEventHandlers(
 
         Guid codeChallengeId = await OpenGarrinexAccessGrant();
         
-        // The first check's result only decides whether the loop runs; "granted" and "body" are
-        // filled inside the loop, so a success on this first call returns with granted still
-        // false.
+        // "granted" and "body" are filled from the last check once polling ends, so a success on
+        // this first check counts as well.
         HttpResponseMessage response = await CheckGarrinexAccessGrant(codeChallengeId, cacheBuster);
         // Polls until the grant endpoint answers with a success or 401 status, or until 5 counted
         // minutes pass. elapsed grows by 500 ms per round while each round also waits 1 second
@@ -821,16 +824,17 @@ public class AuthenticationEventHandlers(
             cacheBuster++;
             response = await CheckGarrinexAccessGrant(codeChallengeId, cacheBuster);
 
-            if (response.IsSuccessStatusCode)
-            {
-                // The body is parsed only on success; a 401 leaves it null and sets granted to
-                // false, which the caller treats as a denial.
-                authResponse["body"] = JObject.Parse(await response.Content.ReadAsStringAsync());
-            }
-
-            authResponse["granted"] = response.IsSuccessStatusCode;
             elapsed = elapsed.Add(new TimeSpan(0,0,0,0,500));
         }
+
+        if (response.IsSuccessStatusCode)
+        {
+            // The body is parsed only on success; a 401 leaves it null and sets granted to
+            // false, which the caller treats as a denial.
+            authResponse["body"] = JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        authResponse["granted"] = response.IsSuccessStatusCode;
 
         return authResponse;
     }
