@@ -68,11 +68,15 @@ public class AuthenticationTests
     [Fact]
     public async Task TwoFactorAccountIsAskedForACodeThatTheNextSignInSends()
     {
-        var server = new Server(r => Json(HttpStatusCode.OK, """{"token":null,"needsOtpToken":true,"message":null}"""));
+        var server = new Server(r => r.RequestUri!.AbsolutePath.EndsWith("/request-2fa-token")
+            ? throw new HttpRequestException("connection refused")
+            : Json(HttpStatusCode.OK, """{"token":null,"needsOtpToken":true,"message":null}"""));
         var client = Client(server);
 
         var answer = await client.AuthenticateGarrinexAccountAsync("ben@example.test", "ben-password", "presession=1");
         await client.Authenticate2FAGarrinexAccountAsync("ben@example.test", "ben-password", "123456", "presession=2");
+        // A code request that cannot reach the server fails to the caller that awaits it.
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.RequestTwoFactorTokenAsync("ben@example.test"));
 
         Assert.True(answer!.NeedsOtpToken);
         Assert.Null(answer.Token);
@@ -144,17 +148,23 @@ public class AuthenticationTests
     public async Task SignUpPassesOnTheServerMessageAndSucceedsWithoutOne()
     {
         var taken = true;
+        var invalid = false;
         var server = new Server(r => taken
             ? Json(HttpStatusCode.OK, """{"message":"That e-mail or username is already taken."}""")
-            : Json(HttpStatusCode.OK, """{"id":103,"email":"cy@example.test","username":"cy"}"""));
+            : invalid
+                ? Json(HttpStatusCode.BadRequest, """{"title":"One or more validation errors occurred.","status":400}""")
+                : Json(HttpStatusCode.OK, """{"id":103,"email":"cy@example.test","username":"cy"}"""));
         var client = Client(server);
 
         var refused = await client.CreateNewUserAsync("cy@example.test", "cy-password", "ada", false, true);
         taken = false;
         var created = await client.CreateNewUserAsync("cy@example.test", "cy-password", "cy", false, true);
+        invalid = true;
 
         Assert.Equal("That e-mail or username is already taken.", refused!.Message);
         Assert.Null(created!.Message);
+        // A failed status with no message is no success.
+        Assert.Null(await client.CreateNewUserAsync("not-an-email", "cy-password", "cy", false, true));
         Assert.Equal(UrlBase + "users", server.Requests[1].Request.RequestUri!.ToString());
         Assert.Contains("\"username\":\"cy\"", server.Requests[1].Body);
     }

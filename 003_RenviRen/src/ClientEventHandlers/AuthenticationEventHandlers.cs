@@ -261,14 +261,14 @@ public class AuthenticationEventHandlers(
             });
 
             Electron.IpcMain.On("resend-2fa-code",
-                args =>
+                async args =>
                 {
                     try
                     {
                         var jsonArgs = args as JObject;
                         var authenticationRequest =
                             jsonArgs!.ToObject<GarrinexAuthenticationRequest>();
-                        authenticationClient.RequestTwoFactorTokenAsync(authenticationRequest.Email);
+                        await authenticationClient.RequestTwoFactorTokenAsync(authenticationRequest.Email);
                     }
                     catch (Exception e)
                     {
@@ -319,13 +319,13 @@ public class AuthenticationEventHandlers(
                         createUserRequest.Password, createUserRequest.Username, createUserRequest.TwoFactorEnabled,
                         createUserRequest.EmailOptIn);
                     var mainWindow = Electron.WindowManager.BrowserWindows.First();
-                    // A non-null Message means the server refused the signup; the message is
-                    // passed on so it can be shown.
-                    if (authenticationResponse.Message != null)
+                    // A null response (a failed status) or a non-null Message means the server
+                    // refused the signup; a message is passed on so it can be shown.
+                    if (authenticationResponse == null || authenticationResponse.Message != null)
                     {
                         logger.LogInformation("Doing Garrinex CreateNewUserAsync for user {username} failed with error {message} ",
-                            createUserRequest.Username, authenticationResponse.Message);
-                        Electron.IpcMain.Send(mainWindow, "create-new-user-failed", authenticationResponse.Message);
+                            createUserRequest.Username, authenticationResponse?.Message);
+                        Electron.IpcMain.Send(mainWindow, "create-new-user-failed", authenticationResponse?.Message ?? string.Empty);
                         return;
                     }
 
@@ -440,6 +440,10 @@ public class AuthenticationEventHandlers(
                                 Email = user.Email,
                                 ApiToken = authenticationResponse.Token.Token
                             }));
+                    }
+                    else
+                    {
+                        Electron.IpcMain.Send(mainWindow, "authentication-login-sso-failed");
                     }
                     
                 }
@@ -806,9 +810,8 @@ public class AuthenticationEventHandlers(
 
         Guid codeChallengeId = await OpenGarrinexAccessGrant();
         
-        // The first check's result only decides whether the loop runs; "granted" and "body" are
-        // filled inside the loop, so a success on this first call returns with granted still
-        // false.
+        // "granted" and "body" are filled from the last check once polling ends, so a success on
+        // this first check counts as well.
         HttpResponseMessage response = await CheckGarrinexAccessGrant(codeChallengeId, cacheBuster);
         // Polls until the grant endpoint answers with a success or 401 status, or until 5 counted
         // minutes pass. elapsed grows by 500 ms per round while each round also waits 1 second
@@ -821,16 +824,17 @@ public class AuthenticationEventHandlers(
             cacheBuster++;
             response = await CheckGarrinexAccessGrant(codeChallengeId, cacheBuster);
 
-            if (response.IsSuccessStatusCode)
-            {
-                // The body is parsed only on success; a 401 leaves it null and sets granted to
-                // false, which the caller treats as a denial.
-                authResponse["body"] = JObject.Parse(await response.Content.ReadAsStringAsync());
-            }
-
-            authResponse["granted"] = response.IsSuccessStatusCode;
             elapsed = elapsed.Add(new TimeSpan(0,0,0,0,500));
         }
+
+        if (response.IsSuccessStatusCode)
+        {
+            // The body is parsed only on success; a 401 leaves it null and sets granted to
+            // false, which the caller treats as a denial.
+            authResponse["body"] = JObject.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        authResponse["granted"] = response.IsSuccessStatusCode;
 
         return authResponse;
     }
