@@ -64,6 +64,7 @@ public class BulkUploadTests : IDisposable
         Touch("cube.stl"); Touch("new.stl"); Touch("Car/body.stl");
         WriteCsv(9, "cube.stl,cube.stl,Older,,,,");
         WriteCsv(10, "cube.stl,cube.stl,Cube One,Kept,red:small,Art/All,Art/Other", "Car/body.stl,Car,Body,,,,", "gone.stl,gone.stl,Gone,,,,");
+        File.WriteAllText(Path.Join(_dir, "GarrinexBulkUpload-v10 - Copy.csv"), ""); // a copy is no version
 
         Assert.Equal($"{Path.DirectorySeparatorChar}GarrinexBulkUpload-v11.csv", _service.GenerateCsv(_settings));
 

@@ -173,13 +173,14 @@ public class BulkUploadCatalogueEventHandlers
                     try {
                         List<string> csvsInDirectory = _fileSystem.Directory
                             .EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly)
+                            .Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _))
                             .ToList();
 
                         //grab csv with highest number since they increase
                         int highestCsvNumber = 0;
                         // Takes the version number between the prefix and the last ".csv"; for
                         // "GarrinexBulkUpload-v12.csv" it reads 12. A name whose middle is not an
-                        // integer makes int.Parse throw, which lands in the outer catch.
+                        // integer, such as a renamed copy, was left out of the list above.
                         foreach (var csv in csvsInDirectory) {
                             var csvVersionIndexStart = csv.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                             var csvVersionIndexEnd = csv.LastIndexOf(".csv");

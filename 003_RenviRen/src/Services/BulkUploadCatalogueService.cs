@@ -231,7 +231,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
     {
         ShowLogMessage("Generating CSV...");
 
-        List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).ToList();
+        List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _)).ToList();
 
         bool noPreviousCsv = !files.Any();
 
@@ -243,9 +243,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         {
             foreach (string file in files)
             {
-                // The version is the text between the last "GarrinexBulkUpload-v" prefix match and
+                // The version is the text between the first "GarrinexBulkUpload-v" prefix match and
                 // the last ".csv". "GarrinexBulkUpload-v12.csv" gives 12. A name such as
-                // "GarrinexBulkUpload-vX.csv" makes int.Parse throw and aborts CSV generation.
+                // "GarrinexBulkUpload-vX.csv" was left out of the list above, as it is no version.
                 int startStringIndex = file.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                 int endStringIndex = file.LastIndexOf(".csv");
                 string result = file[startStringIndex..endStringIndex];
@@ -408,7 +408,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
 
 
 
-            List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).ToList();
+            List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _)).ToList();
 
             if (!files.Any())
             {
