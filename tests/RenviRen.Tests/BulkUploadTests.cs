@@ -119,6 +119,20 @@ public class BulkUploadTests : IDisposable
         Assert.Equal(false, _timer.Args("set_Enabled").Last()[0]); // checked once per start
     }
 
+    [Fact]
+    public void ResumeCheckThatQueuesNothingEnablesTheUploadButtonAgainAndSkipsUnnumberedCsvs()
+    {
+        _service.StartAsync(default);
+        var check = (ElapsedEventHandler)_timer.Args("add_Elapsed").Single()[0]!;
+        check(null, null!); // no CSV
+        File.WriteAllText(Path.Join(_dir, "GarrinexBulkUpload-vX.csv"), "");
+        WriteCsv(1, "a.stl,a.stl,A,,,,");
+        check(null, null!); // no rows to resume
+
+        Assert.Single(_resume.Args("GetBulkUploadResume"));
+        Assert.Equal(2, _sync.Args("EnableUploadButton").Count());
+    }
+
     private string Touch(string relativePath)
     {
         var path = Path.Join(_dir, relativePath);

@@ -386,9 +386,8 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         try
         {
             _logger.LogTrace("Beginning CheckForResumeOnStart for bulk uploader");
-            // The upload button stays disabled on every path except the one that queues nothing.
-            // The early returns and the catch blocks leave it disabled, so the button depends on
-            // FileSyncService re-enabling it.
+            // The upload button is disabled for the check and enabled again in the finally block,
+            // which leaves it disabled while models are queued or being uploaded.
             _fileSyncService.DisableUploadButton();
             User? user = _userRepository.GetCurrentUser();
 
@@ -545,10 +544,11 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         finally
         {
-            // Disabling the timer here makes the resume check a one-shot: the first tick,
-            // successful or failed, stops further ticks. This also holds on the early returns for
-            // no user, no directory or no CSV, so a user who logs in or sets a directory later
-            // gets no resume check until the service is started again.
+            _fileSyncService.EnableUploadButton();
+            // The resume check is a one-shot: the first tick, successful or failed, is the only
+            // one. This also holds on the early returns for no user, no directory or no CSV, so a
+            // user who logs in or sets a directory later gets no resume check until the service
+            // is started again.
             await StopAsync(new CancellationToken(true));
         }
 
