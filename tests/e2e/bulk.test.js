@@ -120,6 +120,12 @@ test('resume: rows queued but not uploaded when the app stopped are uploaded aft
 test('a CSV held by another program, or one that cannot be parsed, answers the code\'s error text', async () => {
   const dir = await bulkFolder('bulk-errors', { 'err.stl': 'solid err\n' });
   await generate();
+  // An upload queued while paused keeps its CSV rows when a later press cannot read the CSV.
+  run.host.send('pause-button-pressed');
+  await run.host.waitFor('pause-successful', undefined, 30000);
+  const ended = logged('Ending bulk upload');
+  run.host.send('bulk-upload-press-bulk-upload');
+  await until(() => logged('Ending bulk upload') > ended);
   // flock holds an exclusive lock on the CSV, as a program keeping it open would on Windows.
   const lock = spawn('flock', ['-F', '-x', csvPath(dir, 1), 'sh', '-c', 'echo locked; exec sleep 120'], { stdio: ['ignore', 'pipe', 'ignore'] });
   try {
@@ -130,6 +136,11 @@ test('a CSV held by another program, or one that cannot be parsed, answers the c
     run.host.send('bulk-upload-press-bulk-upload');
     assert.deepStrictEqual(await run.host.waitFor('bulk-upload-update-error-message', undefined, 30000), [locked]);
   } finally { process.kill(lock.pid, 'SIGKILL'); }
+  const mark = run.host.messages.length;
+  run.host.send('unpause-button-pressed');
+  const uploading = await until(() => texts(mark, 'bulk-upload-update-log-message').filter((t) => /^Uploading/.test(t)).join(), 60000);
+  assert.strictEqual(uploading, 'Uploading 1 models: err.stl...');
+  await until(() => model('err.stl'), 60000);
   fillCsv(csvPath(dir, 1), { 'err.stl': { Description: 'a "quote" in an unquoted field' } });
   run.host.send('bulk-upload-press-bulk-upload');
   assert.deepStrictEqual(await run.host.waitFor('bulk-upload-update-error-message', undefined, 30000), ['Unexpected error while parsing CSV for bulk uploading.']);

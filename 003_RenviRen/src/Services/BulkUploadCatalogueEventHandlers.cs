@@ -151,19 +151,21 @@ public class BulkUploadCatalogueEventHandlers
             {
                 _logger.LogTrace("Pressed bulk upload button");
                 
-                // The button is disabled before the user checks, and on those early returns it is
-                // not enabled again.
+                // The button is disabled before the user checks, and every path that queues
+                // nothing enables it again.
                 _fileSyncService.DisableUploadButton();
 
                 User user = _userRepository.GetCurrentUser();
                 if (user == null) {
                     _logger.LogTrace("No user is logged in to bulk upload, skipping");
+                    _fileSyncService.EnableUploadButton();
                     return;
                 }
 
                 UserSettings userSettings = _userSettingsRepository.GetUserSettings(user);
                 if (string.IsNullOrEmpty(userSettings?.BulkUploadDirectory)) {
                     _logger.LogTrace("User does not have a bulk upload directory configured, skipping");
+                    _fileSyncService.EnableUploadButton();
                     return;
                 }
                 try {
@@ -232,6 +234,8 @@ public class BulkUploadCatalogueEventHandlers
                     } catch (IOException) {
                         _bulkUploadCatalogueService.ShowLogMessage(string.Empty);
                         _bulkUploadCatalogueService.ShowErrorMessage("There was an error accessing the CSV. Please close other programs accessing it.");
+                        _fileSyncService.EnableUploadButton();
+                        return;
                     } catch (Exception ex) {
                         _logger.LogError(ex, "Unexpected error while parsing csv for bulk uploading");
                         _bulkUploadCatalogueService.ShowLogMessage(string.Empty);
@@ -244,6 +248,7 @@ public class BulkUploadCatalogueEventHandlers
                     await _bulkUploadCatalogueService.UploadAndCreateModel(bulkUploadCsvs, user, userSettings);
                 } catch (Exception ex) {
                     _logger.LogError(ex, "Unexpected error while bulk uploading");
+                    _fileSyncService.EnableUploadButton();
                 } finally {
                     _logger.LogInformation("Ending bulk upload");
                 }
