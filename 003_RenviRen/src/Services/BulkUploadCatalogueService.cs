@@ -71,10 +71,10 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         try
         {
             _logger.LogTrace("Check if the bulk uploader needs to resume");
-            // The timer waits 10 seconds after start, which gives the Electron window time to
+            // The timer fires once, 10 seconds after start, which gives the Electron window time to
             // exist before IPC messages are sent.
             _timer.Interval = 10000; // 10 seconds
-            _timer.AutoReset = true;
+            _timer.AutoReset = false;
             // The handler is async void in effect, so an exception escaping CheckForResumeOnStart
             // would be unobserved. CheckForResumeOnStart catches everything and returns normally
             // for that reason.
