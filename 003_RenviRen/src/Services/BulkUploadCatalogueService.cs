@@ -288,10 +288,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
             }
             catch { continue; }
 
-            // This assumes the configured directory has no trailing separator and matches the
-            // enumerated prefix exactly. Otherwise the full path survives as the "relative" path.
-            // Replace also strips any later repeat of the prefix inside the path.
-            string relativeFilePath = file.Replace($"{userSettings.BulkUploadDirectory}{Path.DirectorySeparatorChar}", string.Empty);
+            string relativeFilePath = Path.GetRelativePath(userSettings.BulkUploadDirectory, file);
             Dictionary<string, string> segments = new();
             string[] splitPath = relativeFilePath.Split(Path.DirectorySeparatorChar);
 
