@@ -64,6 +64,7 @@ public class BulkUploadTests : IDisposable
         Touch("cube.stl"); Touch("new.stl"); Touch("Car/body.stl");
         WriteCsv(9, "cube.stl,cube.stl,Older,,,,");
         WriteCsv(10, "cube.stl,cube.stl,Cube One,Kept,red:small,Art/All,Art/Other", "Car/body.stl,Car,Body,,,,", "gone.stl,gone.stl,Gone,,,,");
+        File.WriteAllText(Path.Join(_dir, "GarrinexBulkUpload-v10 - Copy.csv"), ""); // a copy is no version
 
         Assert.Equal($"{Path.DirectorySeparatorChar}GarrinexBulkUpload-v11.csv", _service.GenerateCsv(_settings));
 
@@ -116,6 +117,20 @@ public class BulkUploadTests : IDisposable
         Assert.Equal([gone], _resume.Args("Delete").Select(x => ((BulkUploadResume)x[0]!).FilePath));
         Assert.Equal([a], _sync.Args("AddModelToBeSynced").Select(x => x[0]));
         Assert.Equal(false, _timer.Args("set_Enabled").Last()[0]); // checked once per start
+    }
+
+    [Fact]
+    public void ResumeCheckThatQueuesNothingEnablesTheUploadButtonAgainAndSkipsUnnumberedCsvs()
+    {
+        _service.StartAsync(default);
+        var check = (ElapsedEventHandler)_timer.Args("add_Elapsed").Single()[0]!;
+        check(null, null!); // no CSV
+        File.WriteAllText(Path.Join(_dir, "GarrinexBulkUpload-vX.csv"), "");
+        WriteCsv(1, "a.stl,a.stl,A,,,,");
+        check(null, null!); // no rows to resume
+
+        Assert.Single(_resume.Args("GetBulkUploadResume"));
+        Assert.Equal(2, _sync.Args("EnableUploadButton").Count());
     }
 
     private string Touch(string relativePath)

@@ -151,19 +151,21 @@ public class BulkUploadCatalogueEventHandlers
             {
                 _logger.LogTrace("Pressed bulk upload button");
                 
-                // The button is disabled before the user checks, and on those early returns it is
-                // not enabled again.
+                // The button is disabled before the user checks, and every path that queues
+                // nothing enables it again.
                 _fileSyncService.DisableUploadButton();
 
                 User user = _userRepository.GetCurrentUser();
                 if (user == null) {
                     _logger.LogTrace("No user is logged in to bulk upload, skipping");
+                    _fileSyncService.EnableUploadButton();
                     return;
                 }
 
                 UserSettings userSettings = _userSettingsRepository.GetUserSettings(user);
                 if (string.IsNullOrEmpty(userSettings?.BulkUploadDirectory)) {
                     _logger.LogTrace("User does not have a bulk upload directory configured, skipping");
+                    _fileSyncService.EnableUploadButton();
                     return;
                 }
                 try {
@@ -173,13 +175,14 @@ public class BulkUploadCatalogueEventHandlers
                     try {
                         List<string> csvsInDirectory = _fileSystem.Directory
                             .EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly)
+                            .Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _))
                             .ToList();
 
                         //grab csv with highest number since they increase
                         int highestCsvNumber = 0;
                         // Takes the version number between the prefix and the last ".csv"; for
                         // "GarrinexBulkUpload-v12.csv" it reads 12. A name whose middle is not an
-                        // integer makes int.Parse throw, which lands in the outer catch.
+                        // integer, such as a renamed copy, was left out of the list above.
                         foreach (var csv in csvsInDirectory) {
                             var csvVersionIndexStart = csv.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                             var csvVersionIndexEnd = csv.LastIndexOf(".csv");
@@ -231,6 +234,8 @@ public class BulkUploadCatalogueEventHandlers
                     } catch (IOException) {
                         _bulkUploadCatalogueService.ShowLogMessage(string.Empty);
                         _bulkUploadCatalogueService.ShowErrorMessage("There was an error accessing the CSV. Please close other programs accessing it.");
+                        _fileSyncService.EnableUploadButton();
+                        return;
                     } catch (Exception ex) {
                         _logger.LogError(ex, "Unexpected error while parsing csv for bulk uploading");
                         _bulkUploadCatalogueService.ShowLogMessage(string.Empty);
@@ -243,6 +248,7 @@ public class BulkUploadCatalogueEventHandlers
                     await _bulkUploadCatalogueService.UploadAndCreateModel(bulkUploadCsvs, user, userSettings);
                 } catch (Exception ex) {
                     _logger.LogError(ex, "Unexpected error while bulk uploading");
+                    _fileSyncService.EnableUploadButton();
                 } finally {
                     _logger.LogInformation("Ending bulk upload");
                 }

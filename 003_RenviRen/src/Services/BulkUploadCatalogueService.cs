@@ -71,10 +71,10 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         try
         {
             _logger.LogTrace("Check if the bulk uploader needs to resume");
-            // The timer waits 10 seconds after start, which gives the Electron window time to
+            // The timer fires once, 10 seconds after start, which gives the Electron window time to
             // exist before IPC messages are sent.
             _timer.Interval = 10000; // 10 seconds
-            _timer.AutoReset = true;
+            _timer.AutoReset = false;
             // The handler is async void in effect, so an exception escaping CheckForResumeOnStart
             // would be unobserved. CheckForResumeOnStart catches everything and returns normally
             // for that reason.
@@ -231,7 +231,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
     {
         ShowLogMessage("Generating CSV...");
 
-        List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).ToList();
+        List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _)).ToList();
 
         bool noPreviousCsv = !files.Any();
 
@@ -243,9 +243,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         {
             foreach (string file in files)
             {
-                // The version is the text between the last "GarrinexBulkUpload-v" prefix match and
+                // The version is the text between the first "GarrinexBulkUpload-v" prefix match and
                 // the last ".csv". "GarrinexBulkUpload-v12.csv" gives 12. A name such as
-                // "GarrinexBulkUpload-vX.csv" makes int.Parse throw and aborts CSV generation.
+                // "GarrinexBulkUpload-vX.csv" was left out of the list above, as it is no version.
                 int startStringIndex = file.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                 int endStringIndex = file.LastIndexOf(".csv");
                 string result = file[startStringIndex..endStringIndex];
@@ -288,10 +288,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
             }
             catch { continue; }
 
-            // This assumes the configured directory has no trailing separator and matches the
-            // enumerated prefix exactly. Otherwise the full path survives as the "relative" path.
-            // Replace also strips any later repeat of the prefix inside the path.
-            string relativeFilePath = file.Replace($"{userSettings.BulkUploadDirectory}{Path.DirectorySeparatorChar}", string.Empty);
+            string relativeFilePath = Path.GetRelativePath(userSettings.BulkUploadDirectory, file);
             Dictionary<string, string> segments = new();
             string[] splitPath = relativeFilePath.Split(Path.DirectorySeparatorChar);
 
@@ -386,9 +383,8 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         try
         {
             _logger.LogTrace("Beginning CheckForResumeOnStart for bulk uploader");
-            // The upload button stays disabled on every path except the one that queues nothing.
-            // The early returns and the catch blocks leave it disabled, so the button depends on
-            // FileSyncService re-enabling it.
+            // The upload button is disabled for the check and enabled again in the finally block,
+            // which leaves it disabled while models are queued or being uploaded.
             _fileSyncService.DisableUploadButton();
             User? user = _userRepository.GetCurrentUser();
 
@@ -408,7 +404,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
 
 
 
-            List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).ToList();
+            List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _)).ToList();
 
             if (!files.Any())
             {
@@ -545,10 +541,11 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         finally
         {
-            // Disabling the timer here makes the resume check a one-shot: the first tick,
-            // successful or failed, stops further ticks. This also holds on the early returns for
-            // no user, no directory or no CSV, so a user who logs in or sets a directory later
-            // gets no resume check until the service is started again.
+            _fileSyncService.EnableUploadButton();
+            // The resume check is a one-shot: the first tick, successful or failed, is the only
+            // one. This also holds on the early returns for no user, no directory or no CSV, so a
+            // user who logs in or sets a directory later gets no resume check until the service
+            // is started again.
             await StopAsync(new CancellationToken(true));
         }
 
