@@ -175,7 +175,7 @@ public class BulkUploadCatalogueEventHandlers
                     try {
                         List<string> csvsInDirectory = _fileSystem.Directory
                             .EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly)
-                            .Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _))
+                            .Where(BulkUploadCatalogueService.IsVersionedCsv)
                             .ToList();
 
                         //grab csv with highest number since they increase

@@ -227,11 +227,18 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         return result.FirstOrDefault();
     }
 
+    /// <summary>
+    /// A CSV counts as a catalogue version only when a whole number follows the
+    /// "GarrinexBulkUpload-v" prefix; a renamed copy such as "GarrinexBulkUpload-v3 - Copy.csv" does not.
+    /// </summary>
+    public static bool IsVersionedCsv(string path) =>
+        int.TryParse(Path.GetFileNameWithoutExtension(path)["GarrinexBulkUpload-v".Length..], out _);
+
     public string GenerateCsv(UserSettings userSettings)
     {
         ShowLogMessage("Generating CSV...");
 
-        List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _)).ToList();
+        List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(IsVersionedCsv).ToList();
 
         bool noPreviousCsv = !files.Any();
 
@@ -404,7 +411,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
 
 
 
-            List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(f => int.TryParse(Path.GetFileNameWithoutExtension(f)["GarrinexBulkUpload-v".Length..], out _)).ToList();
+            List<string> files = _fileSystem.Directory.EnumerateFileSystemEntries(userSettings.BulkUploadDirectory, "GarrinexBulkUpload-v*.csv", SearchOption.TopDirectoryOnly).Where(IsVersionedCsv).ToList();
 
             if (!files.Any())
             {
