@@ -6,7 +6,6 @@ using Common.EventChannels;
 
 public class DownloadSavedModelsConfigurationModel
 {
-    public DownloadSavedModelsConfigurationModel() {}
     /// <summary>
     /// Stays 0 when unset, which would mean retrying with no wait.
     /// </summary>
@@ -17,9 +16,6 @@ namespace Common.Configuration
 {
     public class ApiConfigurationModel
     {
-        public ApiConfigurationModel()
-        {
-        }
         public string UrlBase { get; set; }
         public string SyncHeaderVersion { get; set; }
         public string EventsUrl { get; set; }
@@ -27,17 +23,11 @@ namespace Common.Configuration
 
     public class AppOptionsConfigurationModel
     {
-        public AppOptionsConfigurationModel()
-        {
-        }
         public bool IsDebugModeEnabled { get; set; }
     }
 
     public class AutoUpdateConfigurationModel
     {
-        public AutoUpdateConfigurationModel()
-        {
-        }
         public bool Enabled { get; set; }
         /// <summary>
         /// Minutes; read together with Enabled.
@@ -47,25 +37,16 @@ namespace Common.Configuration
 
     public class DatabaseConfiguration
     {
-        public DatabaseConfiguration()
-        {
-        }
         public string DatabaseFileFullPath { get; set; }
     }
 
     public class DeviceIdConfigurationModel
     {
-        public DeviceIdConfigurationModel()
-        {
-        }
         public string DeviceId { get; set; }
     }
 
     public class FeatureFlagConfigurationModel
     {
-        public FeatureFlagConfigurationModel()
-        {
-        }
         public bool AutoLoginEnabled { get; set; }
         public bool AutoConfigurationEnabled { get; set; }
         public bool V2VersioningEndpoint { get; set; }
@@ -76,9 +57,6 @@ namespace Common.Configuration
 
     public class FileChangeDetectionConfigurationModel
     {
-        public FileChangeDetectionConfigurationModel()
-        {
-        }
         /// <summary>
         /// Both intervals are in milliseconds and stay 0 when unset, so a timer built from them
         /// would have no delay.
@@ -89,9 +67,6 @@ namespace Common.Configuration
 
     public class FileSyncConfigurationModel
     {
-        public FileSyncConfigurationModel()
-        {
-        }
         public int QuietPeriodInSeconds { get; set; }
         /// <summary>
         /// Defaults to 300 seconds (five minutes) when the settings source gives no value;
@@ -102,25 +77,16 @@ namespace Common.Configuration
 
     public class FirstRunInformation
     {
-        public FirstRunInformation()
-        {
-        }
         public bool IsFirstRun { get; set; }
     }
 
     public class LogDirectoryConfigurationModel
     {
-        public LogDirectoryConfigurationModel()
-        {
-        }
         public string LogDirectory { get; set; }
     }
 
     public class SerilogConfigurationModel
     {
-        public SerilogConfigurationModel()
-        {
-        }
         public string MinimumLevel { get; set; }
         public string LogDirectory { get; set; }
         public string LogFileName { get; set; }
@@ -132,17 +98,11 @@ namespace Common.Configuration
 
     public class SiteConfigurationModel
     {
-        public SiteConfigurationModel()
-        {
-        }
         public string UrlBase { get; set; }
     }
 
     public class SSOConfigurationModel
     {
-        public SSOConfigurationModel()
-        {
-        }
         public string FacebookRedirectUrl { get; set; }
         public string AppleClientId { get; set; }
     }
