@@ -1,19 +1,13 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
-using Common.Configuration;
-using Common.EventChannels;
-
-public class DownloadSavedModelsConfigurationModel
-{
-    /// <summary>
-    /// Stays 0 when unset, which would mean retrying with no wait.
-    /// </summary>
-    public int TimeBetweenRetriesInMilliseconds { get; set; }
-}
-
 namespace Common.Configuration
 {
+    public class DownloadSavedModelsConfigurationModel
+    {
+        /// <summary>
+        /// Stays 0 when unset, which would mean retrying with no wait.
+        /// </summary>
+        public int TimeBetweenRetriesInMilliseconds { get; set; }
+    }
+
     public class ApiConfigurationModel
     {
         public string UrlBase { get; set; }

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.IO.Abstractions;
 using System.Timers;
+using Common.Configuration;
 using TortaRia.SavedModels;
 using RenviRen.Wrappers;
 using EvvoVex.Repositories;
