@@ -134,17 +134,17 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             _logger.LogInformation("Blender model is being created, sending all image files as reference files");
             // The extension test is case-sensitive, so ".JPG" or ".PNG" files are not picked up
             // here.
-            var tempFileToSync = filesToSync.Where(x => x.FilePath.EndsWith(".jpg") || x.FilePath.EndsWith(".png")).ToList();
-            if (tempFileToSync.Count > 0)
+            var imageFilesToSync = filesToSync.Where(x => x.FilePath.EndsWith(".jpg") || x.FilePath.EndsWith(".png")).ToList();
+            if (imageFilesToSync.Count > 0)
             {
-                foreach (var placeholder in tempFileToSync)
+                foreach (var imageFile in imageFilesToSync)
                 {
-                    placeholder.FileType = FileType.Reference;
+                    imageFile.FileType = FileType.Reference;
                 }
                 // All attachments are cleared, not only the images, so a Blender model carries no
                 // attachments in the create request.
                 modelInfo.Attachments.Clear();
-                var weirdAttachments = await UploadReferenceFiles(tempFileToSync.Select(x => new FileToSyncWithModelMetadata()
+                var weirdAttachments = await UploadReferenceFiles(imageFilesToSync.Select(x => new FileToSyncWithModelMetadata()
                 {
                     FileToSync        = x,
                     IsPublic          = isPublic,
@@ -162,8 +162,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             foreach (var fileName in geoFilenames)
             {
                 // This makes one validation call per part, so N parts cost N extra round-trips.
-                var temp = await _fileUploadClient.ValidateFilesAsync(currentUser.ApiToken, new List<string>(1) {fileName});
-                validationResponseAllPartsInCollection.Add(temp[0]);
+                var partValidationResponse = await _fileUploadClient.ValidateFilesAsync(currentUser.ApiToken, new List<string>(1) {fileName});
+                validationResponseAllPartsInCollection.Add(partValidationResponse[0]);
             }
 
             var listAllDependencies = new List<string>();
@@ -182,8 +182,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 // Only the last "/" segment of a dependency path is used. For example,
                 // "tex/wood.png" gives "wood.png", and the first local file whose path ends with
                 // that name wins.
-                var fileName = missingDependency.Split("/");
-                var trueName = fileName[fileName.Length - 1];
+                var pathSegments = missingDependency.Split("/");
+                var trueName = pathSegments[pathSegments.Length - 1];
                 var file     = filesToSync.FirstOrDefault(n => n.FilePath.EndsWith(trueName));
                 // A reference file was already uploaded with the model's files.
                 if (file != null && file.FileType != FileType.Reference)
@@ -229,8 +229,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 var fileList = new List<FileToSync>();
                 foreach (string missingDependency in validationResponse[0].MissingDependencies)
                 {
-                    var fileName = missingDependency.Split("/");
-                    var trueName = fileName[fileName.Length - 1];
+                    var pathSegments = missingDependency.Split("/");
+                    var trueName = pathSegments[pathSegments.Length - 1];
                     var file     = filesToSync.FirstOrDefault(n => n.FilePath.EndsWith(trueName));
                     if (file != null && file.FileType != FileType.Reference)
                     {
@@ -288,8 +288,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 {
                     // Assembly descriptions are split on "\" here, whereas dependency paths above
                     // are split on "/".
-                    var fileName = item.Filename.Split("\\");
-                    var trueName = fileName[fileName.Length - 1];
+                    var pathSegments = item.Filename.Split("\\");
+                    var trueName = pathSegments[pathSegments.Length - 1];
                     // The match is an exact filename match. Crawl entries with no uploaded part
                     // are dropped, and so are uploaded parts that never appear in the crawl.
                     var part     = partsList.Find(e => e.Filename == trueName);

@@ -101,10 +101,10 @@ namespace RenviRen.Services
             {
                 _logger.LogTrace("Verifying Garrinex cloud connection");
                 var events = new List<JObject>();
-                var userPass = _userRepository.GetCurrentUser();
+                var currentUser = _userRepository.GetCurrentUser();
 
                 // If user is logged in, also send a desktop tether event
-                if (userPass?.ApiToken != null)
+                if (currentUser?.ApiToken != null)
                 {
                     events.Add(CreateTetherEvent(syncing));
                 }
@@ -145,14 +145,14 @@ namespace RenviRen.Services
             {
                 _logger.LogTrace("Beginning PollAssetGroupAsync");
 
-                TimeSpan getMatchSleepDurationProvider(int _) => TimeSpan.FromSeconds(5);
+                TimeSpan sleepDurationProvider(int _) => TimeSpan.FromSeconds(5);
 
                 // Polly retries whenever the delegate returns false, waiting a fixed 5 seconds
                 // each time with no limit; only an exception thrown by the delegate ends the loop
                 // without a completed status.
                 var retryForeverUntilSuccessfulPolicy = Policy
                     .HandleResult<bool>(r => !r)
-                    .WaitAndRetryForeverAsync(getMatchSleepDurationProvider);
+                    .WaitAndRetryForeverAsync(sleepDurationProvider);
 
                 var badStatusCounter = 0;
 
@@ -166,14 +166,14 @@ namespace RenviRen.Services
 
                     try
                     {
-                        var getMatchesResponse = await _garrinexClient.GetAssetGenerationStatusAsync(token, assetGroupId);
+                        var assetGenerationStatus = await _garrinexClient.GetAssetGenerationStatusAsync(token, assetGroupId);
 
                         _logger.LogTrace("Asset status for asset group assetGroupId: {groupId:l}", assetGroupId);
 
                         badStatusCounter = 0;
                         // A reply that is not yet Complete returns false, which keeps polling;
                         // only a completed status ends the loop with true.
-                        return getMatchesResponse.Status == AssetGenerationCheckStatus.Complete;
+                        return assetGenerationStatus.Status == AssetGenerationCheckStatus.Complete;
                     }
                     catch (Exception e)
                     {
@@ -207,18 +207,18 @@ namespace RenviRen.Services
             }
         }
 
-        private FileToSync CreateFileToSync(string p)
+        private FileToSync CreateFileToSync(string path)
         {
             // The file is read once, and the hash, Base64 hash and stored contents all come from
             // the same bytes.
-            var contents = _fileHelpers.ReadAllBytesNoLock(p);
+            var contents = _fileHelpers.ReadAllBytesNoLock(path);
             var ftsync = new FileToSync
             {
-                FilePath = p,
+                FilePath = path,
                 Contents = contents,
                 Hash = FileHelpers.ComputeFileHash(contents),
                 Base64FileHash = Convert.ToBase64String(FileHelpers.ComputeFileHashBytes(contents)),
-                FileType = _supportedFileTypeHelpers.GetFileType(p),
+                FileType = _supportedFileTypeHelpers.GetFileType(path),
             };
             return ftsync;
         }

@@ -54,11 +54,11 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
             isBulk = true;
             bulkUploadModelName = currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.ModelName).FirstOrDefault();
             bulkUploadDescription = currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Description).FirstOrDefault();
-            if (currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Tags).FirstOrDefault() is { } s)
+            if (currentCsv.Where(c => c.FilePath.Equals(modelPathData.ModelFileSystemEntityPath, StringComparison.InvariantCultureIgnoreCase)).Select(c => c.Tags).FirstOrDefault() is { } csvTags)
             {
                 // Tags in the CSV are colon-separated, so "a:b:c" gives three tags. An empty tag
                 // cell gives no tags.
-                var tags = s.Split(":", StringSplitOptions.RemoveEmptyEntries);
+                var tags = csvTags.Split(":", StringSplitOptions.RemoveEmptyEntries);
                 bulkUploadTags = new List<string>(tags.Length);
                 bulkUploadTags.AddRange(tags);
             }
@@ -192,13 +192,13 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
 
                     // For Blender models, every ineligible file is retyped as a reference file, so
                     // it takes part in validation and in the reference-file versioning path.
-                    var ImageFilesToSync = filesToSync.Where(f => f.EligableForGarrinex == false).ToList();
-                    foreach (var image in ImageFilesToSync)
+                    var imageFilesToSync = filesToSync.Where(f => f.EligableForGarrinex == false).ToList();
+                    foreach (var image in imageFilesToSync)
                     {
                         image.FileType = FileType.Reference;
                     }
 
-                    referenceFilesSyncedDuringModelVersioning.AddRange(ImageFilesToSync);
+                    referenceFilesSyncedDuringModelVersioning.AddRange(imageFilesToSync);
                 }
                 _logger.LogInformation("Files sent to validateFiles: {files}", geoFilenames);
                 validationResponse = await _fileUploadClient.ValidateFilesAsync(currentUser.ApiToken, geoFilenames);
@@ -270,7 +270,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
 
                         var subAssemblies = new List<ModelDescriptionEntry>();
                         CrawlSubs(subAssemblies, validationResponse[0].ModelDescription);
-                        var newList = new List<CreateGarrinexModelPart>();
+                        var subAssemblyParts = new List<CreateGarrinexModelPart>();
                         foreach (var subAssembly in subAssemblies)
                         {
                             // Sub-assembly filenames use backslash separators. Only the last
@@ -295,7 +295,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                                     Size = matchingPart.Size
                                 };
 
-                                newList.Add(part);
+                                subAssemblyParts.Add(part);
                             }
                         }
 
@@ -304,7 +304,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                         // OrderByDescending on a bool puts the top-level model's part first while
                         // keeping the others in their existing order. That matters because the
                         // version message below uses the first part's name.
-                        correctlyOrderedPartsList.AddRange(newList.OrderByDescending(x => x.Filename == filenameOfTopLevelModel));
+                        correctlyOrderedPartsList.AddRange(subAssemblyParts.OrderByDescending(x => x.Filename == filenameOfTopLevelModel));
                         partsList = correctlyOrderedPartsList;
                     }
                     else
@@ -333,8 +333,8 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 {
                     // Single throws unless exactly one part file is present, which the single-part
                     // path expects.
-                    var ftoSync = filesToSync.Single(f => f.FileType == FileType.Geo);
-                    _fileSyncAnalyticsService.RecordSinglePartModelVersionStarting(garrinexModel.Id, isPublic, ftoSync.Contents.Length, modelName, _fileSystem.Path.GetRelativePath(isBulk? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), _fileSystem.Path.GetExtension(ftoSync.FilePath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Image), filesToSync.Count(f => f.FileType ==  FileType.Reference), modelPathData.IsModelPathADirectory);
+                    var singlePartFileToSync = filesToSync.Single(f => f.FileType == FileType.Geo);
+                    _fileSyncAnalyticsService.RecordSinglePartModelVersionStarting(garrinexModel.Id, isPublic, singlePartFileToSync.Contents.Length, modelName, _fileSystem.Path.GetRelativePath(isBulk? currentUserSettings.BulkUploadDirectory : isPublic ? currentUserSettings.PublicSyncDirectory : currentUserSettings.PrivateSyncDirectory, modelPathData.ModelFileSystemEntityPath), _fileSystem.Path.GetExtension(singlePartFileToSync.FilePath), filesToSync.Count(f => f.FileType ==  FileType.Geo), filesToSync.Count(f => f.FileType ==  FileType.Image), filesToSync.Count(f => f.FileType ==  FileType.Reference), modelPathData.IsModelPathADirectory);
                 }
                 if (referenceFilesContainsIneligibleFiles)
                 {
@@ -443,10 +443,10 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     
                 var newModelFilenames = filesToSync.Select(a => _fileSystem.Path.GetFileName(a.FilePath)).ToList();
                     
-                foreach (var valueTuple in previousVersionFileList)
+                foreach (var previousFile in previousVersionFileList)
                 {
-                    var fileName = valueTuple.Filename;
-                    var phyndexerId = valueTuple.PhyndexerId;
+                    var fileName = previousFile.Filename;
+                    var phyndexerId = previousFile.PhyndexerId;
                     var justFilename = _fileSystem.Path.GetFileName(fileName);
 
                     // A previous file with no local file of the same name becomes a delete
@@ -487,10 +487,10 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                 {
                     var prevParts = new List<GetModelParts>();
                     GetChildparts(prevParts, garrinexModel.Parts);
-                    var asmAssemblies = new List<GarrinexAssemblyPart>();
+                    var previousAssemblyParts = new List<GarrinexAssemblyPart>();
                     foreach (var prevPart in prevParts)
                     {
-                        asmAssemblies.Add(new UpdatedGarrinexAssemblyPart
+                        previousAssemblyParts.Add(new UpdatedGarrinexAssemblyPart
                         {
                             PartIdentifier = prevPart.PartIdentifier, 
                             Name = _fileSystem.Path.GetFileName(prevPart.Filename),
@@ -507,7 +507,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     // matched to the new ones by file name.
                     var newPartNames = parts.Select(a => _fileSystem.Path.GetFileName(a.Filename)).ToList();
                     var deletedPartNames = events.Where(e => e.Action == "deletedPart").Select(e => e.Filename).ToList();
-                    partsCreatedWithinModelVersioning = asmAssemblies.Where(a => !newPartNames.Contains(_fileSystem.Path.GetFileName(a.Filename)) && !deletedPartNames.Contains(a.Filename)).ToList();
+                    partsCreatedWithinModelVersioning = previousAssemblyParts.Where(a => !newPartNames.Contains(_fileSystem.Path.GetFileName(a.Filename)) && !deletedPartNames.Contains(a.Filename)).ToList();
                     partsToCreate.AddRange(partsCreatedWithinModelVersioning);
                     partsToCreate.AddRange(parts);
                     updateGarrinexModelRequest.Sha = sha;
