@@ -212,7 +212,7 @@ namespace RenviRen.Services
             // The file is read once, and the hash, Base64 hash and stored contents all come from
             // the same bytes.
             var contents = _fileHelpers.ReadAllBytesNoLock(path);
-            var ftsync = new FileToSync
+            return new FileToSync
             {
                 FilePath = path,
                 Contents = contents,
@@ -220,7 +220,6 @@ namespace RenviRen.Services
                 Base64FileHash = Convert.ToBase64String(FileHelpers.ComputeFileHashBytes(contents)),
                 FileType = _supportedFileTypeHelpers.GetFileType(path),
             };
-            return ftsync;
         }
 
         private static FileToSyncWithModelMetadata FileSyncWithModelMetadata(FileToSync fileToSync)

@@ -356,7 +356,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                     }
                 
                     // update model with the non-eligable directory to Garrinex
-                    var additionResult = await _fileUploadClient.UpdateGarrinexModelDetailsAsync(currentUser.ApiToken, garrinexModel.Id, new UpdateGarrinexModelDetailsRequest
+                    await _fileUploadClient.UpdateGarrinexModelDetailsAsync(currentUser.ApiToken, garrinexModel.Id, new UpdateGarrinexModelDetailsRequest
                     {
                         Name = garrinexModel.Name,
                         Description = garrinexModel.Description,
@@ -552,9 +552,9 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
                         }
                     }
                     
-                    var versioningResponse = await _fileUploadClient.UpdateGarrinexModelAsyncV2(currentUser.ApiToken, garrinexModel.Id, updateGarrinexModelRequestV2);
+                    await _fileUploadClient.UpdateGarrinexModelAsyncV2(currentUser.ApiToken, garrinexModel.Id, updateGarrinexModelRequestV2);
                 } else {
-                    var versioningResponse = await _fileUploadClient.UpdateGarrinexModelAsync(currentUser.ApiToken, garrinexModel.Id, updateGarrinexModelRequest);
+                    await _fileUploadClient.UpdateGarrinexModelAsync(currentUser.ApiToken, garrinexModel.Id, updateGarrinexModelRequest);
                 }
                 
                 wasModelUpdated = true;
@@ -611,7 +611,7 @@ public partial class FileSyncService : IHostedService, IFileSyncService, IDispos
 
             // This call sends the model's current name, description and folder along with the new
             // files. Material, height and weight are sent empty.
-            var model = await _fileUploadClient.UpdateGarrinexModelDetailsAsync(currentUser.ApiToken, garrinexModel.Id, new UpdateGarrinexModelDetailsRequest
+            await _fileUploadClient.UpdateGarrinexModelDetailsAsync(currentUser.ApiToken, garrinexModel.Id, new UpdateGarrinexModelDetailsRequest
             {
                 Name = garrinexModel.Name,
                 Description = garrinexModel.Description,

@@ -228,10 +228,9 @@ namespace RenviRen.Services
             // Only the first occurrence is removed, wherever it appears in the string, not only at
             // the start. IndexOf with a string argument compares using the current culture.
             var idx = stringWithPrefix.IndexOf(prefix);
-            var cleanedString = idx < 0
+            return idx < 0
                 ? stringWithPrefix
                 : stringWithPrefix.Remove(idx, prefix.Length);
-            return cleanedString;
         }
 
         /// <summary>
@@ -244,7 +243,7 @@ namespace RenviRen.Services
         {
             // The flush is started on every tick, including ticks that are skipped. Nothing awaits
             // the task, so a failure inside it does not reach this method.
-            var flush = _fileSyncAnalyticsService.FlushAsync();
+            _ = _fileSyncAnalyticsService.FlushAsync();
             if (_syncInProgress)
             {
                 _logger.LogDebug("Previous Sync in progress, skipping");
@@ -441,7 +440,7 @@ namespace RenviRen.Services
 
                             // A null result ends the whole pass early. The files keep their
                             // Uploading status and no summary is written.
-                            var syncModelResult = await SyncModelAsync(fileData.ModelAndPathData, filesToSync, isPublic, garrinexModel) ?? null;
+                            var syncModelResult = await SyncModelAsync(fileData.ModelAndPathData, filesToSync, isPublic, garrinexModel);
                             if (syncModelResult == null) return;
 
                             //Then We save the model AFTER the upload has been called.
@@ -506,7 +505,7 @@ namespace RenviRen.Services
                                     Filetype = fileToSync.FileType
                                 });
 
-                                await _changedFilesRepository.Upsert(new EvvoVex.Models.ChangedFile
+                                await _changedFilesRepository.Upsert(new ChangedFile
                                 {
                                     Path = fileToSync.FilePath,
                                     Md5Hash = fileToSync.Hash
