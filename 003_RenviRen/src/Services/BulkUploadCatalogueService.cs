@@ -255,9 +255,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                 // "GarrinexBulkUpload-vX.csv" was left out of the list above, as it is no version.
                 int startStringIndex = file.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                 int endStringIndex = file.LastIndexOf(".csv");
-                string result = file[startStringIndex..endStringIndex];
+                string versionText = file[startStringIndex..endStringIndex];
 
-                int current = int.Parse(result);
+                int current = int.Parse(versionText);
                 if (current > version)
                 {
                     version = current;
@@ -317,7 +317,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
             // Only top-level entries get a default model name, which is their own file or folder
             // name. Nested entries start blank, so by default only top-level items end up valid
             // for upload.
-            string? modelNameOverride = segments.Count == 1 ? segments["FilePath0"] : string.Empty;
+            string? defaultModelName = segments.Count == 1 ? segments["FilePath0"] : string.Empty;
             if (!noPreviousCsv)
             {
                 // Values carry over from the previous CSV by exact RelativeFilePath match, so a
@@ -326,12 +326,12 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                 modelName = (from p in attributePerRelativeFilePath where p.RelativeFilePath == relativeFilePath select p.ModelName).FirstOrDefault();
                 if (modelName == null)
                 {
-                    modelName = modelNameOverride;
+                    modelName = defaultModelName;
                 }
             }
             else
             {
-                modelName = modelNameOverride;
+                modelName = defaultModelName;
             }
 
             // The previous CSV is searched once per field for each file, so the time grows with
@@ -359,9 +359,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         {
             IDictionary<string, object?> row = new ExpandoObject();
             row.Add("RelativeFilePath", results.ElementAtOrDefault(i) != null ? results[i].RelativeFilePath : string.Empty);
-            for (int o = 0; o < columnCount; o++)
+            for (int column = 0; column < columnCount; column++)
             {
-                row.Add("FilePath" + o, results.ElementAtOrDefault(i) != null ? results[i].FilePathSegments.GetValueOrDefault("FilePath" + o, string.Empty) : string.Empty);
+                row.Add("FilePath" + column, results.ElementAtOrDefault(i) != null ? results[i].FilePathSegments.GetValueOrDefault("FilePath" + column, string.Empty) : string.Empty);
             }
             row.Add("ModelName", results.ElementAtOrDefault(i) != null ? results[i].ModelName : string.Empty);
             row.Add("Description", results.ElementAtOrDefault(i) != null ? results[i].Description : string.Empty);
@@ -424,9 +424,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
             {
                 int startStringIndex = file.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                 int endStringIndex = file.LastIndexOf(".csv");
-                string result = file[startStringIndex..endStringIndex];
+                string versionText = file[startStringIndex..endStringIndex];
 
-                int current = int.Parse(result);
+                int current = int.Parse(versionText);
                 if (current > version)
                 {
                     version = current;
