@@ -121,7 +121,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         catch (Exception e)
         {
-            _logger.LogError(e, $"Error handling bulk-upload-update-log-message event"); ;
+            _logger.LogError(e, $"Error handling bulk-upload-update-log-message event");
         }
     }
 
@@ -134,7 +134,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         catch (Exception e)
         {
-            _logger.LogError(e, $"Error handling bulk-upload-update-error-message event"); ;
+            _logger.LogError(e, $"Error handling bulk-upload-update-error-message event");
         }
     }
 
@@ -147,7 +147,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         catch (Exception e)
         {
-            _logger.LogError(e, $"Error handling bulk-upload-send-newest-csv event"); ;
+            _logger.LogError(e, $"Error handling bulk-upload-send-newest-csv event");
         }
 
     }
@@ -221,7 +221,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
     /// </summary>
     public string? IsCategoryValid(string? category)
     {
-        IEnumerable<string> result = from string f in _validCategories
+        IEnumerable<string> result = from f in _validCategories
                                      where f.Equals(category, StringComparison.CurrentCultureIgnoreCase)
                                      select f;
         return result.FirstOrDefault();
@@ -378,7 +378,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
 
         using StreamWriter writer = new(Path.Join(userSettings.BulkUploadDirectory, $"GarrinexBulkUpload-v{version}.csv"));
         using CsvWriter csv = new(writer, CultureInfo.InvariantCulture, false);
-        csv.WriteRecords((IEnumerable<dynamic>)bulkUploadCsv);
+        csv.WriteRecords(bulkUploadCsv);
 
         // The returned value is the file name with a leading separator, relative to the bulk
         // upload directory, not a full path.
@@ -482,7 +482,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                                     UserId = user.Id,
                                     FilePath = resumeFilePaths[i]
                                 });
-                            };
+                            }
 
                             if (_fileSystem.Directory.Exists(resumeFilePaths[i]) || _fileSystem.File.Exists(resumeFilePaths[i]))
                             {
