@@ -121,7 +121,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         catch (Exception e)
         {
-            _logger.LogError(e, $"Error handling bulk-upload-update-log-message event"); ;
+            _logger.LogError(e, $"Error handling bulk-upload-update-log-message event");
         }
     }
 
@@ -134,7 +134,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         catch (Exception e)
         {
-            _logger.LogError(e, $"Error handling bulk-upload-update-error-message event"); ;
+            _logger.LogError(e, $"Error handling bulk-upload-update-error-message event");
         }
     }
 
@@ -147,7 +147,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         }
         catch (Exception e)
         {
-            _logger.LogError(e, $"Error handling bulk-upload-send-newest-csv event"); ;
+            _logger.LogError(e, $"Error handling bulk-upload-send-newest-csv event");
         }
 
     }
@@ -221,7 +221,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
     /// </summary>
     public string? IsCategoryValid(string? category)
     {
-        IEnumerable<string> result = from string f in _validCategories
+        IEnumerable<string> result = from f in _validCategories
                                      where f.Equals(category, StringComparison.CurrentCultureIgnoreCase)
                                      select f;
         return result.FirstOrDefault();
@@ -255,9 +255,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                 // "GarrinexBulkUpload-vX.csv" was left out of the list above, as it is no version.
                 int startStringIndex = file.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                 int endStringIndex = file.LastIndexOf(".csv");
-                string result = file[startStringIndex..endStringIndex];
+                string versionText = file[startStringIndex..endStringIndex];
 
-                int current = int.Parse(result);
+                int current = int.Parse(versionText);
                 if (current > version)
                 {
                     version = current;
@@ -317,7 +317,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
             // Only top-level entries get a default model name, which is their own file or folder
             // name. Nested entries start blank, so by default only top-level items end up valid
             // for upload.
-            string? modelNameOverride = segments.Count == 1 ? segments["FilePath0"] : string.Empty;
+            string? defaultModelName = segments.Count == 1 ? segments["FilePath0"] : string.Empty;
             if (!noPreviousCsv)
             {
                 // Values carry over from the previous CSV by exact RelativeFilePath match, so a
@@ -326,12 +326,12 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                 modelName = (from p in attributePerRelativeFilePath where p.RelativeFilePath == relativeFilePath select p.ModelName).FirstOrDefault();
                 if (modelName == null)
                 {
-                    modelName = modelNameOverride;
+                    modelName = defaultModelName;
                 }
             }
             else
             {
-                modelName = modelNameOverride;
+                modelName = defaultModelName;
             }
 
             // The previous CSV is searched once per field for each file, so the time grows with
@@ -359,9 +359,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
         {
             IDictionary<string, object?> row = new ExpandoObject();
             row.Add("RelativeFilePath", results.ElementAtOrDefault(i) != null ? results[i].RelativeFilePath : string.Empty);
-            for (int o = 0; o < columnCount; o++)
+            for (int column = 0; column < columnCount; column++)
             {
-                row.Add("FilePath" + o, results.ElementAtOrDefault(i) != null ? results[i].FilePathSegments.GetValueOrDefault("FilePath" + o, string.Empty) : string.Empty);
+                row.Add("FilePath" + column, results.ElementAtOrDefault(i) != null ? results[i].FilePathSegments.GetValueOrDefault("FilePath" + column, string.Empty) : string.Empty);
             }
             row.Add("ModelName", results.ElementAtOrDefault(i) != null ? results[i].ModelName : string.Empty);
             row.Add("Description", results.ElementAtOrDefault(i) != null ? results[i].Description : string.Empty);
@@ -378,7 +378,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
 
         using StreamWriter writer = new(Path.Join(userSettings.BulkUploadDirectory, $"GarrinexBulkUpload-v{version}.csv"));
         using CsvWriter csv = new(writer, CultureInfo.InvariantCulture, false);
-        csv.WriteRecords((IEnumerable<dynamic>)bulkUploadCsv);
+        csv.WriteRecords(bulkUploadCsv);
 
         // The returned value is the file name with a leading separator, relative to the bulk
         // upload directory, not a full path.
@@ -424,9 +424,9 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
             {
                 int startStringIndex = file.IndexOf("GarrinexBulkUpload-v") + "GarrinexBulkUpload-v".Length;
                 int endStringIndex = file.LastIndexOf(".csv");
-                string result = file[startStringIndex..endStringIndex];
+                string versionText = file[startStringIndex..endStringIndex];
 
-                int current = int.Parse(result);
+                int current = int.Parse(versionText);
                 if (current > version)
                 {
                     version = current;
@@ -482,7 +482,7 @@ public class BulkUploadCatalogueService : IHostedService, IBulkUploadCatalogueSe
                                     UserId = user.Id,
                                     FilePath = resumeFilePaths[i]
                                 });
-                            };
+                            }
 
                             if (_fileSystem.Directory.Exists(resumeFilePaths[i]) || _fileSystem.File.Exists(resumeFilePaths[i]))
                             {
