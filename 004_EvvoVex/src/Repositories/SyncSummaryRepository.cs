@@ -26,10 +26,10 @@ public class SyncSummaryRepository : ISyncSummaryRepository
             _logger.LogTrace("Beginning SyncSummaryRepository Add");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncSummary>();
+                var collection = db.GetCollection<SyncSummary>();
                 // This is an insert, not an upsert, so every outcome adds a row and the history
                 // only grows.
-                repo.Insert(summary);
+                collection.Insert(summary);
             }
 
             return;
@@ -55,9 +55,9 @@ public class SyncSummaryRepository : ISyncSummaryRepository
             _logger.LogTrace("Beginning SyncSummaryRepository LastStatus");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncSummary>();
+                var collection = db.GetCollection<SyncSummary>();
                 // Timestamps come from DateTime.Now, so this ordering follows the local clock.
-                return repo.Query().OrderByDescending(x => x.Timestamp).Limit(1).FirstOrDefault();
+                return collection.Query().OrderByDescending(x => x.Timestamp).Limit(1).FirstOrDefault();
             }
         }
         catch (Exception ex)

@@ -31,10 +31,10 @@ public class SyncedModelsRepository : ISyncedModelsRepository
             _logger.LogTrace("Beginning SyncedModelsRepository Upsert");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncedModel>();
+                var collection = db.GetCollection<SyncedModel>();
                 // Paths are stored lower-case so FindByLocalFile matches regardless of casing;
                 // "C:\Models\Cube.stl" is kept as "c:\models\cube.stl".
-                repo.Upsert(CreateDbModel(model));
+                collection.Upsert(CreateDbModel(model));
             }
 
             return;
@@ -60,8 +60,8 @@ public class SyncedModelsRepository : ISyncedModelsRepository
             _logger.LogTrace("Beginning SyncedModelsRepository Remove");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncedModel>();
-                repo.Delete(model.ModelId);
+                var collection = db.GetCollection<SyncedModel>();
+                collection.Delete(model.ModelId);
                 db.Commit();
             }
             return;
@@ -87,11 +87,11 @@ public class SyncedModelsRepository : ISyncedModelsRepository
             _logger.LogTrace("Beginning SyncedModelsRepository FindByLocalFile");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncedModel>();
+                var collection = db.GetCollection<SyncedModel>();
                 // Lower-case the key to match the form written by CreateDbModel; a mixed-case
                 // query would otherwise never hit.
                 string lowerLocalFile = localFile.ToLowerInvariant();
-                return repo.Query().Where(m=> m.Path == lowerLocalFile).FirstOrDefault();
+                return collection.Query().Where(m=> m.Path == lowerLocalFile).FirstOrDefault();
             }
         }
         catch (Exception ex)
@@ -112,8 +112,8 @@ public class SyncedModelsRepository : ISyncedModelsRepository
             _logger.LogTrace("Beginning SyncedModelsRepository DeleteById");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncedModel>();
-                repo.Delete(syncedModelModelId);
+                var collection = db.GetCollection<SyncedModel>();
+                collection.Delete(syncedModelModelId);
             }
 
             return;
@@ -139,8 +139,8 @@ public class SyncedModelsRepository : ISyncedModelsRepository
             _logger.LogTrace("Beginning SyncedModelsRepository TotalModelCount");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncedModel>();
-                return repo.Count();
+                var collection = db.GetCollection<SyncedModel>();
+                return collection.Count();
             }
         }
         catch (Exception ex)
@@ -164,8 +164,8 @@ public class SyncedModelsRepository : ISyncedModelsRepository
             _logger.LogTrace("Beginning SyncedModelsRepository LookupModelByModelId");
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<SyncedModel>();
-                return repo.Query().Where(m => m.ModelId == syncedModelModelId).FirstOrDefault();
+                var collection = db.GetCollection<SyncedModel>();
+                return collection.Query().Where(m => m.ModelId == syncedModelModelId).FirstOrDefault();
             }
         }
         catch (Exception ex)

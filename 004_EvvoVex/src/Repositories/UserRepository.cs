@@ -34,10 +34,10 @@ public class UserRepository : IUserRepository
 
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<User>();
+                var collection = db.GetCollection<User>();
                 // SingleOrDefault throws if more than one user row exists, and SetCurrentUser
                 // keeps the count at one. This line also refreshes the cache.
-                return _currentUser = repo.FindAll().SingleOrDefault();
+                return _currentUser = collection.FindAll().SingleOrDefault();
             }
         }
         catch (Exception ex)
@@ -59,15 +59,15 @@ public class UserRepository : IUserRepository
 
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<User>();
+                var collection = db.GetCollection<User>();
                 // Any earlier user is cleared before the insert so the collection never holds two
                 // rows.
-                if (repo.Count() > 0)
+                if (collection.Count() > 0)
                 {
                     _logger.LogTrace("Another user was logged in, removing the user.");
-                    repo.DeleteAll();
+                    collection.DeleteAll();
                 }
-                repo.Insert(user);
+                collection.Insert(user);
                 _currentUser = user;
             }
         }
@@ -90,10 +90,10 @@ public class UserRepository : IUserRepository
 
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<User>();
-                if (repo.Count() > 0)
+                var collection = db.GetCollection<User>();
+                if (collection.Count() > 0)
                 {
-                    repo.DeleteAll();
+                    collection.DeleteAll();
                 }
                 // The cache is cleared even when there was no stored user.
                 _currentUser = null;
@@ -118,9 +118,9 @@ public class UserRepository : IUserRepository
 
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<User>();
+                var collection = db.GetCollection<User>();
                 // Update matches by Id. The cache is replaced even if no row matched.
-                repo.Update(user);
+                collection.Update(user);
                 _currentUser = user;
             }
         }

@@ -56,8 +56,8 @@ public class UserSettingsRepository : IUserSettingsRepository
             
             using (var db = _connectionFactory.Connect())
             {
-                var repo = db.GetCollection<UserSettings>();
-                repo.Upsert(settings);
+                var collection = db.GetCollection<UserSettings>();
+                collection.Upsert(settings);
                 
                 _logger.LogTrace("In UserSettingsRepository SaveUserSettings: Settings have just been upserted.");
 
@@ -125,8 +125,8 @@ public class UserSettingsRepository : IUserSettingsRepository
     {
         using (var db = _connectionFactory.Connect())
         {
-            var repo = db.GetCollection<UserSettings>();
-            return repo.Find(s => s.UserId == userId).SingleOrDefault();
+            var collection = db.GetCollection<UserSettings>();
+            return collection.Find(s => s.UserId == userId).SingleOrDefault();
         }
     }
 }
