@@ -91,8 +91,7 @@ namespace EvvoVex.Repositories
 
                 var collection = db.GetCollection<BulkUploadResume>();
                 // Returns an empty list, not null, when the user has no stored entries.
-                var founds = await collection.Query().Where(f => f.UserId == userId).ToListAsync();
-                return founds;
+                return await collection.Query().Where(f => f.UserId == userId).ToListAsync();
 
             }
             catch (Exception ex)

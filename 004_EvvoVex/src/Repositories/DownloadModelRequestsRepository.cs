@@ -32,9 +32,7 @@ namespace EvvoVex.Repositories
                 var userResults = collection.Find(r => r.UserId == user.Id);
 
                 // Casting to long? makes Max return null on an empty sequence instead of throwing.
-                var maxId = userResults.Max(r => (long?)r.Id);
-
-                return maxId;
+                return userResults.Max(r => (long?)r.Id);
             }
             catch (Exception e)
             {
@@ -106,8 +104,7 @@ namespace EvvoVex.Repositories
                 using var database = _connectionFactory.Connect();
                 // Only results handled strictly between the two fixed dates and with Processed
                 // still null are returned.
-                var requestResults = database.GetCollection<DownloadModelRequestResult>().Query().Where(f => f.HandledAt > new DateTime(2024, 4,17) && f.HandledAt < new DateTime(2024, 4, 26) && f.Processed == null).ToList();
-                return requestResults;
+                return database.GetCollection<DownloadModelRequestResult>().Query().Where(f => f.HandledAt > new DateTime(2024, 4,17) && f.HandledAt < new DateTime(2024, 4, 26) && f.Processed == null).ToList();
             }
             catch (Exception e)
             {

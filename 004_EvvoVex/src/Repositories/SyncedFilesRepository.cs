@@ -86,10 +86,9 @@ namespace EvvoVex.Repositories
                 // Only the argument is lowercased, so the match depends on stored Path values
                 // already being lowercase.
                 var lowerLocalFile = localFile.ToLowerInvariant();
-                var match = await collection.Query()
+                return await collection.Query()
                     .Where(m => m.Path == lowerLocalFile)
                     .FirstOrDefaultAsync();
-                return match;
             }
             catch (Exception ex)
             {
@@ -114,11 +113,10 @@ namespace EvvoVex.Repositories
 
                 using var db = _connectionFactory.ConnectAsync();
                 var collection = db.GetCollection<SyncedFile>();
-                var match = await collection.Query()
+                return await collection.Query()
                     .Where(f => f.Path == path && f.SyncStatus != FileSyncStatus.Pending)
                     .OrderByDescending(f => f.SyncTime)
                     .FirstOrDefaultAsync();
-                return match;
             }
             catch (Exception ex)
             {

@@ -115,8 +115,7 @@ namespace EvvoVex.Repositories
                 _logger.LogTrace("Beginning SyncedModelCollectionsRepository TotalModelCount");
 
                 using var db = _connectionFactory.Connect();
-                var modelCount = db.GetCollection<SyncedModelCollection>().Count();
-                return modelCount;
+                return db.GetCollection<SyncedModelCollection>().Count();
             }
             catch (Exception ex)
             {
