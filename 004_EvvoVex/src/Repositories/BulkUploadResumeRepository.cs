@@ -59,12 +59,12 @@ namespace EvvoVex.Repositories
                 var collection = db.GetCollection<BulkUploadResume>();
                 // Matches by UserId and FilePath rather than Id, so every duplicate entry for that
                 // file is removed, not just the passed instance.
-                var founds = await collection.Query().Where(f => f.UserId == bulkUploadResume.UserId && f.FilePath == bulkUploadResume.FilePath).ToListAsync();
-                foreach (var found in founds)
+                var matches = await collection.Query().Where(f => f.UserId == bulkUploadResume.UserId && f.FilePath == bulkUploadResume.FilePath).ToListAsync();
+                foreach (var match in matches)
                 {
                     // Deletes one at a time by Id; an empty match deletes nothing and does not
                     // fail.
-                    await collection.DeleteAsync(found.Id);
+                    await collection.DeleteAsync(match.Id);
                 }
                 return;
 
