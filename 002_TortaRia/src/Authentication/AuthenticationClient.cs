@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Web;
 using Common.Configuration;
 using Microsoft.Extensions.Logging;
+using TortaRia.Constants;
 using TortaRia.Authentication.RequestModels;
 using TortaRia.Authentication.ResponseModels;
 
@@ -30,7 +31,7 @@ public class AuthenticationClient : IAuthenticationClient
         _logger = logger;
         // Every login method shares this one client and its default headers, so cookie changes by
         // one call are seen by every other call on this instance.
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public class FileUploadClient : IFileUploadClient
         ApiConfigurationModel apiConfiguration
     )
     {
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
         _storageHttpClient = httpClientFactory.CreateClient(HttpClientNames.FileUploadClientName);
         _logger = logger;
         _apiConfiguration = apiConfiguration;

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Common.Configuration;
 using Microsoft.Extensions.Logging;
+using TortaRia.Constants;
 using TortaRia.ModelQuery.ResponseModels;
 
 namespace TortaRia.ModelQuery;
@@ -28,7 +29,7 @@ public class ModelQueryClient : IModelQueryClient
         ApiConfigurationModel apiConfiguration
     )
     {
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
         _logger = logger;
         _apiConfiguration = apiConfiguration;
     }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Common.Configuration;
 using Microsoft.Extensions.Logging;
+using TortaRia.Constants;
 using TortaRia.SavedModels.ResponseModels;
 
 namespace TortaRia.SavedModels;
@@ -20,7 +21,7 @@ public class SavedModelsClient : ISavedModelsClient
         ApiConfigurationModel apiConfiguration
     )
     {
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
         _logger = logger;
         _apiConfiguration = apiConfiguration;
     }

@@ -4,6 +4,7 @@ using System.Text;
 using Common.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using TortaRia.Constants;
 using TortaRia.FileUpload;
 using TortaRia.FileUpload.RequestModels;
 using TortaRia.FileUpload.ResponseModels;
@@ -24,7 +25,7 @@ public class SendLogsClient : ISendLogsClient
         ApiConfigurationModel apiConfiguration
     )
     {
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
         _logger = logger;
         _apiConfiguration = apiConfiguration;
     }

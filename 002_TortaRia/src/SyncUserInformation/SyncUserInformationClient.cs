@@ -2,6 +2,7 @@ using System.Text;
 using Common.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using TortaRia.Constants;
 using TortaRia.SyncUserInformation.RequestModels;
 
 namespace TortaRia.SyncUserInformation;
@@ -18,7 +19,7 @@ public class SyncUserInformationClient : ISyncUserInformationClient
         ApiConfigurationModel apiConfiguration
     )
     {
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
         _logger = logger;
         _apiConfiguration = apiConfiguration;
     }

@@ -4,6 +4,7 @@ using Common.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using TortaRia.Constants;
 using EvvoVex.Repositories;
 
 namespace TortaRia.System;
@@ -27,7 +28,7 @@ public class EventsClient : IEventsClient
         IUserRepository userRepository,
         DeviceIdConfigurationModel deviceIdConfiguration)
     {
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
         _logger = logger;
         _apiConfiguration = apiConfiguration;
         _userRepository = userRepository;

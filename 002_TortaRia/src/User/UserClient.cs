@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using Common.Configuration;
 using Microsoft.Extensions.Logging;
+using TortaRia.Constants;
 using TortaRia.User.ResponseModels;
 using EvvoVex.Repositories;
 
@@ -23,7 +24,7 @@ public class UserClient : IUserClient
         ApiConfigurationModel apiConfiguration,
         ApplicationInfoRepository applicationInfoRepository)
     {
-        _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+        _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
         _logger = logger;
         _apiConfiguration = apiConfiguration;
         _applicationInfoRepository = applicationInfoRepository;
