@@ -56,20 +56,20 @@ public class EventsClient : IEventsClient
 
         // Mutates the caller's objects in place; sending the same JObject twice would fail on the
         // duplicate keys.
-        foreach (var jObject in analyticsEvents)
+        foreach (var analyticsEvent in analyticsEvents)
         {
             // JObject.Add throws if the key already exists, so an event that already carries
             // device_id, syncVersion or operatingSystem fails the whole batch.
-            jObject.Add("device_id",  _deviceIdConfiguration.DeviceId);
+            analyticsEvent.Add("device_id",  _deviceIdConfiguration.DeviceId);
             
             // The cast throws if event_properties exists but is not an object, for example an
             // array or string.
-            var eventPropertyObject = (JObject)jObject["event_properties"];
+            var eventPropertyObject = (JObject)analyticsEvent["event_properties"];
             
             if (eventPropertyObject is null)
             {
                 eventPropertyObject = new JObject();
-                jObject.Add("event_properties", eventPropertyObject);
+                analyticsEvent.Add("event_properties", eventPropertyObject);
             }
             
             eventPropertyObject.Add("syncVersion", _apiConfiguration.SyncHeaderVersion);
