@@ -283,10 +283,8 @@ public class AuthenticationClient : IAuthenticationClient
             // Case-insensitive matching lets the JSON in the redirect bind whatever its property
             // casing.
             JsonSerializerOptions options = new JsonSerializerOptions {PropertyNameCaseInsensitive = true};
-            var result = new GarrinexAuthenticationResponse
+            return new GarrinexAuthenticationResponse
                 {Token = JsonSerializer.Deserialize<GarrinexAuthenticationToken>(code!, options)};
-
-            return result;
 
         }
         catch (Exception e)

@@ -101,9 +101,7 @@ public class SendLogsClient : ISendLogsClient
                 throw new WebException(errorMessage);
             }
 
-            var responseContent = await response.Content.ReadFromJsonAsync<List<GetUploadUrlResponse>>();
-
-            return responseContent;
+            return await response.Content.ReadFromJsonAsync<List<GetUploadUrlResponse>>();
         }
         catch (Exception ex)
         {
