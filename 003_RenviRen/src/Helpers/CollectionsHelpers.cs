@@ -84,13 +84,13 @@ public class CollectionsHelpers
         {
             // Collapses any file inside the legacy folders to the top-level folder directly under
             // "Multipart Models" or "MyCollections".
-            var filePath = GetCollectionFolderFullPathFromPath(watchedDirectoryPath, fileSystemEntityPath);
-            var modelCollection = _syncedModelCollectionsRepository.FindByLocalDirectoryAndPrivacy(filePath,
+            var collectionFolderPath = GetCollectionFolderFullPathFromPath(watchedDirectoryPath, fileSystemEntityPath);
+            var modelCollection = _syncedModelCollectionsRepository.FindByLocalDirectoryAndPrivacy(collectionFolderPath,
                 isPublic);
             return new FileSystemEntityModelInformation
             {
                 IsPublic = isPublic,
-                ModelFileSystemEntityPath = filePath,
+                ModelFileSystemEntityPath = collectionFolderPath,
                 IsCollectionModel = true,
                 IsModelPathADirectory = true,
                 ExistingModelId = modelCollection?.ModelId,
@@ -192,10 +192,10 @@ public class CollectionsHelpers
             }
         }
 
-        // modelParts counts geometry files in the folder. exitingModelAttachments counts those
+        // modelParts counts geometry files in the folder. existingModelAttachments counts those
         // already synced as their own models.
         var modelParts = 0;
-        var exitingModelAttachments = 0;
+        var existingModelAttachments = 0;
         SyncedModel? fileModelAttachment = null;
 
         foreach (var file in allFolderFiles)
@@ -207,14 +207,14 @@ public class CollectionsHelpers
                 if (parentFileModel != null)
                 {
                     fileModelAttachment = parentFileModel;
-                    exitingModelAttachments++;
+                    existingModelAttachments++;
                 }
             }
         }
 
         // Two or more geometry files are already synced separately, so the folder is not merged
         // into one model. The path itself is returned as a standalone file.
-        if (exitingModelAttachments >= 2)
+        if (existingModelAttachments >= 2)
         {
             return new FileSystemEntityModelInformation
             {
@@ -230,7 +230,7 @@ public class CollectionsHelpers
 
         // Exactly one synced part adopts the whole folder under that part's model id. The model
         // becomes a collection when the folder holds more than one geometry file.
-        if (exitingModelAttachments == 1)
+        if (existingModelAttachments == 1)
         {
             return new FileSystemEntityModelInformation
             {

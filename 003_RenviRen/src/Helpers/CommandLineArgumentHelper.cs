@@ -12,21 +12,21 @@ public static class CommandLineArgumentHelper
     private const string DebugModeFlag = "debug-mode";
     private const string ShowMenuFlag = "show-menu";
     private const string HiddenFlag = "hidden";
-    private const string DisableAutoHideAsync = "disable-auto-hide";
+    private const string DisableAutoHideFlag = "disable-auto-hide";
     
     
     public static Task<bool> GetDebugModeValueAsync() => GetSwitchValue(DebugModeFlag);
     public static Task<bool> GetShowMenuValueAsync() => GetSwitchValue(ShowMenuFlag);
     public static Task<bool> GetHiddenAsync() => GetSwitchValue(HiddenFlag);
-    public static Task<bool> GetDisableAutoHideAsync() => GetSwitchValue(DisableAutoHideAsync);
+    public static Task<bool> GetDisableAutoHideAsync() => GetSwitchValue(DisableAutoHideFlag);
 
     private static async Task<bool> GetSwitchValue(string switchName)
     {
         var hasSwitchValue = await HasSwitchValueInternalTestingOnly(switchName);
         if (hasSwitchValue)
         {
-            var isDebugInfo = await GetSwitchValueInternalTestingOnly(switchName);
-            return bool.Parse(isDebugInfo);
+            var switchValue = await GetSwitchValueInternalTestingOnly(switchName);
+            return bool.Parse(switchValue);
         }
 
         return false;

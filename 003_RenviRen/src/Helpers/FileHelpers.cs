@@ -141,9 +141,9 @@ public class FileHelpers
         }
 
         // This is true when the path is a directory; a path that no longer exists counts as a file.
-        var isPathAFile = _fileSystem.Directory.Exists(folderPath);
+        var isPathADirectory = _fileSystem.Directory.Exists(folderPath);
 
-        var directoryPath = isPathAFile ? folderPath : _fileSystem.Path.GetDirectoryName(folderPath);
+        var directoryPath = isPathADirectory ? folderPath : _fileSystem.Path.GetDirectoryName(folderPath);
         var parentDirectoryPath = _fileSystem.Path.GetDirectoryName(directoryPath);
 
         if (string.IsNullOrEmpty(parentDirectoryPath))
@@ -163,8 +163,6 @@ public class FileHelpers
 
     public string GetModelNameFromFileSystemEntity(string fileSystemEntityPath)
     {
-        var modelName = _fileSystem.Path.GetFileName(fileSystemEntityPath);
-
-        return modelName;
+        return _fileSystem.Path.GetFileName(fileSystemEntityPath);
     }
 }

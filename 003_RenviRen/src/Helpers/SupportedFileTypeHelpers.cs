@@ -18,7 +18,7 @@ public class SupportedFileTypeHelpers
     private readonly HashSet<string> _extraGeoExtensions = new();
     private readonly FeatureFlagConfigurationModel _featureFlags;
 
-    private readonly System.Collections.Immutable.ImmutableHashSet<string> _ValidImageExtensions
+    private readonly ImmutableHashSet<string> _ValidImageExtensions
         = new HashSet<string>
         {
             ".png",
@@ -26,7 +26,7 @@ public class SupportedFileTypeHelpers
             ".jpeg"
         }.ToImmutableHashSet();
 
-    private readonly System.Collections.Immutable.ImmutableHashSet<string> _ValidGeoExtensions
+    private readonly ImmutableHashSet<string> _ValidGeoExtensions
         = new HashSet<string>
         {
             ".glb",
@@ -66,7 +66,7 @@ public class SupportedFileTypeHelpers
     /// ".blend" is listed here too. Geo sets are checked first in GetFileType, so with the flag on
     /// .blend is geometry.
     /// </summary>
-    private readonly System.Collections.Immutable.ImmutableHashSet<string> _ValidReferenceExtensions
+    private readonly ImmutableHashSet<string> _ValidReferenceExtensions
         = new HashSet<string>
         {
             ".3dm",
