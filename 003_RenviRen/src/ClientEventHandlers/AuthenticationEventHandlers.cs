@@ -471,7 +471,7 @@ public class AuthenticationEventHandlers(
                     var redirectUri = ssoConfiguration.FacebookRedirectUrl;
 
                     var authorizationRequest =
-                        $"{authorizationEndpoint}?client_id={clientId}&redirect_uri={System.Uri.EscapeDataString(redirectUri)}&response_type=code%2Cgranted_scopes&scope={scope}&display=popup&state={state}";
+                        $"{authorizationEndpoint}?client_id={clientId}&redirect_uri={Uri.EscapeDataString(redirectUri)}&response_type=code%2Cgranted_scopes&scope={scope}&display=popup&state={state}";
 
                     logger.LogDebug("Facebook authorization url: {url}", authorizationRequest);
 
@@ -493,7 +493,7 @@ public class AuthenticationEventHandlers(
                     ssoWindow.WebContents.OnDidFinishLoad += async () =>
                     {
                         var currentSsoUrl = await ssoWindow.WebContents.GetUrl();
-                        NameValueCollection queryParameters = HttpUtility.ParseQueryString(new System.Uri(currentSsoUrl).Query);
+                        NameValueCollection queryParameters = HttpUtility.ParseQueryString(new Uri(currentSsoUrl).Query);
                         
                         logger.LogDebug("SSO window loaded {url}", currentSsoUrl);
 
@@ -594,12 +594,12 @@ public class AuthenticationEventHandlers(
     /// </summary>
     private static string ConvertToBase64UrlWithoutPadding(byte[] buffer)
     {
-        var base64Guid = System.Convert.ToBase64String(buffer);
-        base64Guid = base64Guid.Replace("+", "-");
-        base64Guid = base64Guid.Replace("/", "_");
-        base64Guid = base64Guid.Replace("=", string.Empty);
+        var base64 = Convert.ToBase64String(buffer);
+        base64 = base64.Replace("+", "-");
+        base64 = base64.Replace("/", "_");
+        base64 = base64.Replace("=", string.Empty);
 
-        return base64Guid;
+        return base64;
     }
 
     private static int GetRandomUnusedPort()
@@ -696,7 +696,7 @@ public class AuthenticationEventHandlers(
             http.Start();
 
             string authorizationRequest =
-                $"{authorizationEndpoint}?access_type=offline&client_id={clientId}&prompt=consent&redirect_uri={System.Uri.EscapeDataString(redirectUri)}&response_type=code&scope={scope}&state={state}";
+                $"{authorizationEndpoint}?access_type=offline&client_id={clientId}&prompt=consent&redirect_uri={Uri.EscapeDataString(redirectUri)}&response_type=code&scope={scope}&state={state}";
 
             await Electron.Shell.OpenExternalAsync(authorizationRequest);
             
@@ -734,7 +734,7 @@ public class AuthenticationEventHandlers(
             HttpListenerResponse response = context.Response;
             logger.LogDebug("sso file location {path}", Path.GetFullPath(Path.Combine(webHostEnvironment.ContentRootPath, @"Assets/sso-success.html")));
             // Lines are joined with no separator, so the page is sent without its line breaks.
-            string responseString = string.Join(string.Empty, await System.IO.File.ReadAllLinesAsync(Path.Combine(webHostEnvironment.ContentRootPath, @"Assets/sso-success.html")));
+            string responseString = string.Join(string.Empty, await File.ReadAllLinesAsync(Path.Combine(webHostEnvironment.ContentRootPath, @"Assets/sso-success.html")));
             logger.LogDebug("Response string length {size}", responseString.Length);
             var buffer = Encoding.UTF8.GetBytes(responseString);
             // Content length is set before the body is written, because HttpListener needs it
@@ -793,9 +793,7 @@ public class AuthenticationEventHandlers(
         HttpRequestMessage request =
             new(HttpMethod.Get, $"{apiConfiguration.UrlBase}users/access-grant/{codeChallengeId}/check?attempts={cacheBuster}");
 
-        HttpResponseMessage response = await _httpClient.SendAsync(request);
-
-        return response;
+        return await _httpClient.SendAsync(request);
     }
 
     private async Task<JObject> WaitForGarrinexAccessGrant()

@@ -90,13 +90,13 @@ namespace RenviRen.ClientEventHandlers
 
                         var mainWindow = Electron.WindowManager.BrowserWindows.First();
                         // Only the two completion flags are forwarded to the renderer.
-                        var firstRunInformation = new FirstRunTasksModel()
+                        var firstRunTasksModel = new FirstRunTasksModel()
                         {
                             IsAutoConfigurationComplete = firstRunTasks.IsAutoConfigurationComplete,
                             IsFirstTimeSetupDialogShownComplete = firstRunTasks.IsFirstTimeSetupDialogShownComplete
                         };
                         _logger.LogDebug("Returning first run tasks {@firstRunTasks}", firstRunTasks);
-                        Electron.IpcMain.Send(mainWindow, "get-first-run-tasks-successful", JsonConvert.SerializeObject(firstRunInformation));
+                        Electron.IpcMain.Send(mainWindow, "get-first-run-tasks-successful", JsonConvert.SerializeObject(firstRunTasksModel));
                     }
                     catch (Exception e)
                     {

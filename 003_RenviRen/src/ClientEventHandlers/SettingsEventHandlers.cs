@@ -193,10 +193,10 @@ public class SettingsEventHandlers
                             var mainWindow = Electron.WindowManager.BrowserWindows.First();
                             Electron.IpcMain.Send(mainWindow, "settings-save-failed");
                         }
-                        catch (Exception ex2)
+                        catch (Exception sendException)
                         {
                             _logger.LogError(
-                                ex2,
+                                sendException,
                                 $"Error sending settings-save-failed event"
                             );
                         }
@@ -245,10 +245,10 @@ public class SettingsEventHandlers
                                 "settings-choose-private-sync-directory-failed"
                             );
                         }
-                        catch (Exception ex2)
+                        catch (Exception sendException)
                         {
                             _logger.LogError(
-                                ex2,
+                                sendException,
                                 $"Error sending settings-choose-private-sync-directory-failed event"
                             );
                         }
@@ -263,7 +263,7 @@ public class SettingsEventHandlers
                     try
                     {
                         var mainWindow = Electron.WindowManager.BrowserWindows.First();
-                        var privateFolderDirectory = await Electron.Dialog.ShowOpenDialogAsync(
+                        var publicFolderDirectory = await Electron.Dialog.ShowOpenDialogAsync(
                             mainWindow,
                             new OpenDialogOptions()
                             {
@@ -273,7 +273,7 @@ public class SettingsEventHandlers
                         Electron.IpcMain.Send(
                             mainWindow,
                             "settings-choose-public-sync-directory-successful",
-                            privateFolderDirectory
+                            publicFolderDirectory
                         );
                     }
                     catch (Exception ex)
@@ -290,10 +290,10 @@ public class SettingsEventHandlers
                                 "settings-choose-public-sync-directory-failed"
                             );
                         }
-                        catch (Exception ex2)
+                        catch (Exception sendException)
                         {
                             _logger.LogError(
-                                ex2,
+                                sendException,
                                 $"Error sending settings-choose-public-sync-directory-failed event"
                             );
                         }
@@ -308,7 +308,7 @@ public class SettingsEventHandlers
                     try
                     {
                         var mainWindow = Electron.WindowManager.BrowserWindows.First();
-                        var privateFolderDirectory = await Electron.Dialog.ShowOpenDialogAsync(
+                        var downloadsFolderDirectory = await Electron.Dialog.ShowOpenDialogAsync(
                             mainWindow,
                             new OpenDialogOptions()
                             {
@@ -318,7 +318,7 @@ public class SettingsEventHandlers
                         Electron.IpcMain.Send(
                             mainWindow,
                             "settings-choose-downloads-directory-successful",
-                            privateFolderDirectory
+                            downloadsFolderDirectory
                         );
                     }
                     catch (Exception ex)
@@ -335,10 +335,10 @@ public class SettingsEventHandlers
                                 "settings-choose-downloads-directory-failed"
                             );
                         }
-                        catch (Exception ex2)
+                        catch (Exception sendException)
                         {
                             _logger.LogError(
-                                ex2,
+                                sendException,
                                 $"Error sending settings-choose-downloads-directory-failed event"
                             );
                         }
@@ -353,7 +353,7 @@ public class SettingsEventHandlers
                     try
                     {
                         var mainWindow = Electron.WindowManager.BrowserWindows.First();
-                        var privateFolderDirectory = await Electron.Dialog.ShowOpenDialogAsync(
+                        var bulkUploadFolderDirectory = await Electron.Dialog.ShowOpenDialogAsync(
                             mainWindow,
                             new OpenDialogOptions()
                             {
@@ -363,7 +363,7 @@ public class SettingsEventHandlers
                         Electron.IpcMain.Send(
                             mainWindow,
                             "settings-choose-bulk-upload-directory-successful",
-                            privateFolderDirectory
+                            bulkUploadFolderDirectory
                         );
                     }
                     catch (Exception ex)
@@ -380,10 +380,10 @@ public class SettingsEventHandlers
                                 "settings-choose-bulk-upload-directory-failed"
                             );
                         }
-                        catch (Exception ex2)
+                        catch (Exception sendException)
                         {
                             _logger.LogError(
-                                ex2,
+                                sendException,
                                 $"Error sending settings-choose-bulk-upload-directory-failed event"
                             );
                         }

@@ -198,8 +198,7 @@ namespace RenviRen.ClientEventHandlers
                 // The online check is skipped when nothing qualifies, so an empty list is never
                 // sent.
                 if(modelIds.Any()) { 
-                    var deletedModelsResponse = await _fileUploadClient.CheckIfModelsAreDeleted(user.ApiToken, modelIds);
-                    deletedModels = deletedModelsResponse;
+                    deletedModels = await _fileUploadClient.CheckIfModelsAreDeleted(user.ApiToken, modelIds);
                 }
              
                 if (deletedModels != null && deletedModels.Any())
@@ -424,7 +423,7 @@ namespace RenviRen.ClientEventHandlers
             var collection = Directory.GetFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(_supportedFileTypeHelpers.IsFileTypeSupported).ToList();
             if (collection.Any())
             {
-                var di = new DirectoryInfo(folderPath);
+                var directoryInfo = new DirectoryInfo(folderPath);
                 var atLeastOneSupported = collection.Any(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo);
 
                 // Look up in the local database (Hash or Path)
@@ -436,7 +435,7 @@ namespace RenviRen.ClientEventHandlers
                     var status = _fileSyncService.Paused && (collectionInDb == null || collectionInDb.Status != FileSyncStatus.Uploaded) ? FileSyncStatus.Paused : collectionInDb?.Status ?? FileSyncStatus.Pending;
                     models.Add(new SyncedModelStatus
                     {
-                        Name = di.Name,
+                        Name = directoryInfo.Name,
                         Path = folderPath,
                         Folder = folderPath,
                         Status = status.ToString(),
@@ -448,7 +447,7 @@ namespace RenviRen.ClientEventHandlers
                 {
                     models.Add(new SyncedModelStatus
                     {
-                        Name = di.Name,
+                        Name = directoryInfo.Name,
                         Path = folderPath,
                         Folder = folderPath,
                         Status = "NotSupported",

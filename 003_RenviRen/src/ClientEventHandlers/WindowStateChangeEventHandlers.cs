@@ -185,7 +185,7 @@ public class WindowStateChangeEventHandlers
             });
             
             // The "activate" app event brings the app to the front.
-            Electron.App.On("activate", obj =>
+            Electron.App.On("activate", _ =>
             {
                 ElectronUtils.SetFocusToApp();
             });
