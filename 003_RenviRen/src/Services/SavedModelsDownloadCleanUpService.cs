@@ -24,7 +24,7 @@ namespace RenviRen.Services
         private readonly IZipFileWrapper _zipFileWrapper;
         private readonly DownloadSavedModelsConfigurationModel _configurationModel;
         private readonly IFileSyncAnalyticsService _fileSyncAnalyticsService;
-        private bool _downloadsInProgress;
+        private bool _cleanUpInProgress;
 
         public SavedModelsDownloadCleanUpService(
             ILogger<SavedModelsDownloadService> logger,
@@ -59,9 +59,9 @@ namespace RenviRen.Services
                 _timer.Interval = TimeSpan.FromMinutes(3).TotalMilliseconds;
                 _timer.AutoReset = true;
                 // Elapsed handlers are async void, so any exception that escapes
-                // ProcessDownloadQueue is not observed by the host; the method catches everything
+                // CleanUpDownloadedModels is not observed by the host; the method catches everything
                 // itself.
-                _timer.Elapsed += async (_, _) => await ProcessDownloadQueue();
+                _timer.Elapsed += async (_, _) => await CleanUpDownloadedModels();
                 _timer.Enabled = true;
                 return Task.CompletedTask;
             }
@@ -77,7 +77,7 @@ namespace RenviRen.Services
             {
                 _logger.LogTrace("Stopping Saved Models Download clean up Loop");
                 // A null check keeps StopAsync usable from the finally block of
-                // ProcessDownloadQueue as well as from the host.
+                // CleanUpDownloadedModels as well as from the host.
                 if (_timer != null)
                 {
                     _timer.Enabled = false;
@@ -100,8 +100,8 @@ namespace RenviRen.Services
         /// Runs at most one pass at a time; a tick that arrives while a pass is running returns
         /// without doing anything.
         /// </summary>
-        private async Task ProcessDownloadQueue() {
-            if (_downloadsInProgress)
+        private async Task CleanUpDownloadedModels() {
+            if (_cleanUpInProgress)
             {
                 _logger.LogDebug("Previous delete loop in progress, skipping");
                 return;
@@ -111,7 +111,7 @@ namespace RenviRen.Services
             {
                 // The flag is set inside the try so that the finally block always clears it,
                 // including on the early returns for no user or no downloads directory.
-                _downloadsInProgress = true;
+                _cleanUpInProgress = true;
                 _logger.LogTrace("Processing user saved models to clean up");
                 var user = _userRepository.GetCurrentUser();
                 if (user == null)
@@ -135,17 +135,17 @@ namespace RenviRen.Services
 
                     if (downloadRequestResults.Any())
                     {
-                        var savedIdsDeleted = await _savedModelsClient.GetSavedModelsDeletedAsync(user.ApiToken);
+                        var savedModelIds = await _savedModelsClient.GetSavedModelsDeletedAsync(user.ApiToken);
                         // A hash set keeps the membership check per record constant time for large
                         // record lists.
-                        var savedIdsDeletedHash = savedIdsDeleted.ToHashSet();
+                        var savedModelIdSet = savedModelIds.ToHashSet();
 
                         foreach(var model in downloadRequestResults)
                         {
                             // The list holds the ids the user still has saved (saved-models/ids),
                             // so files are removed only for records whose ModelId is absent from
                             // it; records of models still saved are left unprocessed.
-                            if (!savedIdsDeletedHash.Contains(model.ModelId))
+                            if (!savedModelIdSet.Contains(model.ModelId))
                             {
                                 try
                                 {
@@ -206,7 +206,7 @@ namespace RenviRen.Services
             }
             finally
             {
-                _downloadsInProgress = false;
+                _cleanUpInProgress = false;
                 // Disabling the timer after the first pass, whatever its outcome, makes this a
                 // single-run job; a cancelled token is passed because StopAsync ignores it.
                 await StopAsync(new CancellationToken(true));
