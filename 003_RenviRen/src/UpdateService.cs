@@ -146,8 +146,6 @@ public class UpdateService : IHostedService, IDisposable
             string updateCheckResultVersion = updateCheckResult?.UpdateInfo?.Version;
 
             _logger.LogInformation("Done checking for updates.  Found {version}", updateCheckResultVersion);
-
-            return;
         }
         catch (Exception ex)
         {
@@ -155,12 +153,10 @@ public class UpdateService : IHostedService, IDisposable
             try
             {
                 _fileSyncAnalyticsService.RecordCheckForAutoUpdateFailedEvent(ex);
-                return;
             }
-            catch (Exception ex2)
+            catch (Exception recordException)
             {
-                _logger.LogWarning("Error checking for updates and after trying to send the error to amplitude: {error}", ex2);
-                return;
+                _logger.LogWarning("Error checking for updates and after trying to send the error to amplitude: {error}", recordException);
             }
         }
     }

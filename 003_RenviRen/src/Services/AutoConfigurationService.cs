@@ -106,9 +106,9 @@ public class AutoConfigurationService : IAutoConfigurationService
     {
         _logger.LogTrace($"Beginning {nameof(GetAutoConfigurationGarrinexTopLevelDirectoryAsync)}");
 
-        // The folder is built on the desktop path, though the variable is named for user data.
-        var userDataDirectory = await _electronPathWrapper.GetAppPathAsync(PathName.Desktop);
-        return Path.Combine(userDataDirectory, TopLevelGarrinexFolderName);
+        // The folder is built on the desktop path.
+        var desktopDirectory = await _electronPathWrapper.GetAppPathAsync(PathName.Desktop);
+        return Path.Combine(desktopDirectory, TopLevelGarrinexFolderName);
     }
     
     /// <summary>

@@ -143,7 +143,7 @@ public class SendLogsService : IHostedService, IDisposable {
             // Accepts names like log20240131.txt: "log", eight digits, any one character, then
             // "txt". Files that are not daily logs are left out.
             var garrinexSyncLogFilenamePattern = "^(log)\\d\\d\\d\\d\\d\\d\\d\\d.(txt)$";
-            var rg = new Regex(garrinexSyncLogFilenamePattern);
+            var logFilenameRegex = new Regex(garrinexSyncLogFilenamePattern);
 
             // Get List of 5 most recent log files
             var filesToSendLogs = _fileSystem.Directory.EnumerateFiles(_logDirectoryConfigurationModel.LogDirectory, "*.txt", SearchOption.TopDirectoryOnly)
@@ -157,7 +157,7 @@ public class SendLogsService : IHostedService, IDisposable {
                         FileType = _supportedFileTypeHelpers.GetFileType(p)
                     };
                 })
-                .Where(p => p.Contents.Length > 0 && rg.IsMatch(_fileSystem.Path.GetFileName(p.FilePath)))
+                .Where(p => p.Contents.Length > 0 && logFilenameRegex.IsMatch(_fileSystem.Path.GetFileName(p.FilePath)))
                 .OrderByDescending(p => _fileSystem.Path.GetFileName(p.FilePath))
                 .Take(5)
                 .ToList();

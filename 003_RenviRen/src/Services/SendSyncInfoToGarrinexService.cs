@@ -97,7 +97,7 @@ public class SendSyncInfoToGarrinexService : IHostedService, IDisposable {
             var hasDownloadDirectory = !string.IsNullOrEmpty(userSettings?.DownloadsDirectory);
             // The response is not inspected. A success and a failure reply are treated the same,
             // and only exceptions are logged.
-            var response = await _syncUserInformationClient.SendSyncInformationToGarrinexAsync(user.ApiToken, new SendSyncInformationRequest {
+            await _syncUserInformationClient.SendSyncInformationToGarrinexAsync(user.ApiToken, new SendSyncInformationRequest {
                 SyncId = syncClientId!.Value,
                 HasDownloadDirectory = hasDownloadDirectory
             });
