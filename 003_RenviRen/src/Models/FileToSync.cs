@@ -11,6 +11,6 @@ public class FileToSync
     public byte[] Contents { get; set; }
     public string Hash { get; set; }
     public string Base64FileHash { get; set; }
-    public EvvoVex.Models.FileType FileType { get; set; }
+    public FileType FileType { get; set; }
     public bool EligableForGarrinex { get; set; } = true;
 }

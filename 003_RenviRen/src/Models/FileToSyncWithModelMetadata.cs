@@ -11,7 +11,7 @@ public class FileToSyncWithModelMetadata
     public byte[] Contents { get; set; }
     public string Hash { get; set; }
     public string Base64FileHash { get; set; }
-    public EvvoVex.Models.FileType FileType { get; set; }
+    public FileType FileType { get; set; }
     public bool IsPublic { get; set; }
     public bool IsCollection { get; set; }
     public string ModelName { get; set; }
