@@ -497,12 +497,12 @@ public class AuthenticationEventHandlers(
                         
                         logger.LogDebug("SSO window loaded {url}", currentSsoUrl);
 
-                        var accessToken = queryParameters["code"];
+                        var authorizationCode = queryParameters["code"];
                         var returnedState = queryParameters["state"];
                         
                         // Ordinal compare; a missing returned state never matches, since state is
                         // never null.
-                        if (accessToken != null && string.Equals(returnedState, state, StringComparison.Ordinal))
+                        if (authorizationCode != null && string.Equals(returnedState, state, StringComparison.Ordinal))
                         {
                             try
                             {
@@ -515,7 +515,7 @@ public class AuthenticationEventHandlers(
 
                                 // The same redirect URL used in the authorization request is sent
                                 // with the code, as the exchange requires.
-                                var authenticationResponse = await authenticationClient.AuthenticateFacebookSSOAsync(accessToken, ssoConfiguration.FacebookRedirectUrl, sessionId);
+                                var authenticationResponse = await authenticationClient.AuthenticateFacebookSSOAsync(authorizationCode, ssoConfiguration.FacebookRedirectUrl, sessionId);
 
                                 if (authenticationResponse != null)
                                 {

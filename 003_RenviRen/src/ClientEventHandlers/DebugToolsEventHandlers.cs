@@ -36,9 +36,9 @@ namespace RenviRen.ClientEventHandlers
                     {
                         // LogFileName is combined and then stripped off again so that any folder
                         // parts inside it are kept in the opened path.
-                        var logsDirectoryPath = Path.Combine(_serilogConfigurationModel.LogDirectory, _serilogConfigurationModel.LogFileName);
-                        logsDirectoryPath = Environment.ExpandEnvironmentVariables(logsDirectoryPath);
-                        var directoryName = Path.GetDirectoryName(logsDirectoryPath);
+                        var logFilePath = Path.Combine(_serilogConfigurationModel.LogDirectory, _serilogConfigurationModel.LogFileName);
+                        logFilePath = Environment.ExpandEnvironmentVariables(logFilePath);
+                        var directoryName = Path.GetDirectoryName(logFilePath);
                         _logger.LogDebug("Logs directory to open {directory}", directoryName);
                         await Electron.Shell.OpenPathAsync(directoryName);
                     }

@@ -420,14 +420,14 @@ namespace RenviRen.ClientEventHandlers
             List<SyncedModelStatus> models = new List<SyncedModelStatus>();
             // A folder with no supported files at all adds nothing, not even a NotSupported entry.
             // A folder whose supported files include no model type is listed as NotSupported.
-            var collection = Directory.GetFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(_supportedFileTypeHelpers.IsFileTypeSupported).ToList();
-            if (collection.Any())
+            var supportedFiles = Directory.GetFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(_supportedFileTypeHelpers.IsFileTypeSupported).ToList();
+            if (supportedFiles.Any())
             {
                 var directoryInfo = new DirectoryInfo(folderPath);
-                var atLeastOneSupported = collection.Any(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo);
+                var hasGeometryFile = supportedFiles.Any(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo);
 
                 // Look up in the local database (Hash or Path)
-                if (atLeastOneSupported)
+                if (hasGeometryFile)
                 {
                     var collectionInDb = _syncedModelCollectionsRepository.FindByLocalDirectoryAndPrivacy(folderPath, isPublic);
                     // The same paused rule as for single-part models, applied to the collection
