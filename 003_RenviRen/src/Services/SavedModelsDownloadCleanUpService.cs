@@ -59,8 +59,8 @@ namespace RenviRen.Services
                 _timer.Interval = TimeSpan.FromMinutes(3).TotalMilliseconds;
                 _timer.AutoReset = true;
                 // Elapsed handlers are async void, so any exception that escapes
-                // CleanUpDownloadedModels is not observed by the host; the method catches everything
-                // itself.
+                // CleanUpDownloadedModels is not observed by the host; the method catches
+                // everything itself.
                 _timer.Elapsed += async (_, _) => await CleanUpDownloadedModels();
                 _timer.Enabled = true;
                 return Task.CompletedTask;
