@@ -198,8 +198,7 @@ namespace RenviRen.ClientEventHandlers
                 // The online check is skipped when nothing qualifies, so an empty list is never
                 // sent.
                 if(modelIds.Any()) { 
-                    var deletedModelsResponse = await _fileUploadClient.CheckIfModelsAreDeleted(user.ApiToken, modelIds);
-                    deletedModels = deletedModelsResponse;
+                    deletedModels = await _fileUploadClient.CheckIfModelsAreDeleted(user.ApiToken, modelIds);
                 }
              
                 if (deletedModels != null && deletedModels.Any())
@@ -421,14 +420,14 @@ namespace RenviRen.ClientEventHandlers
             List<SyncedModelStatus> models = new List<SyncedModelStatus>();
             // A folder with no supported files at all adds nothing, not even a NotSupported entry.
             // A folder whose supported files include no model type is listed as NotSupported.
-            var collection = Directory.GetFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(_supportedFileTypeHelpers.IsFileTypeSupported).ToList();
-            if (collection.Any())
+            var supportedFiles = Directory.GetFiles(folderPath, "*.*", SearchOption.AllDirectories).Where(_supportedFileTypeHelpers.IsFileTypeSupported).ToList();
+            if (supportedFiles.Any())
             {
-                var di = new DirectoryInfo(folderPath);
-                var atLeastOneSupported = collection.Any(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo);
+                var directoryInfo = new DirectoryInfo(folderPath);
+                var hasGeometryFile = supportedFiles.Any(f => _supportedFileTypeHelpers.GetFileType(f) == FileType.Geo);
 
                 // Look up in the local database (Hash or Path)
-                if (atLeastOneSupported)
+                if (hasGeometryFile)
                 {
                     var collectionInDb = _syncedModelCollectionsRepository.FindByLocalDirectoryAndPrivacy(folderPath, isPublic);
                     // The same paused rule as for single-part models, applied to the collection
@@ -436,7 +435,7 @@ namespace RenviRen.ClientEventHandlers
                     var status = _fileSyncService.Paused && (collectionInDb == null || collectionInDb.Status != FileSyncStatus.Uploaded) ? FileSyncStatus.Paused : collectionInDb?.Status ?? FileSyncStatus.Pending;
                     models.Add(new SyncedModelStatus
                     {
-                        Name = di.Name,
+                        Name = directoryInfo.Name,
                         Path = folderPath,
                         Folder = folderPath,
                         Status = status.ToString(),
@@ -448,7 +447,7 @@ namespace RenviRen.ClientEventHandlers
                 {
                     models.Add(new SyncedModelStatus
                     {
-                        Name = di.Name,
+                        Name = directoryInfo.Name,
                         Path = folderPath,
                         Folder = folderPath,
                         Status = "NotSupported",
