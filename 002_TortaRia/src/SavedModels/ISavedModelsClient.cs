@@ -9,7 +9,7 @@ public interface ISavedModelsClient
 {
     Task<GetSavedModelsPage> GetSavedModelsAsync(string token, long? startingId);
 
-    Task<List<long>> GetSavedModelsDeletedAsync(string token);
+    Task<List<long>> GetSavedModelIdsAsync(string token);
 
     Task<byte[]> DownloadFileFromStorageAsync(string token, string signedUrl);
 

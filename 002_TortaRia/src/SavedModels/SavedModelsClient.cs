@@ -65,11 +65,11 @@ public class SavedModelsClient : ISavedModelsClient
         }
     }
 
-    public async Task<List<long>> GetSavedModelsDeletedAsync(string token)
+    public async Task<List<long>> GetSavedModelIdsAsync(string token)
     {
         try
         {
-            _logger.LogTrace("Beginning GetSavedModelsDeletedAsync");
+            _logger.LogTrace("Beginning GetSavedModelIdsAsync");
 
             var allSavedModelIds = new List<long>();
 
@@ -98,7 +98,7 @@ public class SavedModelsClient : ISavedModelsClient
         }
         finally
         {
-            _logger.LogTrace("Ending GetSavedModelsDeletedAsync");
+            _logger.LogTrace("Ending GetSavedModelIdsAsync");
         }
     }
 
@@ -180,7 +180,7 @@ public class SavedModelsClient : ISavedModelsClient
 
     /// <summary>
     /// Not wrapped in its own try/catch; failures are logged and rethrown by
-    /// GetSavedModelsDeletedAsync.
+    /// GetSavedModelIdsAsync.
     /// </summary>
     private async Task<UserSavedModelIdsResponse> GetSavedModelIdsByPage(string token, int pageNumber)
     {

@@ -136,7 +136,7 @@ namespace RenviRen.Services
 
                     if (downloadRequestResults.Any())
                     {
-                        var savedModelIds = await _savedModelsClient.GetSavedModelsDeletedAsync(user.ApiToken);
+                        var savedModelIds = await _savedModelsClient.GetSavedModelIdsAsync(user.ApiToken);
                         // A hash set keeps the membership check per record constant time for large
                         // record lists.
                         var savedModelIdSet = savedModelIds.ToHashSet();
