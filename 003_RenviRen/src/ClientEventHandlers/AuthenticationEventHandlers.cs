@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TortaRia.Authentication;
 using TortaRia.Authentication.ResponseModels;
+using TortaRia.Constants;
 using TortaRia.User;
 using RenviRen.Helpers;
 using RenviRen.Models;
@@ -39,7 +40,7 @@ public class AuthenticationEventHandlers(
     IAutoConfigurationService autoConfigurationService,
     FeatureFlagConfigurationModel featureFlagConfiguration)
 {
-    private readonly HttpClient _httpClient = httpClientFactory.CreateClient("DefaultHttpClient");
+    private readonly HttpClient _httpClient = httpClientFactory.CreateClient(HttpClientNames.DefaultClientName);
     
     public void CreateHandlers()
     {
