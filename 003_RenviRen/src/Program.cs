@@ -78,7 +78,7 @@ services.AddTransient<ITimerWrapper, TimerWrapper>();
 services.AddSingleton<IZipFileWrapper, ZipFileWrapper>();
 services.AddSingleton<IPathWrapper, RenviRen.Wrappers.Electron.PathWrapper>();
 
-// 001_Common
+// Common
 services.AddSingleton<ISyncedFileDirectoryEventChannel, SyncedFileDirectoryEventChannel>();
 services.AddSingleton<IUserSettingsEventChannel, UserSettingsEventChannel>();
 services.AddSingleton<IgnoredFiles>();
