@@ -102,7 +102,7 @@ services.AddSingleton<ISendLogsDateRepository, SendLogsDateRepository>();
 services.AddSingleton<ISyncClientInformationRepository, SyncClientInformationRepository>();
 services.AddSingleton<IBulkUploadResumeRepository, BulkUploadResumeRepository>();
 
-// 002_TortaRia
+// TortaRia
 services.AddSingleton<EventsClient>();
 services.AddSingleton<IEventsClient>(sp => sp.GetRequiredService<EventsClient>());
 services.AddSingleton<IAuthenticationClient, AuthenticationClient>();
