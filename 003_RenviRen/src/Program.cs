@@ -83,7 +83,7 @@ services.AddSingleton<ISyncedFileDirectoryEventChannel, SyncedFileDirectoryEvent
 services.AddSingleton<IUserSettingsEventChannel, UserSettingsEventChannel>();
 services.AddSingleton<IgnoredFiles>();
 
-// 004_EvvoVex
+// EvvoVex
 services.AddSingleton<ConnectionFactory>();
 services.AddSingleton<RepositoryBootstrapping>();
 services.AddSingleton<ApplicationInfoBootstrapping>();
