@@ -20,7 +20,7 @@ const { EventEmitter } = require('events');
 const { Server } = require('socket.io');
 
 const REPO = path.resolve(__dirname, '..', '..');
-const DEFAULT_DLL = path.join(REPO, '003_RenviRen', 'bin', 'Debug', 'net10.0', 'RenviRen.dll');
+const DEFAULT_DLL = path.join(REPO, 'RenviRen', 'bin', 'Debug', 'net10.0', 'RenviRen.dll');
 const DISPLAY = {
   id: '1', rotation: 0, scaleFactor: 1, touchSupport: 'unknown',
   bounds: { x: 0, y: 0, width: 1920, height: 1080 }, size: { width: 1920, height: 1080 },

@@ -114,7 +114,7 @@ services.AddSingleton<IFileUploadClient, FileUploadClient>();
 services.AddSingleton<IModelQueryClient, ModelQueryClient>();
 services.AddSingleton<IAttachmentsClient, AttachmentsClient>();
 
-// 003_RenviRen
+// RenviRen
 services.AddSingleton<FileHelpers>();
 services.AddSingleton<SupportedFileTypeHelpers>();
 services.AddSingleton<CollectionsHelpers>();
